@@ -121,7 +121,7 @@ public sealed partial class AssemblySession
 
         // Runs outside the try, after Gate is released, since FindImplementations takes Gate
         // itself.
-        var impls = FindImplementations(typeHandle).Select(x => new HierarchyItem(x.Handle, x.Name, x.Kind, InAssembly: true)).ToList();
+        var impls = FindImplementations(typeHandle).Select(x => new HierarchyItem(x.Handle, x.Name, x.Kind, InThisAssembly: true)).ToList();
         return (bases, impls);
     }
 
@@ -150,7 +150,7 @@ public sealed partial class AssemblySession
                     // The added set keeps each member once even if several references to the
                     // target appear in it.
                     if (mrefs.Any(r => r.Target.Handle.Equals(target)) && added.Add(m.Handle))
-                        result.Add(new HierarchyItem(m.Handle, item.Name + "." + m.Display, NodeKind.Method, InAssembly: true, Namespace: item.Namespace));
+                        result.Add(new HierarchyItem(m.Handle, item.Name + "." + m.Display, NodeKind.Method, InThisAssembly: true, Detail: item.Namespace));
                 }
             }
             // Reports progress after each type, e.g. (3, 120), whether or not it matched.

@@ -106,7 +106,7 @@ public static class SbomExporter
     /// Accepts a project.assets.json path, a project directory, or a file inside the project
     /// directory; other forms resolve to "&lt;dir&gt;/obj/project.assets.json".
     /// </summary>
-    private static string ResolveAssetsPath(string p)
+    internal static string ResolveAssetsPath(string p)
     {
         if (p.EndsWith("project.assets.json", StringComparison.OrdinalIgnoreCase))
             return p;

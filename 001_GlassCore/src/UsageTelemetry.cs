@@ -54,6 +54,30 @@ public static class UsageTelemetry
     private static System.Threading.Timer? _hbTimer;
     private static bool _isCi;
 
+    /// <summary>True unless usage data is turned off by GLASS_NO_TELEMETRY or the no-telemetry marker.</summary>
+    public static bool ShareUsageData => !OptedOut();
+
+    /// <summary>True when GLASS_NO_TELEMETRY=1 turns telemetry off, whatever the marker says.</summary>
+    public static bool IsEnvForcedOff() => Environment.GetEnvironmentVariable("GLASS_NO_TELEMETRY") == "1";
+
+    /// <summary>Writes or removes the no-telemetry marker; turning sharing off stops emission now.</summary>
+    public static void SetShareUsageData(bool share)
+    {
+        try
+        {
+            string marker = Path.Combine(DataDir(), "no-telemetry");
+            if (share) File.Delete(marker);
+            else
+            {
+                File.WriteAllText(marker, "");
+                _enabled = false;
+            }
+        }
+        catch
+        {
+        }
+    }
+
     /// <summary>Call once at app start. Safe no-op if opted out or on error.</summary>
     public static void Start(string version)
     {
@@ -288,7 +312,7 @@ public static class UsageTelemetry
     private static bool OptedOut()
     {
         // Only the exact value "1" opts out; "true" or "yes" do not.
-        if (Environment.GetEnvironmentVariable("GLASS_NO_TELEMETRY") == "1") return true;
+        if (IsEnvForcedOff()) return true;
         try
         {
             return File.Exists(Path.Combine(DataDir(), "no-telemetry"));

@@ -1,6 +1,6 @@
 namespace Glass.App;
 
-public enum DiffKind { Same, Add, Remove, Change }
+public enum DiffKind { Same, Added, Removed, Changed }
 
 /// <summary>One aligned row of a side-by-side diff; a side is null when it has no counterpart.</summary>
 public readonly record struct DiffRow(string? Left, string? Right, DiffKind Kind);
@@ -40,7 +40,7 @@ public static class LineDiff
             {
                 string? l = k < removed.Count ? removed[k] : null;
                 string? r = k < added.Count ? added[k] : null;
-                var kind = l is not null && r is not null ? DiffKind.Change : l is not null ? DiffKind.Remove : DiffKind.Add;
+                var kind = l is not null && r is not null ? DiffKind.Changed : l is not null ? DiffKind.Removed : DiffKind.Added;
                 rows.Add(new DiffRow(l, r, kind));
             }
         }

@@ -51,11 +51,11 @@ public partial class MainWindow : Window
         menu.Items.Add(copyName);
 
         var icon = new Avalonia.Controls.Shapes.Path();
-        icon.Bind(Avalonia.Controls.Shapes.Path.DataProperty, new Binding("Icon"));
+        icon.Bind(Avalonia.Controls.Shapes.Path.DataProperty, new Binding("IconGeometry"));
         icon.Bind(Avalonia.Controls.Shapes.Shape.FillProperty, new Binding("IconBrush"));
 
         var overlay = new Avalonia.Controls.Shapes.Path();
-        overlay.Bind(Avalonia.Controls.Shapes.Path.DataProperty, new Binding("Overlay"));
+        overlay.Bind(Avalonia.Controls.Shapes.Path.DataProperty, new Binding("OverlayGeometry"));
         overlay.Bind(Avalonia.Controls.Shapes.Shape.FillProperty, new Binding("OverlayBrush"));
 
         // The overlay is the later child, so it draws on top of the base icon.
@@ -68,7 +68,7 @@ public partial class MainWindow : Window
         };
 
         var label = new TextBlock { FontSize = 12.5, VerticalAlignment = VerticalAlignment.Center };
-        label.Bind(TextBlock.TextProperty, new Binding("Text"));
+        label.DataContextChanged += (_, _) => label.Text = (label.DataContext as ExplorerNode)?.Title();
         label.Bind(TextBlock.ForegroundProperty, label.GetResourceObservable("VsText"));
 
         // A transparent background makes the whole row hit-testable, including gaps, for the
@@ -83,141 +83,5 @@ public partial class MainWindow : Window
             ContextMenu = menu,
             Children = { glyph, label }
         };
-    }
-
-    // ---- Self-test: load, populate, open, search, ctrl-click hit test; log and exit ----
-    private async void RunSelfTest(string dll)
-    {
-        var logPath = Path.Combine(AppContext.BaseDirectory, "glass-selftest.log");
-        var sb = new StringBuilder();
-        void Log(string line) => sb.AppendLine(line);
-
-        try
-        {
-            Log("selftest " + dll);
-            var session = await Task.Run(() => new AssemblySession(dll));
-            _sessions.Add(session);
-            RebuildTree();
-            Log($"types={session.Types.Count}");
-
-            int populateOk = 0, populateErr = 0;
-            foreach (var type in session.Types)
-            {
-                try
-                {
-                    var node = TypeNode(session, type);
-                    // Clearing first keeps Populate from adding children on top of any already
-                    // present.
-                    node.Children.Clear();
-                    node.Populate?.Invoke(node);
-                    populateOk++;
-                }
-                catch (Exception ex)
-                {
-                    populateErr++;
-                    // Logs only the first 20 failures to keep the log short. The err count still
-                    // covers all of them.
-                    if (populateErr <= 20)
-                        Log($"POPULATE THREW {type.Namespace}.{type.Name}: {ex.GetType().Name}: {ex.Message}");
-                }
-            }
-            Log($"typePopulate ok={populateOk} err={populateErr}");
-
-            int openOk = 0, openErr = 0;
-            // Every 12th type, capped at 90 picks. For example, 1,200 types give 100 candidates,
-            // of which the first 90 are opened.
-            foreach (var type in session.Types.Where((_, i) => i % 12 == 0).Take(90).ToList())
-            {
-                try
-                {
-                    OpenEntity(session, type.Handle, type.Name, type.Kind, true, true);
-                    openOk++;
-                }
-                catch (Exception ex)
-                {
-                    openErr++;
-                    // Every failure goes to Program.TryLog. Only the first 20 reach the self-test
-                    // log, though the counts stay complete.
-                    Program.TryLog("OpenEntity " + type.Name, ex);
-                    if (openErr <= 20)
-                        Log($"OPEN THREW {type.Name}: {ex.GetType().Name}: {ex.Message}");
-                }
-            }
-            Log($"openEntity ok={openOk} err={openErr}");
-
-            // Fixed waits give the UI time to render. They do not wait on any condition.
-            await Task.Delay(1500);
-
-            try
-            {
-                await FindInFiles("ICacheEventsListener");
-                await Task.Delay(600);
-                Log($"findInFiles 'ICacheEventsListener' results={ResultsList.Items.Count}");
-            }
-            catch (Exception ex)
-            {
-                Log("FIND THREW: " + ex.Message);
-            }
-
-            try
-            {
-                // Throws if the assembly has no class. The surrounding catch records that.
-                var target = session.Types.First(t => t.Kind == "class");
-                OpenEntity(session, target.Handle, target.Name, target.Kind, false, true);
-                await Task.Delay(1400);
-
-                var doc = _openDocs.LastOrDefault(d => d.Title == target.Name);
-                if (doc == null || doc.Refs.Count == 0)
-                {
-                    Log("ctrlClickHitTest: no refs");
-                }
-                else
-                {
-                    var ed = doc.Editor;
-                    // Refs are ordered by start, so this picks the earliest one that lies wholly
-                    // inside the document text. If none fits, First throws and the catch below
-                    // logs CTRLCLICK THREW.
-                    var span = doc.Refs.OrderBy(r => r.Start).First(r => r.Start + r.Length <= ed.Document.TextLength);
-                    // The offset is one past the span start so the probe point falls inside the
-                    // reference, not on its left edge.
-                    var location = ed.Document.GetLocation(span.Start + 1);
-                    var visual = ed.TextArea.TextView.GetVisualPosition(new TextViewPosition(location), VisualYPosition.TextMiddle);
-                    var scroll = ed.TextArea.TextView.ScrollOffset;
-                    // The visual position is in document coordinates. Subtracting the scroll
-                    // offset gives coordinates within the text view.
-                    var inView = new Point(visual.X - scroll.X, visual.Y - scroll.Y);
-                    // TranslatePoint yields null when the two visuals share no tree. The
-                    // view-relative point is then used as is.
-                    var inEditor = ed.TextArea.TextView.TranslatePoint(inView, ed) ?? inView;
-                    var hit = RefAt(ed, inEditor);
-                    Log($"ctrlClickHitTest ref='{ed.Document.GetText(span.Start, span.Length)}' resolved={hit != null} -> {hit?.Title}");
-                }
-            }
-            catch (Exception ex)
-            {
-                Log("CTRLCLICK THREW: " + ex.Message);
-            }
-
-            Log("DONE");
-        }
-        catch (Exception ex)
-        {
-            Log($"FATAL: {ex}");
-            Program.TryLog("RunSelfTest", ex);
-        }
-        finally
-        {
-            try
-            {
-                // A failed write is swallowed so the exit above still runs.
-                File.WriteAllText(logPath, sb.ToString());
-            }
-            catch
-            {
-            }
-            // Always exits with code 0, whatever was logged. The result has to be read from the
-            // log file.
-            Environment.Exit(0);
-        }
     }
 }

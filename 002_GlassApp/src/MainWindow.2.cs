@@ -16,7 +16,7 @@ namespace Glass.App;
 
 public partial class MainWindow : Window
 {
-    private async void RunDemo(string dll)
+    internal async void RunDemo(string dll)
     {
         try
         {
@@ -46,7 +46,7 @@ public partial class MainWindow : Window
                 foreach (var n in ns) { n.IsExpanded = true;
                     // The tree selection changes only when both the namespace node and the type
                     // node are found by title.
-                    if (t != null) { var ns2 = n.Children.FirstOrDefault(x => x.Title == t.Namespace); if (ns2 != null) { ns2.IsExpanded = true; var tn = ns2.Children.FirstOrDefault(x => x.Title == t.Name); if (tn != null) Tree.SelectedItem = tn; } }
+                    if (t != null) { var ns2 = n.Children.FirstOrDefault(x => x.Title() == t.Namespace); if (ns2 != null) { ns2.IsExpanded = true; var tn = ns2.Children.FirstOrDefault(x => x.Title() == t.Name); if (tn != null) Tree.SelectedItem = tn; } }
                     else { foreach (var cnode in n.Children.Take(3)) cnode.IsExpanded = true; }
                 }
             // The findings mode returns before any entity is opened.
@@ -55,7 +55,7 @@ public partial class MainWindow : Window
             if (argv2.Contains("member") && t != null) { var mem = s.GetMembers(t); var m = mem.FirstOrDefault(x => x.Kind == NodeKind.Method) ?? mem.FirstOrDefault(x => x.Kind == NodeKind.Method); if (m != null) OpenEntity(s, m.Handle, m.Display, m.Kind, false, true); }
             if (argv2.Contains("search")) { ShowQuickOpen(); QuickOpenInput.Text = find; }
             // Topmost is cleared so the report window is not held beneath the main window.
-            if (argv2.Contains("exposure")) { Topmost = false; var er = await Task.Run(() => s.ComputeExposure()); await ShowExposureReport(s, er); }
+            if (argv2.Contains("exposure")) { Topmost = false; var er = await Task.Run(() => ExposureReport.Analyze(s)); await ShowExposureReport(s, er); }
             if (argv2.Contains("light")) { await Task.Delay(700); SetTheme(ThemeVariant.Light, TextMateSharp.Grammars.ThemeName.LightPlus); }
             if (argv2.Contains("il")) SetActiveLang(DocLang.IL);
             if (argv2.Contains("outline")) OnToggleOutlineClick(null, new Avalonia.Interactivity.RoutedEventArgs());
@@ -93,7 +93,7 @@ public partial class MainWindow : Window
         catch (Exception e) { Program.TryLog("RunDemo", e); }
     }
 
-    private async void RunSelfTest(string dll)
+    internal async void RunSelfTest(string dll)
     {
         var log = Path.Combine(AppContext.BaseDirectory, "glass-selftest.log");
         var sb = new System.Text.StringBuilder();

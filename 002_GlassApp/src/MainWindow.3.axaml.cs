@@ -46,7 +46,6 @@ public partial class MainWindow : Window
         Icon = new WindowIcon(logo());
         Title = "Glass.NET";
         ExtendClientAreaToDecorationsHint = true;
-        ExtendClientAreaChromeHints = ExtendClientAreaChromeHints.PreferSystemChrome;
         ExtendClientAreaTitleBarHeightHint = -1;
 
         Styles.Add(new Style(x => x.OfType<MenuItem>()) { Setters = { new Setter(TemplatedControl.ForegroundProperty, res("VsText")) } });
@@ -366,7 +365,7 @@ public partial class MainWindow : Window
             Background = Brushes.Transparent,
             BorderThickness = new Thickness(0),
             Padding = new Thickness(6, 2, 4, 8),
-            ItemTemplate = new FuncTreeDataTemplate<ExplorerNode>((_, _) => new TextBlock { [!TextBlock.TextProperty] = new Binding() }, node => node.Children)
+            ItemTemplate = new FuncTreeDataTemplate<ExplorerNode>((_, _) => BuildExplorerRow(), node => node.Children)
         });
         tree.SelectionChanged += OnTreeSelectionChanged;
 

@@ -167,7 +167,7 @@ public partial class MainWindow : Window
         await dlg.ShowDialog(this);
     }
 
-    private async void RunClickTest(string dll)
+    internal async void RunClickTest(string dll)
     {
         try
         {

@@ -214,7 +214,6 @@ public partial class MainWindow : Window
         _sessions.Add(session);
         _searchIndex = null;
         RebuildTree();
-        if (_roots.LastOrDefault() is { } root) root.IsExpanded = true;
         SetIdle();
         UpdateCounts();
         StatusLeft.Text = $"Loaded {session.AssemblyName} — {session.Types.Count} types";
@@ -288,7 +287,7 @@ public partial class MainWindow : Window
         {
             var root = AssemblyNode(s, q.Length > 0 ? q : null);
             _roots.Add(root);
-            if (q.Length > 0) root.IsExpanded = true;
+            root.IsExpanded = true;
         }
     }
 

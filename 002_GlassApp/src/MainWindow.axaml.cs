@@ -164,6 +164,7 @@ public partial class MainWindow : Window
         var theme = _registry.LoadTheme(textMateTheme);
         foreach (var tm in _textMates) tm.SetTheme(theme);
         foreach (var doc in _openDocs) StyleTab(doc);
+        SetActiveLang(_lang);
         UsageTelemetry.Record("theme-" + (variant == ThemeVariant.Light ? "light" : "dark"));
     }
 
@@ -409,7 +410,7 @@ public partial class MainWindow : Window
 
     private OpenDoc NewDoc(AssemblySession session, EntityHandle handle, string title, NodeKind kind, bool keep)
     {
-        var editor = CreateSharedReadOnlyEditor("");
+        var editor = CreateSharedReadOnlyEditor("", csharp: kind != NodeKind.AssemblyRoot);
         var link = new LinkColorizer(ThemeBrush("VsLink"));
         editor.TextArea.TextView.LineTransformers.Add(link);
         _linkColorizers[editor] = link;
@@ -607,18 +608,19 @@ public partial class MainWindow : Window
             tm.SetTheme(_registry.LoadTheme(_themeName));
             _textMates.Add(tm);
         }
-        editor.Tag = FoldingManager.Install(editor.TextArea);
         _editors.Add(editor);
         SetEditorText(editor, text, csharp);
         return editor;
     }
 
-    /// <summary>Replaces an editor's text and recomputes its folds.</summary>
+    /// <summary>Replaces an editor's text and its folds; a new folding manager lets the using fold start closed.</summary>
     private static void SetEditorText(TextEditor editor, string text, bool csharp)
     {
         editor.Text = text;
-        if (editor.Tag is FoldingManager folds)
-            folds.UpdateFoldings(CsFolding.Compute(text, csharp)
+        if (editor.Tag is FoldingManager old) FoldingManager.Uninstall(old);
+        var folds = FoldingManager.Install(editor.TextArea);
+        editor.Tag = folds;
+        folds.UpdateFoldings(CsFolding.Compute(text, csharp)
                 .Select(r => new NewFolding(r.Start, r.End) { Name = r.Name, DefaultClosed = r.Closed }), -1);
     }
 

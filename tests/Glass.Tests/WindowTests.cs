@@ -3,7 +3,10 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.Input.Platform;
 using Avalonia.LogicalTree;
+using Avalonia.VisualTree;
+using Glass.Core;
 using Avalonia.Styling;
 using AvaloniaEdit;
 using Glass.App;
@@ -192,5 +195,63 @@ public class WindowTests(HeadlessFixture fx)
         Assert.Equal(0, Named<Grid>(w, "WorkspaceGrid").ColumnDefinitions[0].Width.Value);
         Click(w, "♥ _Sponsor");
         await Until(() => Status(w).Contains("vendor.example/sponsor"));
+    });
+
+    [Fact]
+    public Task ExplorerRowMenuActsOnItsRowAndResultsOpenTheirLine() => Ui(async w =>
+    {
+        await OpenType(w, "Cache");
+        var tree = Named<TreeView>(w, "Tree");
+        var listener = ((IEnumerable<ExplorerNode>)tree.ItemsSource!).Single().Children.Single(n => n.Name == "Cachely.Core")
+            .Children.Single(n => n.Name == "LoggingListener");
+        await Until(() => tree.GetVisualDescendants().OfType<StackPanel>().Any(p => p.DataContext == listener && p.ContextMenu != null));
+        var row = tree.GetVisualDescendants().OfType<StackPanel>().First(p => p.DataContext == listener && p.ContextMenu != null);
+        row.ContextMenu!.Open(row);
+        row.ContextMenu!.Items.OfType<MenuItem>().Single(m => (string)m.Header! == "Copy Name").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        Assert.Equal("LoggingListener", await w.Clipboard!.TryGetTextAsync());
+        row.ContextMenu!.Open(row);
+        row.ContextMenu!.Items.OfType<MenuItem>().Single(m => (string)m.Header! == "Go to Definition").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        await Until(() => Editor(w).Text.Contains("class LoggingListener"));
+
+        Named<TextBox>(w, "FindInput").Text = "_listeners.Add";
+        Click(w, "Find in Fi");
+        Press(w, Key.Enter);
+        var list = Named<ListBox>(w, "ResultsList");
+        await Until(() => list.ItemCount == 1);
+        list.SelectedIndex = 0;
+        list.RaiseEvent(new TappedEventArgs(InputElement.DoubleTappedEvent, null!));
+        var ed = Editor(w);
+        await Until(() => ed.Text.Contains("class Cache") && ed.TextArea.Caret.Line > 1);
+        Assert.Contains("_listeners.Add", ed.Document.GetText(ed.Document.GetLineByNumber(ed.TextArea.Caret.Line)));
+    });
+
+    [Fact]
+    public Task ApiDiffExportAuthenticityAndSourceDiff() => Ui(async w =>
+    {
+        Click(w, "_Export to Project");
+        Assert.Equal("Open an assembly to export first.", Status(w));
+        await OpenType(w, "Cache");
+        var left = AssemblySession.Load(Samples.Cachely);
+        var right = AssemblySession.Load(Samples.CachelyV2);
+        await w.ShowApiDiff(left, right);
+        Assert.StartsWith("Public API: Cachely against Cachely — +", Named<TextBlock>(w, "ResultsHeader").Text);
+        Assert.Contains(Named<ListBox>(w, "ResultsList").Items, i => ((ListBoxItem)i!).Tag!.ToString()!.Contains("Cachely.Core.Cache.Clear()"));
+
+        string outDir = Path.Combine(Samples.Dir, "window-export");
+        await w.ExportProject(left, outDir);
+        Assert.Equal("Exported Cachely to " + outDir, Status(w));
+        Assert.True(File.Exists(Path.Combine(outDir, "Cachely.csproj")));
+
+        Environment.SetEnvironmentVariable("NUGET_PACKAGES", Path.Combine(Samples.Dir, "no-packages"));
+        try { Click(w, "Check _Authenticity"); }
+        finally { Environment.SetEnvironmentVariable("NUGET_PACKAGES", null); }
+        Assert.StartsWith("No package named Cachely in", Status(w));
+
+        var compare = new CompareWindow(w, left, right, "Cache");
+        compare.Show(w);
+        var types = compare.GetLogicalDescendants().OfType<ListBox>().Single();
+        await Until(() => types.ItemCount == 3);
+        Assert.Equal("Cache", ((TypeDiffEntry)((ListBoxItem)types.SelectedItem!).Tag!).Name);
+        compare.Close();
     });
 }

@@ -125,6 +125,7 @@ public partial class MainWindow
 
     private void ShowPeek(AssemblySession session, EntityHandle handle, string title, NodeKind kind)
     {
+        ForgetEditor(_peek?.Editor);
         var editor = CreateSharedReadOnlyEditor("");
         var link = new LinkColorizer(ThemeBrush("VsLink"));
         editor.TextArea.TextView.LineTransformers.Add(link);

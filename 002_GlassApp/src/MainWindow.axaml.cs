@@ -44,7 +44,7 @@ public partial class MainWindow : Window
     private readonly ObservableCollection<ExplorerNode> _roots = new();
     private readonly List<OpenDoc> _openDocs = new();
     private readonly Dictionary<TextEditor, LinkColorizer> _linkColorizers = new();
-    private readonly List<TextMate.Installation> _textMates = new();
+    private readonly Dictionary<TextEditor, TextMate.Installation> _textMates = new();
     private readonly List<TextEditor> _editors = new();
     private readonly Stack<Target> _back = new(), _forward = new();
     private RegistryOptions _registry = new(ThemeName.DarkPlus);
@@ -162,7 +162,7 @@ public partial class MainWindow : Window
         if (Application.Current is { } app) app.RequestedThemeVariant = variant;
         _themeName = textMateTheme;
         var theme = _registry.LoadTheme(textMateTheme);
-        foreach (var tm in _textMates) tm.SetTheme(theme);
+        foreach (var tm in _textMates.Values) tm.SetTheme(theme);
         foreach (var doc in _openDocs) StyleTab(doc);
         SetActiveLang(_lang);
         UsageTelemetry.Record("theme-" + (variant == ThemeVariant.Light ? "light" : "dark"));
@@ -397,6 +397,7 @@ public partial class MainWindow : Window
             {
                 doc = preview;
                 doc.Handle = handle; doc.Title = title; doc.Kind = kind; doc.Refs = Array.Empty<RefSpan>();
+                ForgetEditor(doc.IlEditor);
                 doc.IlEditor = null;
                 doc.TabText.Text = title;
             }
@@ -504,9 +505,8 @@ public partial class MainWindow : Window
         if (index < 0) return;
         _openDocs.RemoveAt(index);
         Tabs.Children.Remove(doc.Tab);
-        _linkColorizers.Remove(doc.Editor);
-        _editors.Remove(doc.Editor);
-        if (doc.IlEditor != null) _editors.Remove(doc.IlEditor);
+        ForgetEditor(doc.Editor);
+        ForgetEditor(doc.IlEditor);
         if (_active != doc) return;
         _active = null;
         if (_openDocs.Count > 0) Activate(_openDocs[Math.Min(index, _openDocs.Count - 1)]);
@@ -606,11 +606,20 @@ public partial class MainWindow : Window
             var tm = editor.InstallTextMate(_registry);
             tm.SetGrammar(_registry.GetScopeByLanguageId("csharp"));
             tm.SetTheme(_registry.LoadTheme(_themeName));
-            _textMates.Add(tm);
+            _textMates[editor] = tm;
         }
         _editors.Add(editor);
         SetEditorText(editor, text, csharp);
         return editor;
+    }
+
+    /// <summary>Drops a closed editor from the theme, line-number and link bookkeeping.</summary>
+    private void ForgetEditor(TextEditor? editor)
+    {
+        if (editor == null) return;
+        _editors.Remove(editor);
+        _linkColorizers.Remove(editor);
+        if (_textMates.Remove(editor, out var tm)) tm.Dispose();
     }
 
     /// <summary>Replaces an editor's text and its folds; a new folding manager lets the using fold start closed.</summary>

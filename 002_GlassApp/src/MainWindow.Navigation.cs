@@ -237,8 +237,11 @@ public partial class MainWindow
             var loc = doc.Session.Locate(span.Target.Handle);
             QuickInfoPopup.Placement = Avalonia.Controls.PlacementMode.Pointer;
             QuickInfoPopup.PlacementTarget = editor;
+            // Below the pointer rather than under it, so the card does not end the hover it shows.
+            QuickInfoPopup.HorizontalOffset = 4;
+            QuickInfoPopup.VerticalOffset = 18;
             QuickInfoPopup.Child = BuildQuickInfoCard(span.Target.Kind, string.IsNullOrWhiteSpace(info) ? span.Target.Title : info,
-                loc is { } l ? $"in {l.Namespace}.{l.Type}" : null);
+                loc is { } l ? (l.Member == null ? "in " + l.Namespace : $"in {l.Namespace}.{l.Type}") : null);
             QuickInfoPopup.IsOpen = true;
         };
         editor.TextArea.TextView.PointerHoverStopped += (_, _) => QuickInfoPopup.IsOpen = false;

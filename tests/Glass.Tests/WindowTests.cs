@@ -254,4 +254,24 @@ public class WindowTests(HeadlessFixture fx)
         Assert.Equal("Cache", ((TypeDiffEntry)((ListBoxItem)types.SelectedItem!).Tag!).Name);
         compare.Close();
     });
+
+    [Fact]
+    public Task HoverCardAndCtrlUnderlineOverAReference() => Ui(async w =>
+    {
+        var ed = await OpenType(w, "Cache");
+        await Task.Delay(300);
+        int offset = ed.Text.IndexOf("OnEvicted(key)", StringComparison.Ordinal) + 2;
+        var view = ed.TextArea.TextView;
+        view.EnsureVisualLines();
+        var vp = view.GetVisualPosition(new AvaloniaEdit.TextViewPosition(ed.Document.GetLocation(offset)), AvaloniaEdit.Rendering.VisualYPosition.TextMiddle);
+        var pt = view.TranslatePoint(new Point(vp.X - view.ScrollOffset.X, vp.Y - view.ScrollOffset.Y), w)!.Value;
+        w.MouseMove(pt - new Point(3, 0));
+        w.MouseMove(pt);
+        var popup = w.FindControl<Avalonia.Controls.Primitives.Popup>("QuickInfoPopup")!;
+        await Until(() => popup.IsOpen);
+        Assert.Contains("OnEvicted(string key)", ((TextBlock)((StackPanel)((StackPanel)((Border)popup.Child!).Child!).Children[1]).Children[0]).Text);
+        var plain = view.Cursor;
+        w.MouseMove(pt, RawInputModifiers.Control);
+        Assert.NotSame(plain, view.Cursor);
+    });
 }

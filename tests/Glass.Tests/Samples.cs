@@ -15,7 +15,7 @@ public static class Samples
     [ModuleInitializer]
     internal static void Init()
     {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Dir, "data"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Dir, "data")).FullName);
         Environment.SetEnvironmentVariable("GLASS_TELEMETRY_URL", $"http://127.0.0.1:{TelemetryPort}/ingest");
         Environment.SetEnvironmentVariable("GLASS_NO_TELEMETRY", null);
     }

@@ -176,7 +176,11 @@ public class WindowTests(HeadlessFixture fx)
 
         Click(w, "Document _Outline");
         Assert.True(Named<Border>(w, "OutlinePanel").IsVisible);
-        Assert.Contains(Named<ListBox>(w, "OutlineList").Items, i => i!.GetType().GetProperty("Label")!.GetValue(i) as string == "Evict(String)");
+        var outline = Named<ListBox>(w, "OutlineList");
+        outline.SelectedItem = outline.Items.Single(i => i!.GetType().GetProperty("Label")!.GetValue(i) as string == "Evict(String)");
+        var ed = Editor(w);
+        await Until(() => ed.TextArea.Caret.Line > 1);
+        Assert.Contains("public void Evict(string key)", ed.Document.GetText(ed.Document.GetLineByNumber(ed.TextArea.Caret.Line)));
 
         Click(w, "Sensitive-String _Findings");
         var header = Named<TextBlock>(w, "ResultsHeader");
@@ -193,6 +197,10 @@ public class WindowTests(HeadlessFixture fx)
         Assert.Equal(ThemeVariant.Dark, Application.Current!.ActualThemeVariant);
         Click(w, "Assembly _Explorer");
         Assert.Equal(0, Named<Grid>(w, "WorkspaceGrid").ColumnDefinitions[0].Width.Value);
+        Named<Border>(w, "TitleBar").RaiseEvent(new TappedEventArgs(InputElement.DoubleTappedEvent, null!));
+        Assert.Equal(WindowState.Maximized, w.WindowState);
+        Press(w, Key.OemSemicolon, RawInputModifiers.Control);
+        Assert.True(Named<TextBox>(w, "Filter").IsFocused);
         Click(w, "♥ _Sponsor");
         await Until(() => Status(w).Contains("vendor.example/sponsor"));
     });

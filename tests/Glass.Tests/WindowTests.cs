@@ -75,11 +75,16 @@ public class WindowTests(HeadlessFixture fx)
         File.WriteAllText(bogus, "plain text");
         await w.LoadAssemblyAsync(bogus);
         Assert.Contains("not a .NET assembly", Status(w));
-        await w.LoadAssemblyAsync(Samples.Cachely);
+        string folder = Directory.CreateDirectory(Path.Combine(Samples.Dir, "window-folder")).FullName;
+        File.Copy(Samples.Cachely, Path.Combine(folder, "Cachely.dll"), true);
+        File.Copy(bogus, Path.Combine(folder, "notes.dll"), true);
+        await w.OpenFolderAsync(folder);
         Assert.Equal("1 assembly · 4 types", Named<TextBlock>(w, "StatusCount").Text);
         var root = ((IEnumerable<ExplorerNode>)Named<TreeView>(w, "Tree").ItemsSource!).Single();
         Assert.Equal(new[] { "<global>", "Cachely.Core" }, root.Children.Select(n => n.Title()));
         Assert.True(Named<StackPanel>(w, "EmptyState").IsVisible);
+        Click(w, "_Close All Assemblies");
+        Assert.Equal("No assemblies", Named<TextBlock>(w, "StatusCount").Text);
     });
 
     [Fact]

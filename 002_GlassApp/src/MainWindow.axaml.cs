@@ -400,6 +400,8 @@ public partial class MainWindow : Window
                 ForgetEditor(doc.IlEditor);
                 doc.IlEditor = null;
                 doc.TabText.Text = title;
+                if (((StackPanel)doc.Tab.Child!).Children[0] is Avalonia.Controls.Shapes.Path icon)
+                    (icon.Data, icon.Fill) = (Icons.Glyph(kind), Icons.GlyphBrush(kind));
             }
             else doc = NewDoc(session, handle, title, kind, keep);
             LoadDocText(doc);

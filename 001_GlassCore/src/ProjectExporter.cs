@@ -20,10 +20,7 @@ public static class ProjectExporter
         Action<string>? progressLine)
     {
         bool folder = Directory.Exists(input);
-        var inputs = folder
-            ? Directory.EnumerateFiles(input).Where(f => f.EndsWith(".dll", StringComparison.OrdinalIgnoreCase)
-                || f.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)).Where(IsNetAssembly).OrderBy(f => f, StringComparer.Ordinal).ToList()
-            : new List<string> { input };
+        var inputs = folder ? AssembliesIn(input) : new List<string> { input };
         var results = new List<Result>();
         foreach (var asm in inputs)
         {
@@ -49,8 +46,14 @@ public static class ProjectExporter
         return results;
     }
 
+    /// <summary>The .NET assemblies (.dll and .exe) directly in a folder, in ordinal order.</summary>
+    public static List<string> AssembliesIn(string folder) =>
+        Directory.EnumerateFiles(folder)
+            .Where(f => f.EndsWith(".dll", StringComparison.OrdinalIgnoreCase) || f.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
+            .Where(IsNetAssembly).OrderBy(f => f, StringComparer.Ordinal).ToList();
+
     /// <summary>True when the file is a PE image carrying an assembly manifest.</summary>
-    public static bool IsNetAssembly(string path)
+    private static bool IsNetAssembly(string path)
     {
         try
         {

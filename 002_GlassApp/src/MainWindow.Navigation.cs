@@ -126,11 +126,7 @@ public partial class MainWindow
     private void ShowPeek(AssemblySession session, EntityHandle handle, string title, NodeKind kind)
     {
         ForgetEditor(_peek?.Editor);
-        var editor = CreateSharedReadOnlyEditor("");
-        var link = new LinkColorizer(ThemeBrush("VsLink"));
-        editor.TextArea.TextView.LineTransformers.Add(link);
-        _linkColorizers[editor] = link;
-        AttachEditorNavigation(editor, link);
+        var editor = CreateLinkedEditor();
         var (text, refs) = session.DecompileWithRefs(handle);
         SetEditorText(editor, text, true);
         _peek = new OpenDoc { Session = session, Editor = editor, Handle = handle, Title = title, Kind = kind, Refs = refs };
@@ -205,7 +201,7 @@ public partial class MainWindow
     private void GoBack()
     {
         if (_back.Count == 0) return;
-        if (_active != null) _forward.Push(new Target(_active.Session, _active.Handle, _active.Title, _active.Kind));
+        if (_active != null) _forward.Push(_active.Location);
         var t = _back.Pop();
         OpenEntity(t.Session, t.Handle, t.Title, t.Kind, false, false);
     }
@@ -213,7 +209,7 @@ public partial class MainWindow
     private void GoForward()
     {
         if (_forward.Count == 0) return;
-        if (_active != null) _back.Push(new Target(_active.Session, _active.Handle, _active.Title, _active.Kind));
+        if (_active != null) _back.Push(_active.Location);
         var t = _forward.Pop();
         OpenEntity(t.Session, t.Handle, t.Title, t.Kind, false, false);
     }
@@ -262,7 +258,7 @@ public partial class MainWindow
                 Orientation = Orientation.Horizontal, Spacing = 8,
                 Children =
                 {
-                    new Avalonia.Controls.Shapes.Path { Data = Icons.Glyph(kind), Fill = Icons.GlyphBrush(kind), Width = 14, Height = 14, Stretch = Stretch.Uniform, VerticalAlignment = VerticalAlignment.Top },
+                    Glyph(kind, 14),
                     body,
                 },
             },
@@ -288,7 +284,7 @@ public partial class MainWindow
                 Orientation = Orientation.Horizontal, Spacing = 7,
                 Children =
                 {
-                    new Avalonia.Controls.Shapes.Path { Data = Icons.Glyph(row.Target.Kind), Fill = Icons.GlyphBrush(row.Target.Kind), Width = 13, Height = 13, Stretch = Stretch.Uniform, VerticalAlignment = VerticalAlignment.Center },
+                    Glyph(row.Target.Kind, 13),
                     new TextBlock { Text = text, FontSize = 12, VerticalAlignment = VerticalAlignment.Center },
                 },
             };

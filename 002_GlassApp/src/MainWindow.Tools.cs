@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
@@ -61,7 +60,7 @@ public partial class MainWindow
             foreach (var s in sessions)
                 foreach (var t in s.Types)
                 {
-                    var lines = s.DecompileWithRefs(t.Handle).Text.Split('\n');
+                    var lines = s.GetTypeText(t.Handle).Split('\n');
                     for (int i = 0; i < lines.Length; i++)
                         if (lines[i].Contains(query, StringComparison.OrdinalIgnoreCase))
                             list.Add(($"{t.Name} ({i + 1}):  {lines[i].Trim()}", new ResultRow(new Target(s, t.Handle, t.Name, t.Kind), i + 1)));
@@ -80,7 +79,7 @@ public partial class MainWindow
         _searchIndex ??= BuildSearchIndex();
         QuickOpen.IsVisible = true;
         QuickOpenInput.Text = "";
-        OnQuickOpenChanged(null, null!);
+        FillQuickOpen();
         QuickOpenInput.Focus();
     }
 
@@ -101,7 +100,10 @@ public partial class MainWindow
         return list;
     }
 
-    private void OnQuickOpenChanged(object? sender, TextChangedEventArgs e)
+    private void OnQuickOpenChanged(object? sender, TextChangedEventArgs e) => FillQuickOpen();
+
+    /// <summary>Lists the Go To All entries that match the box's text, the first one selected.</summary>
+    private void FillQuickOpen()
     {
         if (_searchIndex == null) return;
         string q = (QuickOpenInput.Text ?? "").Trim().ToLowerInvariant();
@@ -114,7 +116,7 @@ public partial class MainWindow
                 Orientation = Orientation.Horizontal, Spacing = 8,
                 Children =
                 {
-                    new Avalonia.Controls.Shapes.Path { Data = Icons.Glyph(en.Target.Kind), Fill = Icons.GlyphBrush(en.Target.Kind), Width = 13, Height = 13, Stretch = Stretch.Uniform, VerticalAlignment = VerticalAlignment.Center },
+                    Glyph(en.Target.Kind, 13),
                     new TextBlock { Text = en.Target.Title, FontSize = 13, Foreground = ThemeBrush("VsText") },
                     new TextBlock { Text = en.Location, FontSize = 11.5, Foreground = ThemeBrush("VsTextDim"), VerticalAlignment = VerticalAlignment.Center },
                 },
@@ -214,7 +216,7 @@ public partial class MainWindow
             var list = new List<(string, ResultRow)>();
             foreach (var s in sessions)
                 foreach (var t in s.Types)
-                    foreach (var (line, value) in SecretScanner.Literals(s.DecompileWithRefs(t.Handle).Text))
+                    foreach (var (line, value) in SecretScanner.Literals(s.GetTypeText(t.Handle)))
                         if (SecretScanner.Classify(value) is { } category)
                             list.Add(($"[{category}]  \"{value}\"  —  {t.Namespace}.{t.Name} ({line})", new ResultRow(new Target(s, t.Handle, t.Name, t.Kind), line)));
             return list;

@@ -72,7 +72,15 @@ public partial class MainWindow : Window
         public Border Tab { get; set; } = null!;
         public TextBlock TabText { get; set; } = null!;
         public Button TabClose { get; set; } = null!;
+        public Target Location => new(Session, Handle, Title, Kind);
     }
+
+    /// <summary>A kind's glyph at a given size, as rows, tabs, cards and menus draw it.</summary>
+    private static Avalonia.Controls.Shapes.Path Glyph(NodeKind kind, double size) => new()
+    {
+        Data = Icons.Glyph(kind), Fill = Icons.GlyphBrush(kind), Width = size, Height = size,
+        Stretch = Stretch.Uniform, VerticalAlignment = VerticalAlignment.Center,
+    };
 
     /// <summary>One Go To All row: a type or member, with its lower-cased name and full name.</summary>
     private sealed record SearchEntry(Target Target, string Location, Accessibility Access, string Lower);
@@ -241,9 +249,7 @@ public partial class MainWindow : Window
 
     internal async Task OpenFolderAsync(string dir)
     {
-        var found = Directory.EnumerateFiles(dir)
-            .Where(f => f.EndsWith(".dll", StringComparison.OrdinalIgnoreCase) || f.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
-            .Where(ProjectExporter.IsNetAssembly).OrderBy(f => f, StringComparer.Ordinal).ToList();
+        var found = ProjectExporter.AssembliesIn(dir);
         if (found.Count == 0)
         {
             StatusLeft.Text = "No .NET assemblies in " + dir;
@@ -387,13 +393,13 @@ public partial class MainWindow : Window
         var doc = _openDocs.FirstOrDefault(d => d.Session == session && d.Handle.Equals(handle) && d.Kind != NodeKind.AssemblyRoot);
         if (addHistory && _active is { Kind: not NodeKind.AssemblyRoot } cur && cur != doc)
         {
-            _back.Push(new Target(cur.Session, cur.Handle, cur.Title, cur.Kind));
+            _back.Push(cur.Location);
             _forward.Clear();
         }
         if (doc == null)
         {
             var preview = keep ? null : _openDocs.FirstOrDefault(d => !d.Pinned && d.Kind != NodeKind.AssemblyRoot && d.Session == session);
-            if (preview != null && preview.Session == session)
+            if (preview != null)
             {
                 doc = preview;
                 doc.Handle = handle; doc.Title = title; doc.Kind = kind; doc.Refs = Array.Empty<RefSpan>();
@@ -413,11 +419,7 @@ public partial class MainWindow : Window
 
     private OpenDoc NewDoc(AssemblySession session, EntityHandle handle, string title, NodeKind kind, bool keep)
     {
-        var editor = CreateSharedReadOnlyEditor("", csharp: kind != NodeKind.AssemblyRoot);
-        var link = new LinkColorizer(ThemeBrush("VsLink"));
-        editor.TextArea.TextView.LineTransformers.Add(link);
-        _linkColorizers[editor] = link;
-        AttachEditorNavigation(editor, link);
+        var editor = CreateLinkedEditor(csharp: kind != NodeKind.AssemblyRoot);
         AttachQuickInfo(editor);
         editor.ContextMenu = BuildEditorMenu();
 
@@ -437,7 +439,7 @@ public partial class MainWindow : Window
                 Orientation = Orientation.Horizontal, Spacing = 6,
                 Children =
                 {
-                    new Avalonia.Controls.Shapes.Path { Data = Icons.Glyph(kind), Fill = Icons.GlyphBrush(kind), Width = 13, Height = 13, Stretch = Stretch.Uniform, VerticalAlignment = VerticalAlignment.Center },
+                    Glyph(kind, 13),
                     text, close,
                 },
             },
@@ -570,7 +572,7 @@ public partial class MainWindow : Window
                     Orientation = Orientation.Horizontal, Spacing = 6,
                     Children =
                     {
-                        new Avalonia.Controls.Shapes.Path { Data = Icons.Glyph(it.Kind), Fill = Icons.GlyphBrush(it.Kind), Width = 12, Height = 12, Stretch = Stretch.Uniform },
+                        Glyph(it.Kind, 12),
                         new TextBlock { Text = it.Text, Foreground = ThemeBrush("VsText") },
                     },
                 },
@@ -612,6 +614,17 @@ public partial class MainWindow : Window
         }
         _editors.Add(editor);
         SetEditorText(editor, text, csharp);
+        return editor;
+    }
+
+    /// <summary>A read-only editor whose references render as links and navigate on Ctrl+click.</summary>
+    private TextEditor CreateLinkedEditor(bool csharp = true)
+    {
+        var editor = CreateSharedReadOnlyEditor("", csharp);
+        var link = new LinkColorizer(ThemeBrush("VsLink"));
+        editor.TextArea.TextView.LineTransformers.Add(link);
+        _linkColorizers[editor] = link;
+        AttachEditorNavigation(editor, link);
         return editor;
     }
 

@@ -17,8 +17,8 @@ public static class NuGetResolver
     /// </summary>
     public static IReadOnlyList<Dependency> Resolve(string projectOrAssetsPath)
     {
-        string assetsPath = SbomExporter.ResolveAssetsPath(projectOrAssetsPath);
-        using var doc = JsonDocument.Parse(File.ReadAllText(assetsPath));
+        var components = SbomExporter.ReadComponents(projectOrAssetsPath, out _);
+        using var doc = JsonDocument.Parse(File.ReadAllText(SbomExporter.ResolveAssetsPath(projectOrAssetsPath)));
         var root = doc.RootElement;
         var folders = new List<string>();
         if (root.TryGetProperty("packageFolders", out var pf) && pf.ValueKind == JsonValueKind.Object)
@@ -39,24 +39,14 @@ public static class NuGetResolver
                     }
                 }
 
-        var deps = new List<Dependency>();
-        if (root.TryGetProperty("libraries", out var libs) && libs.ValueKind == JsonValueKind.Object)
-            foreach (var lib in libs.EnumerateObject())
-            {
-                if (lib.Value.TryGetProperty("type", out var type) && type.GetString() != "package") continue;
-                int slash = lib.Name.IndexOf('/');
-                if (slash < 0) continue;
-                string rel = lib.Value.TryGetProperty("path", out var p) ? p.GetString() ?? "" : lib.Name.ToLowerInvariant();
-                var paths = new List<string>();
-                foreach (var f in files.GetValueOrDefault(lib.Name) ?? new List<string>())
-                {
-                    var found = folders.Select(d => Path.Combine(d, rel, f)).FirstOrDefault(File.Exists);
-                    if (found != null) paths.Add(Path.GetFullPath(found));
-                }
-                deps.Add(new Dependency(lib.Name[..slash], lib.Name[(slash + 1)..], paths));
-            }
-        deps.Sort((a, b) => string.Compare(a.Id, b.Id, StringComparison.OrdinalIgnoreCase));
-        return deps;
+        return components.Select(c =>
+        {
+            string key = c.Id + "/" + c.Version;
+            var paths = (files.GetValueOrDefault(key) ?? new List<string>())
+                .Select(f => folders.Select(d => Path.Combine(d, key.ToLowerInvariant(), f)).FirstOrDefault(File.Exists))
+                .OfType<string>().Select(Path.GetFullPath).ToList();
+            return new Dependency(c.Id, c.Version, paths);
+        }).ToList();
     }
 
     /// <summary>The global packages folder: NUGET_PACKAGES, else ~/.nuget/packages.</summary>

@@ -33,7 +33,7 @@ public static class ProjectExporter
                 using var file = new PEFile(asm, PEStreamOptions.PrefetchEntireImage);
                 var resolver = new UniversalAssemblyResolver(asm, false, file.Metadata.DetectTargetFrameworkId());
                 var decompiler = new WholeProjectDecompiler(new DecompilerSettings(LanguageVersion.Latest)
-                    { ThrowOnAssemblyResolveErrors = false }, resolver, null, null, null);
+                    { ThrowOnAssemblyResolveErrors = false }, resolver, null, resolver, null);
                 decompiler.DecompileProject(file, target, ct);
                 results.Add(new Result(asm, true, null));
             }

@@ -312,7 +312,7 @@ public static class UsageTelemetry
     private static bool OptedOut()
     {
         // Only the exact value "1" opts out; "true" or "yes" do not.
-        if (IsEnvForcedOff()) return true;
+        if (Environment.GetEnvironmentVariable("GLASS_NO_TELEMETRY") == "1") return true;
         try
         {
             return File.Exists(Path.Combine(DataDir(), "no-telemetry"));

@@ -13,7 +13,7 @@ using Icons = Glass.App.VsIcons;
 namespace Glass.App;
 
 /// <summary>Navigation in the code view: links, Go to Definition, peek, references, hierarchies, history, hover.</summary>
-public partial class MainWindow
+public partial class MainWindow : Window
 {
     private void OnWindowKeyDown(object? sender, KeyEventArgs e)
     {

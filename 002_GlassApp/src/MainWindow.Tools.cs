@@ -15,7 +15,7 @@ using Icons = Glass.App.VsIcons;
 namespace Glass.App;
 
 /// <summary>Search, the outline, findings, reports, comparisons, export and the Help menu.</summary>
-public partial class MainWindow
+public partial class MainWindow : Window
 {
     private static string AppVersion => ProductInfo.Version;
     private static string FeedbackEndpoint => FeedbackClient.FeedbackUrl;
@@ -38,11 +38,6 @@ public partial class MainWindow
         {
             FindBox.IsVisible = false;
             _ = FindInFiles(FindInput.Text ?? "");
-            e.Handled = true;
-        }
-        else if (e.Key == Key.Escape)
-        {
-            FindBox.IsVisible = false;
             e.Handled = true;
         }
     }
@@ -91,10 +86,10 @@ public partial class MainWindow
         foreach (var s in _sessions)
             foreach (var t in s.Types)
             {
-                list.Add(new SearchEntry(new Target(s, t.Handle, t.Name, t.Kind), t.Namespace, t.Accessibility,
+                list.Add(new SearchEntry(new Target(s, t.Handle, t.Name, t.Kind), t.Namespace,
                     t.Name.ToLowerInvariant() + "\n" + t.ReflectionName.ToLowerInvariant()));
                 foreach (var m in s.GetMembers(t))
-                    list.Add(new SearchEntry(new Target(s, m.Handle, m.Display, m.Kind), t.Namespace + "." + t.Name, m.Accessibility,
+                    list.Add(new SearchEntry(new Target(s, m.Handle, m.Display, m.Kind), t.Namespace + "." + t.Name,
                         m.Name.ToLowerInvariant() + "\n" + (t.ReflectionName + "." + m.Name).ToLowerInvariant()));
             }
         return list;
@@ -134,7 +129,6 @@ public partial class MainWindow
             case Key.Down when n > 0: QuickOpenList.SelectedIndex = Math.Min(n - 1, QuickOpenList.SelectedIndex + 1); break;
             case Key.Up when n > 0: QuickOpenList.SelectedIndex = Math.Max(0, QuickOpenList.SelectedIndex - 1); break;
             case Key.Enter: OnQuickOpenActivated(sender, e); break;
-            case Key.Escape: QuickOpen.IsVisible = false; break;
             default: return;
         }
         if (QuickOpenList.SelectedItem is { } sel) QuickOpenList.ScrollIntoView(sel);
@@ -256,7 +250,7 @@ public partial class MainWindow
         if (session != null) await AnalyzeExposure(session);
     }
 
-    internal async Task AnalyzeExposure(AssemblySession session)
+    private async Task AnalyzeExposure(AssemblySession session)
     {
         SetBusy($"Analyzing {session.AssemblyName}…");
         var result = await Task.Run(() => ExposureReport.Analyze(session, default,

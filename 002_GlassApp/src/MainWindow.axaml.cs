@@ -83,7 +83,7 @@ public partial class MainWindow : Window
     };
 
     /// <summary>One Go To All row: a type or member, with its lower-cased name and full name.</summary>
-    private sealed record SearchEntry(Target Target, string Location, Accessibility Access, string Lower);
+    private sealed record SearchEntry(Target Target, string Location, string Lower);
 
     /// <summary>One breadcrumb menu row.</summary>
     private sealed record CrumbItem(string Text, NodeKind Kind, Action Open);
@@ -155,8 +155,7 @@ public partial class MainWindow : Window
     private Popup CrumbPopup => N<Popup>(nameof(CrumbPopup));
 
     // ---- theme ----
-    private IBrush ThemeBrush(string key) =>
-        this.TryFindResource(key, ActualThemeVariant, out var v) && v is IBrush b ? b : Brushes.Gray;
+    private IBrush ThemeBrush(string key) => (IBrush)this.FindResource(ActualThemeVariant, key)!;
 
     /// <summary>The current theme's brush for a Vs* key, for the windows this one opens.</summary>
     internal IBrush ThemeBrushFor(string key) => ThemeBrush(key);
@@ -203,11 +202,6 @@ public partial class MainWindow : Window
     internal async Task LoadAssemblyAsync(string path)
     {
         string file = Path.GetFileName(path);
-        if (_sessions.Any(s => string.Equals(s.FilePath, Path.GetFullPath(path), StringComparison.Ordinal)))
-        {
-            StatusLeft.Text = file + " is already open.";
-            return;
-        }
         SetBusy($"Loading {file}…");
         AssemblySession session;
         try

@@ -13,6 +13,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using AvaloniaEdit;
 using Glass.Core;
 
@@ -283,7 +284,7 @@ public sealed class CompareWindow : Window
         if (_syncing) return;
         _syncing = true;
         // Horizontal offset is copied as well, so wide lines stay side by side.
-        try { to.ScrollToVerticalOffset(from.VerticalOffset); to.ScrollToHorizontalOffset(from.HorizontalOffset); }
+        try { if (to.FindDescendantOfType<ScrollViewer>() is { } sv) sv.Offset = new Vector(from.HorizontalOffset, from.VerticalOffset); }
         catch { }
         finally { _syncing = false; }
     }

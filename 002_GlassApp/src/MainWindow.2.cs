@@ -137,7 +137,7 @@ public partial class MainWindow : Window
             // Ctrl+Click: hit-test a ref on an open type's editor and resolve it.
             try
             {
-                var t2 = session.Types.First(x => x.Kind == NodeKind.Class);
+                var t2 = session.Types.First(x => x.Kind == NodeKind.Class && x.Name != "<Module>");
                 OpenEntity(session, t2.Handle, t2.Name, t2.Kind, false, true);
                 await Task.Delay(1400);
                 var d = _openDocs.LastOrDefault(x => x.Session == session);

@@ -115,7 +115,7 @@ public partial class MainWindow : Window
     private void WithRow(object? sender, Action<Target> act)
     {
         if (NodeTarget((sender as StyledElement)?.DataContext) is { } t) act(t);
-        else WithTarget(act);
+        else StatusLeft.Text = "Nothing to act on: this row is no type or member.";
     }
 
     // ---- actions ----
@@ -151,8 +151,10 @@ public partial class MainWindow : Window
     {
         SetBusy($"Finding references to {t.Title}…");
         ShowResults($"Finding references to {t.Title}…", Array.Empty<(string, ResultRow)>());
-        var progress = new Action<int, int>((d, n) => Avalonia.Threading.Dispatcher.UIThread.Post(() => StatusLeft.Text = $"Finding references to {t.Title}… {d}/{n}"));
+        bool done = false;
+        var progress = new Action<int, int>((d, n) => Avalonia.Threading.Dispatcher.UIThread.Post(() => { if (!done) StatusLeft.Text = $"Finding references to {t.Title}… {d}/{n}"; }));
         var callers = await Task.Run(() => t.Session.Callers(t.Handle, default, progress));
+        done = true;
         SetIdle();
         ShowResults(callers.Count == 0 ? $"No references to {t.Title} found." : $"References to {t.Title} — {callers.Count}",
             callers.Select(c => ($"{c.Name}    {c.Detail}", new ResultRow(new Target(t.Session, c.Handle, c.Name, c.Kind), 0))));
@@ -201,7 +203,7 @@ public partial class MainWindow : Window
     private void GoBack()
     {
         if (_back.Count == 0) return;
-        if (_active != null) _forward.Push(_active.Location);
+        if (_active is { Kind: not NodeKind.AssemblyRoot } cur) _forward.Push(cur.Location);
         var t = _back.Pop();
         OpenEntity(t.Session, t.Handle, t.Title, t.Kind, false, false);
     }
@@ -209,7 +211,7 @@ public partial class MainWindow : Window
     private void GoForward()
     {
         if (_forward.Count == 0) return;
-        if (_active != null) _back.Push(_active.Location);
+        if (_active is { Kind: not NodeKind.AssemblyRoot } cur) _back.Push(cur.Location);
         var t = _forward.Pop();
         OpenEntity(t.Session, t.Handle, t.Title, t.Kind, false, false);
     }
@@ -301,6 +303,8 @@ public partial class MainWindow : Window
         if (ResultsList.SelectedItem is not ListBoxItem { Tag: ResultRow row }) return;
         var t = row.Target;
         OpenEntity(t.Session, t.Handle, t.Title, t.Kind, false, true);
-        if (row.Line > 0 && _active != null) ScrollWhenReady(_active, row.Line, 25);
+        if (row.Line <= 0 || _active == null) return;
+        SetActiveLang(DocLang.CSharp);
+        ScrollWhenReady(_active, row.Line, 25);
     }
 }

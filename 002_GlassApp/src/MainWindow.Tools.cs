@@ -178,14 +178,16 @@ public partial class MainWindow : Window
         if (OutlineList.SelectedItem is not OutlineEntry { Target: var t } || _active is not { } doc) return;
         if (doc.Handle.Kind == System.Reflection.Metadata.HandleKind.TypeDefinition)
         {
-            string name = t.Kind is NodeKind.Method && t.Title.StartsWith(doc.Title + "(", StringComparison.Ordinal)
-                ? doc.Title : t.Title.Split('(')[0];
+            bool ctor = t.Kind is NodeKind.Method && t.Title.StartsWith(doc.Title + "(", StringComparison.Ordinal);
+            string name = ctor ? doc.Title : t.Title.Split('(')[0];
             var lines = doc.Editor.Document.Text.Split('\n');
-            var decl = new Regex(@"^\s*(\[.*\]\s*)?[\w<>\[\],.?\s]*\b" + Regex.Escape(name) + @"\b\s*[(<{;=]?");
+            // A constructor's line must open its parameters, or the class line would match first.
+            var decl = new Regex(@"^\s*(\[.*\]\s*)?[\w<>\[\](),.?\s]*\b" + Regex.Escape(name) + (ctor ? @"\s*\(" : @"\b\s*[(<{;=]?"));
             for (int i = 0; i < lines.Length; i++)
                 if (decl.IsMatch(lines[i]) && !lines[i].TrimStart().StartsWith("//", StringComparison.Ordinal)
                     && !doc.Refs.Any(r => doc.Editor.Document.GetLineByOffset(r.Start).LineNumber == i + 1 && r.Target.Handle.Equals(t.Handle)))
                 {
+                    SetActiveLang(DocLang.CSharp);
                     ScrollWhenReady(doc, i + 1, 5);
                     return;
                 }
@@ -244,7 +246,7 @@ public partial class MainWindow : Window
 
     private async void OnExposureClick(object? sender, RoutedEventArgs e)
     {
-        var session = _active?.Session;
+        var session = _active?.Session ?? _sessions.FirstOrDefault();
         if (session == null && await PickAssemblyAsync("Choose the assembly to analyze") is { } path)
             session = await LoadOtherAsync(path);
         if (session != null) await AnalyzeExposure(session);
@@ -253,8 +255,10 @@ public partial class MainWindow : Window
     private async Task AnalyzeExposure(AssemblySession session)
     {
         SetBusy($"Analyzing {session.AssemblyName}…");
+        bool done = false;
         var result = await Task.Run(() => ExposureReport.Analyze(session, default,
-            (d, n) => Dispatcher.UIThread.Post(() => StatusLeft.Text = $"Analyzing {session.AssemblyName}… {d}/{n}")));
+            (d, n) => Dispatcher.UIThread.Post(() => { if (!done) StatusLeft.Text = $"Analyzing {session.AssemblyName}… {d}/{n}"; })));
+        done = true;
         SetIdle();
         StatusLeft.Text = $"Exposure report: {result.PublicTypes} public types, {result.Secrets.Count} possible secret(s)";
         UsageTelemetry.Record("exposure-report");
@@ -300,7 +304,7 @@ public partial class MainWindow : Window
 
     private async void OnCompareSideBySideClick(object? sender, RoutedEventArgs e)
     {
-        if (_active?.Session is not { } left) { StatusLeft.Text = "Open an assembly to compare first."; return; }
+        if ((_active?.Session ?? _sessions.FirstOrDefault()) is not { } left) { StatusLeft.Text = "Open an assembly to compare first."; return; }
         if (await PickAssemblyAsync("Compare " + left.AssemblyName + " with…") is not { } path || await LoadOtherAsync(path) is not { } right) return;
         new CompareWindow(this, left, right, ActiveType()?.Name).Show(this);
         UsageTelemetry.Record("compare");
@@ -308,7 +312,7 @@ public partial class MainWindow : Window
 
     private async void OnApiDiffClick(object? sender, RoutedEventArgs e)
     {
-        if (_active?.Session is not { } left) { StatusLeft.Text = "Open an assembly to compare first."; return; }
+        if ((_active?.Session ?? _sessions.FirstOrDefault()) is not { } left) { StatusLeft.Text = "Open an assembly to compare first."; return; }
         if (await PickAssemblyAsync("Public API of " + left.AssemblyName + " against…") is not { } path || await LoadOtherAsync(path) is not { } right) return;
         await ShowApiDiff(left, right);
     }
@@ -329,7 +333,7 @@ public partial class MainWindow : Window
 
     private void OnAuthenticityClick(object? sender, RoutedEventArgs e)
     {
-        if (_active?.Session is not { } s) { StatusLeft.Text = "Open an assembly to check first."; return; }
+        if ((_active?.Session ?? _sessions.FirstOrDefault()) is not { } s) { StatusLeft.Text = "Open an assembly to check first."; return; }
         var result = NuGetResolver.CheckAuthenticity(s.FilePath, s.AssemblyName);
         StatusLeft.Text = result.Message;
         UsageTelemetry.Record("authenticity");
@@ -339,7 +343,7 @@ public partial class MainWindow : Window
 
     private async void OnExportClick(object? sender, RoutedEventArgs e)
     {
-        if (_active?.Session is not { } s) { StatusLeft.Text = "Open an assembly to export first."; return; }
+        if ((_active?.Session ?? _sessions.FirstOrDefault()) is not { } s) { StatusLeft.Text = "Open an assembly to export first."; return; }
         var folders = await StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions { Title = "Export " + s.AssemblyName + " to a project folder" });
         if (folders.FirstOrDefault()?.TryGetLocalPath() is { } dir) await ExportProject(s, dir);
     }

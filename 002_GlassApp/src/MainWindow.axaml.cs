@@ -15,6 +15,7 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Platform.Storage;
 using Avalonia.Styling;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Avalonia.Media;
 using AvaloniaEdit;
 using AvaloniaEdit.Document;
@@ -255,6 +256,11 @@ public partial class MainWindow : Window
     private void OnCloseAssemblyClick(object? sender, RoutedEventArgs e)
     {
         foreach (var doc in _openDocs.ToList()) CloseDoc(doc);
+        ResultsList.Items.Clear();
+        ShowResultsPanel(false);
+        PeekPanel.IsVisible = false;
+        ForgetEditor(_peek?.Editor);
+        _peek = null;
         _sessions.Clear();
         _searchIndex = null;
         _back.Clear();
@@ -363,8 +369,11 @@ public partial class MainWindow : Window
         ExplorerMenuItem.IsChecked = _explorerVisible;
     }
 
-    private void OnTitleBarDoubleTapped(object? sender, TappedEventArgs e) =>
+    private void OnTitleBarDoubleTapped(object? sender, TappedEventArgs e)
+    {
+        if (e.Source is Visual v && (v.FindAncestorOfType<Button>(true) != null || v.FindAncestorOfType<MenuItem>(true) != null)) return;
         WindowState = WindowState == WindowState.Maximized ? WindowState.Normal : WindowState.Maximized;
+    }
 
     // ---- documents ----
     private void OpenReport(AssemblySession session)
@@ -503,6 +512,9 @@ public partial class MainWindow : Window
         if (index < 0) return;
         _openDocs.RemoveAt(index);
         Tabs.Children.Remove(doc.Tab);
+        if (Tree.SelectedItem is ExplorerNode n && n.Session == doc.Session && n.Handle.Equals(doc.Handle)
+            && (n.Kind == NodeKind.AssemblyRoot) == (doc.Kind == NodeKind.AssemblyRoot))
+            Tree.SelectedItem = null;
         ForgetEditor(doc.Editor);
         ForgetEditor(doc.IlEditor);
         if (_active != doc) return;
@@ -537,14 +549,15 @@ public partial class MainWindow : Window
             () => _sessions.Select(s => new CrumbItem(s.AssemblyName, NodeKind.AssemblyRoot, () => OpenReport(s))).ToList());
         if (session.Locate(doc.Handle) is not { } loc) return;
         var nsTypes = session.Types.Where(t => t.Namespace == loc.Namespace).ToList();
-        AddCrumb(Breadcrumb, loc.Namespace, () => { },
+        AddCrumb(Breadcrumb, loc.Namespace, () => OpenFirstType(session, loc.Namespace),
             () => session.Types.Select(t => t.Namespace).Distinct()
                 .Select(ns => new CrumbItem(ns, NodeKind.Namespace, () => OpenFirstType(session, ns))).ToList());
         var type = nsTypes.FirstOrDefault(t => t.Name == loc.Type);
         AddCrumb(Breadcrumb, loc.Type, () => { if (type != null) OpenEntity(session, type.Handle, type.Name, type.Kind, false, true); },
             () => nsTypes.Select(t => new CrumbItem(t.Name, t.Kind, () => OpenEntity(session, t.Handle, t.Name, t.Kind, false, true))).ToList());
+        var here = doc.Location;
         if (loc.Member is { } member && type != null)
-            AddCrumb(Breadcrumb, member, () => { },
+            AddCrumb(Breadcrumb, member, () => OpenEntity(session, here.Handle, here.Title, here.Kind, false, true),
                 () => session.GetMembers(type).Select(m => new CrumbItem(m.Display, m.Kind, () => OpenEntity(session, m.Handle, m.Display, m.Kind, false, true))).ToList());
     }
 

@@ -183,7 +183,7 @@ public partial class MainWindow : Window
 
             var session = _sessions.First();
             var type = session.Types.FirstOrDefault(x => x.Name == "Cache" && x.Kind == NodeKind.Class)
-                       ?? session.Types.First(x => x.Kind == NodeKind.Class);
+                       ?? session.Types.First(x => x.Kind == NodeKind.Class && x.Name != "<Module>");
             OpenEntity(session, type.Handle, type.Name, type.Kind, false, true);
             // Poll up to 40 times at 200 ms each, about 8 seconds, and stop as soon as any
             // reference exists.

@@ -113,6 +113,15 @@ public class WindowTests(HeadlessFixture fx)
         Press(w, Key.OemMinus, RawInputModifiers.Control);
         await Until(() => Editor(w).Text.Contains("class Cache"));
         Assert.True(Named<Button>(w, "FwdBtn").IsEnabled);
+        Press(w, Key.OemMinus, RawInputModifiers.Control | RawInputModifiers.Shift);
+        await Until(() => Editor(w).Text.Contains("void OnEvicted"));
+        // The assembly report is not recorded: back leaves it, forward has nothing to return to.
+        var tree = Named<TreeView>(w, "Tree");
+        tree.SelectedItem = ((IEnumerable<ExplorerNode>)tree.ItemsSource!).Single();
+        Press(w, Key.OemMinus, RawInputModifiers.Control);
+        Press(w, Key.OemMinus, RawInputModifiers.Control | RawInputModifiers.Shift);
+        await Until(() => Editor(w).Text.Contains("class Cache"));
+        Assert.False(Named<Button>(w, "FwdBtn").IsEnabled);
 
         Editor(w).CaretOffset = Editor(w).Text.IndexOf("ICacheEventsListener listener", StringComparison.Ordinal) + 1;
         Press(w, Key.F12, RawInputModifiers.Alt);
@@ -120,6 +129,13 @@ public class WindowTests(HeadlessFixture fx)
         Assert.Equal("ICacheEventsListener", Named<TextBlock>(w, "PeekHeader").Text);
         Press(w, Key.Escape);
         Assert.False(Named<Border>(w, "PeekPanel").IsVisible);
+
+        Press(w, Key.F12, RawInputModifiers.Alt);
+        Press(w, Key.F12, RawInputModifiers.Shift);
+        await Until(() => Named<TextBlock>(w, "ResultsHeader").Text!.StartsWith("References"));
+        Click(w, "_Close All Assemblies");
+        Assert.False(Named<Border>(w, "PeekPanel").IsVisible || Named<Border>(w, "ResultsPanel").IsVisible);
+        Assert.Empty(Named<ListBox>(w, "ResultsList").Items);
     });
 
     [Fact]
@@ -204,6 +220,8 @@ public class WindowTests(HeadlessFixture fx)
         Assert.Equal(0, Named<Grid>(w, "WorkspaceGrid").ColumnDefinitions[0].Width.Value);
         Named<Border>(w, "TitleBar").RaiseEvent(new TappedEventArgs(InputElement.DoubleTappedEvent, null!));
         Assert.Equal(WindowState.Maximized, w.WindowState);
+        Named<Button>(w, "SponsorBtn").RaiseEvent(new TappedEventArgs(InputElement.DoubleTappedEvent, null!));
+        Assert.Equal(WindowState.Maximized, w.WindowState);
         Press(w, Key.OemSemicolon, RawInputModifiers.Control);
         Assert.True(Named<TextBox>(w, "Filter").IsFocused);
         Click(w, "♥ _Sponsor");
@@ -215,15 +233,21 @@ public class WindowTests(HeadlessFixture fx)
     {
         await OpenType(w, "Cache");
         var tree = Named<TreeView>(w, "Tree");
-        var listener = ((IEnumerable<ExplorerNode>)tree.ItemsSource!).Single().Children.Single(n => n.Name == "Cachely.Core")
-            .Children.Single(n => n.Name == "LoggingListener");
-        await Until(() => tree.GetVisualDescendants().OfType<StackPanel>().Any(p => p.DataContext == listener && p.ContextMenu != null));
-        var row = tree.GetVisualDescendants().OfType<StackPanel>().First(p => p.DataContext == listener && p.ContextMenu != null);
-        row.ContextMenu!.Open(row);
-        row.ContextMenu!.Items.OfType<MenuItem>().Single(m => (string)m.Header! == "Copy Name").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        var ns = ((IEnumerable<ExplorerNode>)tree.ItemsSource!).Single().Children.Single(n => n.Name == "Cachely.Core");
+        var listener = ns.Children.Single(n => n.Name == "LoggingListener");
+        async Task RowMenu(ExplorerNode node, string header)
+        {
+            await Until(() => tree.GetVisualDescendants().OfType<StackPanel>().Any(p => p.DataContext == node && p.ContextMenu != null));
+            var row = tree.GetVisualDescendants().OfType<StackPanel>().First(p => p.DataContext == node && p.ContextMenu != null);
+            row.ContextMenu!.Open(row);
+            row.ContextMenu!.Items.OfType<MenuItem>().Single(m => (string)m.Header! == header).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        }
+        await RowMenu(listener, "Copy Name");
         Assert.Equal("LoggingListener", await w.Clipboard!.TryGetTextAsync());
-        row.ContextMenu!.Open(row);
-        row.ContextMenu!.Items.OfType<MenuItem>().Single(m => (string)m.Header! == "Go to Definition").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        Editor(w).CaretOffset = Editor(w).Text.IndexOf("OnEvicted(key)", StringComparison.Ordinal) + 2;
+        await RowMenu(ns, "Copy Name");
+        Assert.Equal("Nothing to act on: this row is no type or member.", Status(w));
+        await RowMenu(listener, "Go to Definition");
         await Until(() => Editor(w).Text.Contains("class LoggingListener"));
 
         Named<TextBox>(w, "FindInput").Text = "_listeners.Add";
@@ -243,7 +267,7 @@ public class WindowTests(HeadlessFixture fx)
     {
         Click(w, "_Export to Project");
         Assert.Equal("Open an assembly to export first.", Status(w));
-        await OpenType(w, "Cache");
+        await w.LoadAssemblyAsync(Samples.Cachely);
         var left = AssemblySession.Load(Samples.Cachely);
         var right = AssemblySession.Load(Samples.CachelyV2);
         await w.ShowApiDiff(left, right);

@@ -224,6 +224,9 @@ public partial class MainWindow : Window
     }
 
     // ---- reports and comparisons ----
+    /// <summary>The active document's assembly, or else the first one loaded.</summary>
+    private AssemblySession? CurrentSession => _active?.Session ?? _sessions.FirstOrDefault();
+
     private async Task<string?> PickAssemblyAsync(string title)
     {
         var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
@@ -246,7 +249,7 @@ public partial class MainWindow : Window
 
     private async void OnExposureClick(object? sender, RoutedEventArgs e)
     {
-        var session = _active?.Session ?? _sessions.FirstOrDefault();
+        var session = CurrentSession;
         if (session == null && await PickAssemblyAsync("Choose the assembly to analyze") is { } path)
             session = await LoadOtherAsync(path);
         if (session != null) await AnalyzeExposure(session);
@@ -304,7 +307,7 @@ public partial class MainWindow : Window
 
     private async void OnCompareSideBySideClick(object? sender, RoutedEventArgs e)
     {
-        if ((_active?.Session ?? _sessions.FirstOrDefault()) is not { } left) { StatusLeft.Text = "Open an assembly to compare first."; return; }
+        if (CurrentSession is not { } left) { StatusLeft.Text = "Open an assembly to compare first."; return; }
         if (await PickAssemblyAsync("Compare " + left.AssemblyName + " with…") is not { } path || await LoadOtherAsync(path) is not { } right) return;
         new CompareWindow(this, left, right, ActiveType()?.Name).Show(this);
         UsageTelemetry.Record("compare");
@@ -312,7 +315,7 @@ public partial class MainWindow : Window
 
     private async void OnApiDiffClick(object? sender, RoutedEventArgs e)
     {
-        if ((_active?.Session ?? _sessions.FirstOrDefault()) is not { } left) { StatusLeft.Text = "Open an assembly to compare first."; return; }
+        if (CurrentSession is not { } left) { StatusLeft.Text = "Open an assembly to compare first."; return; }
         if (await PickAssemblyAsync("Public API of " + left.AssemblyName + " against…") is not { } path || await LoadOtherAsync(path) is not { } right) return;
         await ShowApiDiff(left, right);
     }
@@ -333,7 +336,7 @@ public partial class MainWindow : Window
 
     private void OnAuthenticityClick(object? sender, RoutedEventArgs e)
     {
-        if ((_active?.Session ?? _sessions.FirstOrDefault()) is not { } s) { StatusLeft.Text = "Open an assembly to check first."; return; }
+        if (CurrentSession is not { } s) { StatusLeft.Text = "Open an assembly to check first."; return; }
         var result = NuGetResolver.CheckAuthenticity(s.FilePath, s.AssemblyName);
         StatusLeft.Text = result.Message;
         UsageTelemetry.Record("authenticity");
@@ -343,7 +346,7 @@ public partial class MainWindow : Window
 
     private async void OnExportClick(object? sender, RoutedEventArgs e)
     {
-        if ((_active?.Session ?? _sessions.FirstOrDefault()) is not { } s) { StatusLeft.Text = "Open an assembly to export first."; return; }
+        if (CurrentSession is not { } s) { StatusLeft.Text = "Open an assembly to export first."; return; }
         var folders = await StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions { Title = "Export " + s.AssemblyName + " to a project folder" });
         if (folders.FirstOrDefault()?.TryGetLocalPath() is { } dir) await ExportProject(s, dir);
     }

@@ -151,6 +151,8 @@ public partial class MainWindow : Window
         // GetOffset needs an existing line.
         if (doc.Editor.Document.LineCount >= line && doc.Editor.Document.TextLength > 0)
         {
+            // The line is in the C# editor, so an active document showing IL switches to C#.
+            if (_active == doc) SetActiveLang(DocLang.CSharp);
             doc.Editor.ScrollTo(line, 1);
             doc.Editor.CaretOffset = doc.Editor.Document.GetOffset(line, 1);
             return;

@@ -303,8 +303,6 @@ public partial class MainWindow : Window
         if (ResultsList.SelectedItem is not ListBoxItem { Tag: ResultRow row }) return;
         var t = row.Target;
         OpenEntity(t.Session, t.Handle, t.Title, t.Kind, false, true);
-        if (row.Line <= 0 || _active == null) return;
-        SetActiveLang(DocLang.CSharp);
-        ScrollWhenReady(_active, row.Line, 25);
+        if (row.Line > 0 && _active != null) ScrollWhenReady(_active, row.Line, 25);
     }
 }

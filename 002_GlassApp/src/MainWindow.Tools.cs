@@ -187,7 +187,6 @@ public partial class MainWindow : Window
                 if (decl.IsMatch(lines[i]) && !lines[i].TrimStart().StartsWith("//", StringComparison.Ordinal)
                     && !doc.Refs.Any(r => doc.Editor.Document.GetLineByOffset(r.Start).LineNumber == i + 1 && r.Target.Handle.Equals(t.Handle)))
                 {
-                    SetActiveLang(DocLang.CSharp);
                     ScrollWhenReady(doc, i + 1, 5);
                     return;
                 }

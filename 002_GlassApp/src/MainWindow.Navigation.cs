@@ -156,6 +156,7 @@ public partial class MainWindow : Window
         var callers = await Task.Run(() => t.Session.Callers(t.Handle, default, progress));
         done = true;
         SetIdle();
+        if (!_sessions.Contains(t.Session)) return;
         ShowResults(callers.Count == 0 ? $"No references to {t.Title} found." : $"References to {t.Title} — {callers.Count}",
             callers.Select(c => ($"{c.Name}    {c.Detail}", new ResultRow(new Target(t.Session, c.Handle, c.Name, c.Kind), 0))));
         StatusLeft.Text = callers.Count == 0 ? $"No references to {t.Title} found." : $"{callers.Count} reference(s) to {t.Title}";

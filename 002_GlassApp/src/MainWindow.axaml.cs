@@ -256,7 +256,9 @@ public partial class MainWindow : Window
     private void OnCloseAssemblyClick(object? sender, RoutedEventArgs e)
     {
         foreach (var doc in _openDocs.ToList()) CloseDoc(doc);
+        foreach (var w in OwnedWindows.ToList()) w.Close();
         ResultsList.Items.Clear();
+        ResultsHeader.Text = "Find Results";
         ShowResultsPanel(false);
         PeekPanel.IsVisible = false;
         ForgetEditor(_peek?.Editor);
@@ -384,6 +386,7 @@ public partial class MainWindow : Window
             doc = NewDoc(session, default, session.AssemblyName, NodeKind.AssemblyRoot, keep: true);
             SetEditorText(doc.Editor, session.GetAssemblyInfoReport(), false);
         }
+        RecordLeaving(doc);
         Activate(doc);
     }
 
@@ -394,17 +397,14 @@ public partial class MainWindow : Window
     private void OpenEntity(AssemblySession session, EntityHandle handle, string title, NodeKind kind, bool keep, bool addHistory)
     {
         var doc = _openDocs.FirstOrDefault(d => d.Session == session && d.Handle.Equals(handle) && d.Kind != NodeKind.AssemblyRoot);
-        if (addHistory && _active is { Kind: not NodeKind.AssemblyRoot } cur && cur != doc)
-        {
-            _back.Push(cur.Location);
-            _forward.Clear();
-        }
+        if (addHistory) RecordLeaving(doc);
         if (doc == null)
         {
             var preview = keep ? null : _openDocs.FirstOrDefault(d => !d.Pinned && d.Kind != NodeKind.AssemblyRoot && d.Session == session);
             if (preview != null)
             {
                 doc = preview;
+                ForgetTreeSelection(doc);
                 doc.Handle = handle; doc.Title = title; doc.Kind = kind; doc.Refs = Array.Empty<RefSpan>();
                 ForgetEditor(doc.IlEditor);
                 doc.IlEditor = null;
@@ -418,6 +418,14 @@ public partial class MainWindow : Window
         else if (keep) PinDoc(doc);
         Activate(doc);
         UsageTelemetry.Record("open-entity");
+    }
+
+    /// <summary>Pushes the active document onto Back when <paramref name="next"/> replaces it.</summary>
+    private void RecordLeaving(OpenDoc? next)
+    {
+        if (_active is not { Kind: not NodeKind.AssemblyRoot } cur || cur == next) return;
+        _back.Push(cur.Location);
+        _forward.Clear();
     }
 
     private OpenDoc NewDoc(AssemblySession session, EntityHandle handle, string title, NodeKind kind, bool keep)
@@ -512,9 +520,7 @@ public partial class MainWindow : Window
         if (index < 0) return;
         _openDocs.RemoveAt(index);
         Tabs.Children.Remove(doc.Tab);
-        if (Tree.SelectedItem is ExplorerNode n && n.Session == doc.Session && n.Handle.Equals(doc.Handle)
-            && (n.Kind == NodeKind.AssemblyRoot) == (doc.Kind == NodeKind.AssemblyRoot))
-            Tree.SelectedItem = null;
+        ForgetTreeSelection(doc);
         ForgetEditor(doc.Editor);
         ForgetEditor(doc.IlEditor);
         if (_active != doc) return;
@@ -526,6 +532,14 @@ public partial class MainWindow : Window
             OutlineList.ItemsSource = null;
             UpdateDocChrome();
         }
+    }
+
+    /// <summary>Clears the tree selection that points at what <paramref name="doc"/> shows, so its row can open it again.</summary>
+    private void ForgetTreeSelection(OpenDoc doc)
+    {
+        if (Tree.SelectedItem is ExplorerNode n && n.Session == doc.Session && n.Handle.Equals(doc.Handle)
+            && (n.Kind == NodeKind.AssemblyRoot) == (doc.Kind == NodeKind.AssemblyRoot))
+            Tree.SelectedItem = null;
     }
 
     private void CloseOthers(OpenDoc doc)

@@ -115,13 +115,13 @@ public class WindowTests(HeadlessFixture fx)
         Assert.True(Named<Button>(w, "FwdBtn").IsEnabled);
         Press(w, Key.OemMinus, RawInputModifiers.Control | RawInputModifiers.Shift);
         await Until(() => Editor(w).Text.Contains("void OnEvicted"));
-        // The assembly report is not recorded: back leaves it, forward has nothing to return to.
+        // Back from the assembly report returns to the member shown before it, and Back again to Cache.
         var tree = Named<TreeView>(w, "Tree");
         tree.SelectedItem = ((IEnumerable<ExplorerNode>)tree.ItemsSource!).Single();
         Press(w, Key.OemMinus, RawInputModifiers.Control);
-        Press(w, Key.OemMinus, RawInputModifiers.Control | RawInputModifiers.Shift);
+        await Until(() => Editor(w).Text.Contains("void OnEvicted"));
+        Press(w, Key.OemMinus, RawInputModifiers.Control);
         await Until(() => Editor(w).Text.Contains("class Cache"));
-        Assert.False(Named<Button>(w, "FwdBtn").IsEnabled);
 
         Editor(w).CaretOffset = Editor(w).Text.IndexOf("ICacheEventsListener listener", StringComparison.Ordinal) + 1;
         Press(w, Key.F12, RawInputModifiers.Alt);
@@ -133,9 +133,12 @@ public class WindowTests(HeadlessFixture fx)
         Press(w, Key.F12, RawInputModifiers.Alt);
         Press(w, Key.F12, RawInputModifiers.Shift);
         await Until(() => Named<TextBlock>(w, "ResultsHeader").Text!.StartsWith("References"));
+        Click(w, "View Call _Hierarchy");
         Click(w, "_Close All Assemblies");
         Assert.False(Named<Border>(w, "PeekPanel").IsVisible || Named<Border>(w, "ResultsPanel").IsVisible);
         Assert.Empty(Named<ListBox>(w, "ResultsList").Items);
+        Assert.Equal("Find Results", Named<TextBlock>(w, "ResultsHeader").Text);
+        Assert.Empty(w.OwnedWindows);
     });
 
     [Fact]

@@ -67,7 +67,7 @@ public static class SbomExporter
             ["version"] = 1,
             ["metadata"] = new Dictionary<string, object>
             {
-                ["timestamp"] = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ"),
+                ["timestamp"] = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture),
                 ["tools"] = new[]
                 {
                     new Dictionary<string, object?>

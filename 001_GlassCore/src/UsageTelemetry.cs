@@ -186,26 +186,29 @@ public static class UsageTelemetry
     }
 
     /// <summary>
-    /// Runs every FlushMinutes on a timer thread; the flush snapshot is taken synchronously before
-    /// BeginSession clears Events, so no counts are lost between them.
+    /// Runs every FlushMinutes on a timer thread; Gate is held from the flush snapshot until
+    /// BeginSession has cleared Events, so no label recorded between them is lost.
     /// </summary>
     private static void FlushAndRoll()
     {
-        try
+        lock (Gate)
         {
-            // Not awaited: the roll must not stall the timer callback on the network.
-            _ = Flush("timeout");
-        }
-        catch
-        {
-        }
+            try
+            {
+                // Not awaited: the roll must not stall the timer callback on the network.
+                _ = Flush("timeout");
+            }
+            catch
+            {
+            }
 
-        try
-        {
-            BeginSession();
-        }
-        catch
-        {
+            try
+            {
+                BeginSession();
+            }
+            catch
+            {
+            }
         }
     }
 
@@ -264,8 +267,8 @@ public static class UsageTelemetry
             // An empty session sends no "session" message; the launch message already marks the
             // session.
             if (Events.Count == 0) return Task.CompletedTask;
-            // Copied under the lock so serialization happens outside it and Record is never
-            // blocked by network work.
+            // Copied under the lock so serialization happens outside it (but for the hourly roll,
+            // which holds Gate throughout) and Record is never blocked by network work.
             ev = new Dictionary<string, int>(Events);
             Events.Clear();
         }

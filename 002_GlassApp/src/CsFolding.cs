@@ -98,9 +98,9 @@ public static class CsFolding
             // If the block comment is unterminated, the scan stops near the end and i ends past n,
             // which exits the loop.
             if (c == '/' && i + 1 < n && t[i + 1] == '*') { i += 2; while (i + 1 < n && !(t[i] == '*' && t[i + 1] == '/')) i++; i += 2; continue; }
-            // This matches @", $", $@" and @$" openings; the scan skips to the quote, then treats
-            // "" as an escaped quote until a lone quote closes.
-            bool verbatim = (c == '@' || c == '$') && i + 1 < n && (t[i + 1] == '"' || ((t[i + 1] == '$' || t[i + 1] == '@') && i + 2 < n && t[i + 2] == '"'));
+            // This matches @", $@" and @$" openings; the scan skips to the quote, then treats
+            // "" as an escaped quote until a lone quote closes. A plain $" is a regular string below.
+            bool verbatim = (c == '@' || c == '$') && i + 1 < n && ((c == '@' && t[i + 1] == '"') || ((t[i + 1] == '$' || t[i + 1] == '@') && i + 2 < n && t[i + 2] == '"'));
             if (verbatim) { while (i < n && t[i] != '"') i++; i++; while (i < n) { if (t[i] == '"') { if (i + 1 < n && t[i + 1] == '"') { i += 2; continue; } i++; break; } i++; } continue; }
             // In a regular string or char literal a backslash skips the next character, so \" and
             // \' never close it.

@@ -52,7 +52,7 @@ public partial class MainWindow : Window
             // The findings mode returns before any entity is opened.
             if (argv2.Contains("findings")) { RunFindings(); return; }
             if (t != null) OpenEntity(s, t.Handle, t.Name, t.Kind, false, true);
-            if (argv2.Contains("member") && t != null) { var mem = s.GetMembers(t); var m = mem.FirstOrDefault(x => x.Kind == NodeKind.Method) ?? mem.FirstOrDefault(x => x.Kind == NodeKind.Method); if (m != null) OpenEntity(s, m.Handle, m.Display, m.Kind, false, true); }
+            if (argv2.Contains("member") && t != null) { var mem = s.GetMembers(t); var m = mem.FirstOrDefault(x => x.Kind == NodeKind.Method) ?? mem.FirstOrDefault(); if (m != null) OpenEntity(s, m.Handle, m.Display, m.Kind, false, true); }
             if (argv2.Contains("search")) { ShowQuickOpen(); QuickOpenInput.Text = find; }
             // Topmost is cleared so the report window is not held beneath the main window.
             if (argv2.Contains("exposure")) { Topmost = false; var er = await Task.Run(() => ExposureReport.Analyze(s)); await ShowExposureReport(s, er); }
@@ -74,12 +74,12 @@ public partial class MainWindow : Window
             }
             // Waits a fixed time before reading the active document's refs. If they are still
             // empty, no peek opens.
-            if (argv2.Contains("peek")) { await Task.Delay(1800); var r0 = _active?.Refs.FirstOrDefault(); if (r0 is { } rr0) ShowPeek(_active!.Session, rr0.Target.Handle, rr0.Target.Title, rr0.Target.Kind); }
+            if (argv2.Contains("peek")) { await Task.Delay(1800); var r0 = _active?.Refs.FirstOrDefault(); if (r0 is { Target: not null } rr0) ShowPeek(_active!.Session, rr0.Target.Handle, rr0.Target.Title, rr0.Target.Kind); }
             if (argv2.Contains("quickinfo"))
             {
                 await Task.Delay(1800);
                 var r1 = _active?.Refs.FirstOrDefault();
-                if (r1 is { } rr1)
+                if (r1 is { Target: not null } rr1)
                 {
                     var qi = _active!.Session.QuickInfo(rr1.Target.Handle);
                     QuickInfoPopup.Placement = Avalonia.Controls.PlacementMode.Bottom;

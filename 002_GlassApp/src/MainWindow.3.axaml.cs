@@ -31,7 +31,7 @@ public partial class MainWindow : Window
         var scope = new NameScope();
         T named<T>(string name, T control) where T : StyledElement { control.Name = name; scope.Register(name, control); return control; }
         DynamicResourceExtension res(string key) => new(key);
-        Bitmap logo() => new(AssetLoader.Open(new Uri("avares://Glass/Assets/glass.png")));
+        Bitmap logo() { using var png = AssetLoader.Open(new Uri("avares://Glass/Assets/glass.png")); return new(png); }
         MenuItem item(string header, EventHandler<RoutedEventArgs> click, string? gesture = null)
         {
             var m = new MenuItem { Header = header };

@@ -74,7 +74,7 @@ public partial class MainWindow : Window
                     email = string.IsNullOrWhiteSpace(email.Text) ? null : email.Text.Trim(),
                     version = FeedbackVersion(),
                     os = FeedbackOs(),
-                    timestamp = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ"),
+                    timestamp = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture),
                 });
                 // A non-success status is turned into an exception so it takes the same error path
                 // as network failures. For example, a 503 response shows "returned 503".

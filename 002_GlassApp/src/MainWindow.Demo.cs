@@ -53,9 +53,8 @@ public partial class MainWindow
                     if (t is not null)
                     {
                         // The namespace node is matched on the part of the type name before the
-                        // first dot; a name with no dot gives IndexOf -1 and the slice throws,
-                        // which the outer catch logs.
-                        var nsNode = container.Children.FirstOrDefault(c => c.Kind == NodeKind.Type && c.Item!.Name == t.Name[..t.Name.IndexOf('.')]);
+                        // first dot; a name with no dot (the global namespace) gives the empty part.
+                        var nsNode = container.Children.FirstOrDefault(c => c.Kind == NodeKind.Type && c.Item!.Name == t.Name[..Math.Max(0, t.Name.IndexOf('.'))]);
                         if (nsNode is not null) nsNode.IsExpanded = true;
                         var typeNode = nsNode?.Children.FirstOrDefault(c => c.Kind == NodeKind.Type && c.Item!.Name == t.Name);
                         if (typeNode is not null) Tree.SelectedItem = typeNode;
@@ -119,15 +118,14 @@ public partial class MainWindow
                 // Gives the active document time to render and collect its references before the
                 // first one is read.
                 await Task.Delay(1800);
-                // Unlike quickinfo below, this pattern matches even a default entry, so peek runs
-                // when there are no references.
-                if (_active is { } od && od.Refs.FirstOrDefault() is var rs)
+                // A default entry (no references) has no target, so peek does not run.
+                if (_active is { } od && od.Refs.FirstOrDefault() is { Target: not null } rs)
                     ShowPeek(od.Session, rs.Target.Handle, rs.Target.Title, rs.Target.Kind);
             }
             if (args.Contains("quickinfo"))
             {
                 await Task.Delay(1800);
-                if (_active is { } od2 && od2.Refs.FirstOrDefault() is { } rs2)
+                if (_active is { } od2 && od2.Refs.FirstOrDefault() is { Target: not null } rs2)
                 {
                     var body = _active.Session.QuickInfo(rs2.Target.Handle);
                     QuickInfoPopup.Placement = PlacementMode.Bottom;

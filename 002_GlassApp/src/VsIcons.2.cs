@@ -42,7 +42,7 @@ public static class VsIcons
     /// Like Padlock, this lies in the lower-right corner of the 16x16 box (x and y above about 9),
     /// over the base glyph. Protected and private both get this badge, so they look the same.
     /// </summary>
-    private static readonly Geometry Key = Geometry.Parse("F0 M11.2,10.6 A1.5,1.5 0 1 0 11.2,13.6 A1.5,1.5 0 1 0 11.2,10.6 Z M11.2,11.5 A0.6,0.6 0 1 1 11.2,12.7 A0.6,0.6 0 1 1 11.2,11.5 Z M12.6,11.5 H14.8 V12.2 H12.6 Z M14.2,11.5 V13 H14.8 V11.5 Z");
+    private static readonly Geometry Key = Geometry.Parse("F0 M11.2,10.6 A1.5,1.5 0 1 0 11.2,13.6 A1.5,1.5 0 1 0 11.2,10.6 Z M11.2,11.5 A0.6,0.6 0 1 1 11.2,12.7 A0.6,0.6 0 1 1 11.2,11.5 Z M12.6,11.5 H14.8 V12.2 H12.6 Z M14.2,12.2 V13 H14.8 V12.2 Z");
 
     /// <summary>
     /// Parsed once when the class is first used; an invalid color string would make that first use

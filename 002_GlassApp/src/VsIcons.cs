@@ -25,7 +25,7 @@ public static class VsIcons
     private static readonly Geometry Braces = Geometry.Parse("M6.8,2.6 C5.7,2.6 5.6,3.7 5.6,4.9 C5.6,6.3 5.2,7.0 4.2,7.1 L4.2,8.9 C5.2,9.0 5.6,9.7 5.6,11.1 C5.6,12.3 5.7,13.4 6.8,13.4 L6.8,12.2 C6.2,12.2 6.2,11.5 6.2,10.6 C6.2,9.2 5.8,8.4 4.9,8.0 C5.8,7.6 6.2,6.8 6.2,5.4 C6.2,4.5 6.2,3.8 6.8,3.8 Z M9.2,2.6 C10.3,2.6 10.4,3.7 10.4,4.9 C10.4,6.3 10.8,7.0 11.8,7.1 L11.8,8.9 C10.8,9.0 10.4,9.7 10.4,11.1 C10.4,12.3 10.3,13.4 9.2,13.4 L9.2,12.2 C9.8,12.2 9.8,11.5 9.8,10.6 C9.8,9.2 10.2,8.4 11.1,8.0 C10.2,7.6 9.8,6.8 9.8,5.4 C9.8,4.5 9.8,3.8 9.2,3.8 Z");
     private static readonly Geometry Cube = Geometry.Parse("M8,2 L14,5.3 V10.7 L8,14 L2,10.7 V5.3 Z");
     private static readonly Geometry Padlock = Geometry.Parse("M10.4,11.4 H14 V14.6 H10.4 Z M11,11.4 V10.5 A1.2,1.2 0 0 1 13.4,10.5 V11.4 H12.6 V10.5 A0.4,0.4 0 0 0 11.8,10.5 V11.4 Z");
-    private static readonly Geometry Key = Geometry.Parse("F0 M11.2,10.6 A1.5,1.5 0 1 0 11.2,13.6 A1.5,1.5 0 1 0 11.2,10.6 Z M11.2,11.5 A0.6,0.6 0 1 1 11.2,12.7 A0.6,0.6 0 1 1 11.2,11.5 Z M12.6,11.5 H14.8 V12.2 H12.6 Z M14.2,11.5 V13 H14.8 V11.5 Z");
+    private static readonly Geometry Key = Geometry.Parse("F0 M11.2,10.6 A1.5,1.5 0 1 0 11.2,13.6 A1.5,1.5 0 1 0 11.2,10.6 Z M11.2,11.5 A0.6,0.6 0 1 1 11.2,12.7 A0.6,0.6 0 1 1 11.2,11.5 Z M12.6,11.5 H14.8 V12.2 H12.6 Z M14.2,12.2 V13 H14.8 V12.2 Z");
 
     private static readonly IBrush Orange = Brush.Parse("#E8A33D");
     private static readonly IBrush Teal = Brush.Parse("#4EC9B0");

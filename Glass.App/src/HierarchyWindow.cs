@@ -11,7 +11,7 @@ using Glass.Core;
 
 namespace Glass.App;
 
-/// <summary>Reference Finding: call hierarchy (callers of a method, with drill-down) and type hierarchy.</summary>
+/// <summary>Call hierarchy (callers of a method, with drill-down) and type hierarchy.</summary>
 public sealed class HierarchyWindow : Window
 {
     public enum Mode { Call, Type }

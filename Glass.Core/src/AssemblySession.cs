@@ -18,8 +18,8 @@ using ICSharpCode.Decompiler.TypeSystem;
 namespace Glass.Core;
 
 /// <summary>
-/// Loads one assembly with ILSpy.Decompiler and exposes the type/member tree plus
-/// C# decompilation and IL disassembly on demand. All ILSpy calls are serialized
+/// Loads one assembly with ICSharpCode.Decompiler and exposes the type/member tree plus
+/// C# decompilation and IL disassembly on demand. All decompiler calls are serialized
 /// through <see cref="Gate"/> because the decompiler is not thread-safe.
 /// </summary>
 public sealed partial class AssemblySession

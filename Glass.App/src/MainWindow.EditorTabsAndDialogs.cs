@@ -192,7 +192,7 @@ public partial class MainWindow : Window
         });
         spOuter.Children.Add(new TextBlock
         {
-            Text = $"Version {AppVersion}",
+            Text = $"Version {ProductInfo.Version}",
             Foreground = ThemeBrush("VsTextDim"),
             FontSize = 13,
             Margin = new Thickness(0, 2, 0, 0),

@@ -67,12 +67,12 @@ public partial class MainWindow : Window
             {
                 // A timeout after 15 s also throws, and the catch below reports it.
                 using var http = new HttpClient { Timeout = System.TimeSpan.FromSeconds(15) };
-                var res = await http.PostAsJsonAsync(FeedbackEndpoint, new
+                var res = await http.PostAsJsonAsync(FeedbackClient.FeedbackUrl, new
                 {
                     category = category.SelectedItem as string ?? "Feedback",
                     message = message.Text ?? "",
                     email = string.IsNullOrWhiteSpace(email.Text) ? null : email.Text.Trim(),
-                    version = FeedbackVersion(),
+                    version = ProductInfo.Version,
                     os = FeedbackOs(),
                     timestamp = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture),
                 });

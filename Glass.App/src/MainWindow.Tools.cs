@@ -17,9 +17,6 @@ namespace Glass.App;
 /// <summary>Search, the outline, findings, reports, comparisons, export and the Help menu.</summary>
 public partial class MainWindow : Window
 {
-    private static string AppVersion => ProductInfo.Version;
-    private static string FeedbackEndpoint => FeedbackClient.FeedbackUrl;
-    private static string FeedbackVersion() => ProductInfo.Version;
     private static string FeedbackOs() => RuntimeInformation.OSDescription + " / " + RuntimeInformation.OSArchitecture;
 
     // ---- Find in Files ----

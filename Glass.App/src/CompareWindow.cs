@@ -198,8 +198,7 @@ public sealed class CompareWindow : Window
         stack.Children.Add(name);
         stack.Children.Add(new TextBlock { Text = note, FontSize = 10, Foreground = _owner.ThemeBrushFor("VsTextDim") });
         row.Children.Add(stack);
-        var item = new ListBoxItem { Content = row, Tag = e, Padding = new(10, 2) };
-        return item;
+        return new ListBoxItem { Content = row, Tag = e, Padding = new(10, 2) };
     }
 
     private void DynForeground(TextBlock tb, string key)

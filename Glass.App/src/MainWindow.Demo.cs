@@ -27,14 +27,13 @@ public partial class MainWindow : Window
             var argv = Environment.GetCommandLineArgs();
             // "max" overrides the Normal state set above.
             if (argv.Contains("max")) WindowState = WindowState.Maximized;
-            Activate();                       
+            Activate();
             await LoadAssemblyAsync(dll);
             var s = _sessions.FirstOrDefault(); if (s is null) return;
-            var argv2 = Environment.GetCommandLineArgs();
             // Substring(5) strips the five-character prefix "open:".
-            var openType = argv2.FirstOrDefault(f => f.StartsWith("open:", StringComparison.Ordinal))?.Substring(5);
+            var openType = argv.FirstOrDefault(f => f.StartsWith("open:", StringComparison.Ordinal))?.Substring(5);
             // With no find: word, the search text is "Cache".
-            var find = argv2.FirstOrDefault(f => f.StartsWith("find:", StringComparison.Ordinal))?.Substring(5) ?? "Cache";
+            var find = argv.FirstOrDefault(f => f.StartsWith("find:", StringComparison.Ordinal))?.Substring(5) ?? "Cache";
             TypeItem? t = null;
             if (openType != null)
                 t = s.Types.FirstOrDefault(x => x.Name == openType) ?? s.Types.FirstOrDefault(x => x.Namespace != null && x.Namespace.StartsWith(openType + ".")) ?? s.Types.FirstOrDefault(x => x.Name.Contains("Cache"));
@@ -50,32 +49,32 @@ public partial class MainWindow : Window
                     else { foreach (var cnode in n.Children.Take(3)) cnode.IsExpanded = true; }
                 }
             // The findings mode returns before any entity is opened.
-            if (argv2.Contains("findings")) { RunFindings(); return; }
+            if (argv.Contains("findings")) { RunFindings(); return; }
             if (t != null) OpenEntity(s, t.Handle, t.Name, t.Kind, false, true);
-            if (argv2.Contains("member") && t != null) { var mem = s.GetMembers(t); var m = mem.FirstOrDefault(x => x.Kind == NodeKind.Method) ?? mem.FirstOrDefault(); if (m != null) OpenEntity(s, m.Handle, m.Display, m.Kind, false, true); }
-            if (argv2.Contains("search")) { ShowQuickOpen(); QuickOpenInput.Text = find; }
+            if (argv.Contains("member") && t != null) { var mem = s.GetMembers(t); var m = mem.FirstOrDefault(x => x.Kind == NodeKind.Method) ?? mem.FirstOrDefault(); if (m != null) OpenEntity(s, m.Handle, m.Display, m.Kind, false, true); }
+            if (argv.Contains("search")) { ShowQuickOpen(); QuickOpenInput.Text = find; }
             // Topmost is cleared so the report window is not held beneath the main window.
-            if (argv2.Contains("exposure")) { Topmost = false; var er = await Task.Run(() => ExposureReport.Analyze(s)); await ShowExposureReport(s, er); }
-            if (argv2.Contains("light")) { await Task.Delay(700); SetTheme(ThemeVariant.Light, TextMateSharp.Grammars.ThemeName.LightPlus); }
-            if (argv2.Contains("il")) SetActiveLang(DocLang.IL);
-            if (argv2.Contains("outline")) OnToggleOutlineClick(null, new Avalonia.Interactivity.RoutedEventArgs());
-            if (argv2.Contains("compare") && t != null)
+            if (argv.Contains("exposure")) { Topmost = false; var er = await Task.Run(() => ExposureReport.Analyze(s)); await ShowExposureReport(s, er); }
+            if (argv.Contains("light")) { await Task.Delay(700); SetTheme(ThemeVariant.Light, TextMateSharp.Grammars.ThemeName.LightPlus); }
+            if (argv.Contains("il")) SetActiveLang(DocLang.IL);
+            if (argv.Contains("outline")) OnToggleOutlineClick(null, new Avalonia.Interactivity.RoutedEventArgs());
+            if (argv.Contains("compare") && t != null)
             {
-                var cmp = argv2.FirstOrDefault(f => f.StartsWith("with:", StringComparison.Ordinal))?.Substring(5);
+                var cmp = argv.FirstOrDefault(f => f.StartsWith("with:", StringComparison.Ordinal))?.Substring(5);
                 // Without a with: path, the session is compared against itself.
                 var s2 = cmp != null ? AssemblySession.Load(cmp) : s;
                 new CompareWindow(this, s, s2, t.Name).Show(this);
             }
-            if (argv2.Contains("typehierarchy") && t != null) OpenHierarchy(HierarchyWindow.Mode.Type, s, t.Handle, t.Name, t.Kind);
-            if (argv2.Contains("callhierarchy") && t != null)
+            if (argv.Contains("typehierarchy") && t != null) OpenHierarchy(HierarchyWindow.Mode.Type, s, t.Handle, t.Name, t.Kind);
+            if (argv.Contains("callhierarchy") && t != null)
             {
                 var method = s.GetMembers(t).FirstOrDefault(x => x.Kind == NodeKind.Method);
                 if (method != null) OpenHierarchy(HierarchyWindow.Mode.Call, s, method.Handle, method.Display, method.Kind);
             }
             // Waits a fixed time before reading the active document's refs. If they are still
             // empty, no peek opens.
-            if (argv2.Contains("peek")) { await Task.Delay(1800); var r0 = _active?.Refs.FirstOrDefault(); if (r0 is { Target: not null } rr0) ShowPeek(_active!.Session, rr0.Target.Handle, rr0.Target.Title, rr0.Target.Kind); }
-            if (argv2.Contains("quickinfo"))
+            if (argv.Contains("peek")) { await Task.Delay(1800); var r0 = _active?.Refs.FirstOrDefault(); if (r0 is { Target: not null } rr0) ShowPeek(_active!.Session, rr0.Target.Handle, rr0.Target.Title, rr0.Target.Kind); }
+            if (argv.Contains("quickinfo"))
             {
                 await Task.Delay(1800);
                 var r1 = _active?.Refs.FirstOrDefault();

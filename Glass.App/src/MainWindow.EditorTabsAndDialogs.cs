@@ -183,21 +183,21 @@ public partial class MainWindow : Window
             CanResize = false,
         };
 
-        var spOuter = new StackPanel { Margin = new Thickness(24) };
-        spOuter.Children.Add(new TextBlock
+        var panel = new StackPanel { Margin = new Thickness(24) };
+        panel.Children.Add(new TextBlock
         {
             Text = "Glass.NET",
             FontSize = 22, FontWeight = FontWeight.Bold,
             Foreground = ThemeBrush("VsText"),
         });
-        spOuter.Children.Add(new TextBlock
+        panel.Children.Add(new TextBlock
         {
             Text = $"Version {ProductInfo.Version}",
             Foreground = ThemeBrush("VsTextDim"),
             FontSize = 13,
             Margin = new Thickness(0, 2, 0, 0),
         });
-        spOuter.Children.Add(new TextBlock
+        panel.Children.Add(new TextBlock
         {
             Text = "A free, cross-platform .NET decompiler — decompile assemblies to readable C#, "
                  + "navigate, and export buildable projects.",
@@ -205,7 +205,7 @@ public partial class MainWindow : Window
             TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(0, 8, 0, 0),
         });
-        spOuter.Children.Add(new TextBlock
+        panel.Children.Add(new TextBlock
         {
             Text = "by Contoso Studio · powered by ICSharpCode.Decompiler (ILSpy)",
             Foreground = ThemeBrush("VsTextDim"),
@@ -213,24 +213,20 @@ public partial class MainWindow : Window
             Margin = new Thickness(0, 12, 0, 0),
         });
 
-        win.Content = spOuter;
+        win.Content = panel;
 
-        // This check always succeeds, because the content was just set to a StackPanel.
-        if (win.Content is StackPanel panel)
+        var sponsor = new Button
         {
-            var sponsor = new Button
-            {
-                Content = "♥  Sponsor Contoso Studio",
-                Padding = new Thickness(12, 7),
-                Margin = new Thickness(0, 18, 0, 0),
-                Foreground = Brushes.White,
-                Background = new SolidColorBrush(Color.Parse("#E0507E")),
-                Cursor = new Cursor(StandardCursorType.Hand),
-                HorizontalAlignment = HorizontalAlignment.Left,
-            };
-            sponsor.Click += (_, _) => OpenUrl(SponsorUrl);
-            panel.Children.Add(sponsor);
-        }
+            Content = "♥  Sponsor Contoso Studio",
+            Padding = new Thickness(12, 7),
+            Margin = new Thickness(0, 18, 0, 0),
+            Foreground = Brushes.White,
+            Background = new SolidColorBrush(Color.Parse("#E0507E")),
+            Cursor = new Cursor(StandardCursorType.Hand),
+            HorizontalAlignment = HorizontalAlignment.Left,
+        };
+        sponsor.Click += (_, _) => OpenUrl(SponsorUrl);
+        panel.Children.Add(sponsor);
 
         await win.ShowDialog(this);
     }

@@ -18,8 +18,6 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Glass.Core;
 
-#nullable enable
-
 namespace Glass.App;
 
 public partial class MainWindow : Window
@@ -66,7 +64,7 @@ public partial class MainWindow : Window
             try
             {
                 // A timeout after 15 s also throws, and the catch below reports it.
-                using var http = new HttpClient { Timeout = System.TimeSpan.FromSeconds(15) };
+                using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
                 var res = await http.PostAsJsonAsync(FeedbackClient.FeedbackUrl, new
                 {
                     category = category.SelectedItem as string ?? "Feedback",
@@ -84,7 +82,7 @@ public partial class MainWindow : Window
                 status.Text = "Thanks — your feedback was sent.";
                 // Holding the dialog open for 1.2 s lets the success message be read before it
                 // closes.
-                await System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(1.2));
+                await Task.Delay(TimeSpan.FromSeconds(1.2));
                 dlg.Close();
             }
             catch (Exception ex)

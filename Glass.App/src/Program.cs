@@ -53,13 +53,13 @@ internal static class Program
         {
             // Where kernel32 is unavailable the call throws. The exception is swallowed and the
             // command still runs.
-            try { AttachConsole(-1); } catch { }
+            AttachConsoleQuietly();
             return RunExportCli(args);
         }
 
         if (args.Length != 0 && args[0].Equals("sbom", StringComparison.OrdinalIgnoreCase))
         {
-            try { AttachConsole(-1); } catch { }
+            AttachConsoleQuietly();
             return RunSbomCli(args);
         }
 

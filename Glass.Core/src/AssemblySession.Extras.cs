@@ -6,9 +6,11 @@ using System.Reflection.PortableExecutable;
 using System.Text;
 using ICSharpCode.Decompiler;
 using ICSharpCode.Decompiler.CSharp;
+using ICSharpCode.Decompiler.CSharp.OutputVisitor;
 using ICSharpCode.Decompiler.CSharp.Syntax;
 using ICSharpCode.Decompiler.Disassembler;
 using ICSharpCode.Decompiler.Metadata;
+using ICSharpCode.Decompiler.Output;
 using ICSharpCode.Decompiler.TypeSystem;
 
 namespace Glass.Core;
@@ -16,7 +18,7 @@ namespace Glass.Core;
 public sealed partial class AssemblySession
 {
     /// <summary>The assembly file opened lazily for IL disassembly.</summary>
-    private PEFile PeFile => _peFile ??= new PEFile(FilePath, PEStreamOptions.Default, System.Reflection.Metadata.MetadataReaderOptions.ApplyWindowsRuntimeProjections);
+    private PEFile PeFile => _peFile ??= new PEFile(FilePath, PEStreamOptions.Default, MetadataReaderOptions.ApplyWindowsRuntimeProjections);
 
     /// <summary>IL for a member or type, as text, via the ILSpy disassembler.</summary>
     public string DecompileIL(EntityHandle handle)
@@ -35,19 +37,19 @@ public sealed partial class AssemblySession
                 var file = PeFile;
                 switch (handle.Kind)
                 {
-                    case System.Reflection.Metadata.HandleKind.TypeDefinition:
+                    case HandleKind.TypeDefinition:
                         dis.DisassembleType(file, (TypeDefinitionHandle)handle);
                         break;
-                    case System.Reflection.Metadata.HandleKind.MethodDefinition:
+                    case HandleKind.MethodDefinition:
                         dis.DisassembleMethod(file, (MethodDefinitionHandle)handle);
                         break;
-                    case System.Reflection.Metadata.HandleKind.FieldDefinition:
+                    case HandleKind.FieldDefinition:
                         dis.DisassembleField(file, (FieldDefinitionHandle)handle);
                         break;
-                    case System.Reflection.Metadata.HandleKind.PropertyDefinition:
+                    case HandleKind.PropertyDefinition:
                         dis.DisassembleProperty(file, (PropertyDefinitionHandle)handle);
                         break;
-                    case System.Reflection.Metadata.HandleKind.EventDefinition:
+                    case HandleKind.EventDefinition:
                         dis.DisassembleEvent(file, (EventDefinitionHandle)handle);
                         break;
                     default:
@@ -75,17 +77,17 @@ public sealed partial class AssemblySession
             // needs no lock.
             lock (Gate) entity = _decompiler.TypeSystem.MainModule.ResolveEntity(handle);
             if (entity == null) return string.Empty;
-            var amb = new ICSharpCode.Decompiler.CSharp.OutputVisitor.CSharpAmbience
+            var amb = new CSharpAmbience
             {
-                ConversionFlags = ICSharpCode.Decompiler.Output.ConversionFlags.ShowParameterList
-                    | ICSharpCode.Decompiler.Output.ConversionFlags.ShowParameterNames
-                    | ICSharpCode.Decompiler.Output.ConversionFlags.ShowAccessibility
-                    | ICSharpCode.Decompiler.Output.ConversionFlags.ShowDeclaringType
-                    | ICSharpCode.Decompiler.Output.ConversionFlags.ShowModifiers
-                    | ICSharpCode.Decompiler.Output.ConversionFlags.ShowReturnType
-                    | ICSharpCode.Decompiler.Output.ConversionFlags.ShowTypeParameterList
-                    | ICSharpCode.Decompiler.Output.ConversionFlags.UseNullableSpecifierForValueTypes
-                    | ICSharpCode.Decompiler.Output.ConversionFlags.ShowTypeParameterVarianceModifier,
+                ConversionFlags = ConversionFlags.ShowParameterList
+                    | ConversionFlags.ShowParameterNames
+                    | ConversionFlags.ShowAccessibility
+                    | ConversionFlags.ShowDeclaringType
+                    | ConversionFlags.ShowModifiers
+                    | ConversionFlags.ShowReturnType
+                    | ConversionFlags.ShowTypeParameterList
+                    | ConversionFlags.UseNullableSpecifierForValueTypes
+                    | ConversionFlags.ShowTypeParameterVarianceModifier,
             };
             lock (Gate) return amb.ConvertSymbol(entity);
         }
@@ -111,7 +113,7 @@ public sealed partial class AssemblySession
                     bases.Add(new HierarchyItem(
                         inAsm ? d!.MetadataToken : default,
                         d?.Name ?? bt.Name,
-                        d != null ? MapType(d.Kind) : bt.Kind == ICSharpCode.Decompiler.TypeSystem.TypeKind.Interface ? NodeKind.Interface : NodeKind.Class,
+                        d != null ? MapType(d.Kind) : bt.Kind == TypeKind.Interface ? NodeKind.Interface : NodeKind.Class,
                         inAsm,
                         d == null || string.IsNullOrEmpty(d.Namespace) ? null : d.Namespace));
                 }
@@ -214,7 +216,7 @@ public sealed partial class AssemblySession
             // ReadWrite sharing lets the report open the file while PeFile or another program
             // holds it open.
             using var fs = new FileStream(FilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-            using var pe = new System.Reflection.PortableExecutable.PEReader(fs);
+            using var pe = new PEReader(fs);
             var md = pe.GetMetadataReader();
             var ad = md.GetAssemblyDefinition();
             var module = md.GetModuleDefinition();
@@ -388,7 +390,7 @@ public sealed partial class AssemblySession
         return i == 0 ? $"{bytes:N0} bytes" : $"{v:0.#} {units[i]} ({bytes:N0} bytes)";
     }
 
-    private static string DescribeKind(System.Reflection.PortableExecutable.PEReader pe)
+    private static string DescribeKind(PEReader pe)
     {
         var cor = pe.PEHeaders.CorHeader;
         var subsystem = pe.PEHeaders.PEHeader?.Subsystem ?? Subsystem.Unknown;
@@ -399,21 +401,20 @@ public sealed partial class AssemblySession
         return subsystem == Subsystem.WindowsGui ? "Windows application (.exe)" : "Console application (.exe)";
     }
 
-    private static string DescribeArch(System.Reflection.PortableExecutable.PEReader pe)
+    private static string DescribeArch(PEReader pe)
     {
         var machine = pe.PEHeaders.CoffHeader.Machine;
         var cor = pe.PEHeaders.CorHeader;
         bool req32 = cor != null && (cor.Flags & CorFlags.Requires32Bit) != 0;
         bool pref32 = cor != null && (cor.Flags & CorFlags.Prefers32Bit) != 0;
-        string arch = machine switch
+        return machine switch
         {
-            System.Reflection.PortableExecutable.Machine.Amd64 => "x64",
-            System.Reflection.PortableExecutable.Machine.Arm64 => "ARM64",
-            System.Reflection.PortableExecutable.Machine.Arm => "ARM",
-            System.Reflection.PortableExecutable.Machine.IA64 => "Itanium",
-            System.Reflection.PortableExecutable.Machine.I386 => pref32 ? "AnyCPU (prefers 32-bit)" : (req32 ? "x86" : "AnyCPU"),
+            Machine.Amd64 => "x64",
+            Machine.Arm64 => "ARM64",
+            Machine.Arm => "ARM",
+            Machine.IA64 => "Itanium",
+            Machine.I386 => pref32 ? "AnyCPU (prefers 32-bit)" : (req32 ? "x86" : "AnyCPU"),
             _ => machine.ToString(),
         };
-        return arch;
     }
 }

@@ -60,11 +60,8 @@ public static class FeedbackClient
         return payload;
     }
 
-    /// <summary>
-    /// The cast selects the options overload, since a bare null would be ambiguous.
-    /// </summary>
     public static string SerializePayload(FeedbackReport report) =>
-        JsonSerializer.Serialize(BuildPayload(report), (JsonSerializerOptions?)null);
+        JsonSerializer.Serialize(BuildPayload(report));
 
     public static string BuildSubject(string version)
     {

@@ -50,8 +50,8 @@ public static class UsageTelemetry
     private static string _os = "";
     private static Guid _sessionId;
     private static DateTime _startedUtc;
-    private static System.Threading.Timer? _timer;
-    private static System.Threading.Timer? _hbTimer;
+    private static Timer? _timer;
+    private static Timer? _hbTimer;
     private static bool _isCi;
 
     /// <summary>True unless usage data is turned off by GLASS_NO_TELEMETRY or the no-telemetry marker.</summary>
@@ -95,10 +95,10 @@ public static class UsageTelemetry
             _enabled = true;
             BeginSession();
             // Roll the session hourly: flush the counts and start a new session.
-            _timer = new System.Threading.Timer(_ => FlushAndRoll(), null,
+            _timer = new Timer(_ => FlushAndRoll(), null,
                 TimeSpan.FromMinutes(FlushMinutes), TimeSpan.FromMinutes(FlushMinutes));
             // Live-user signal: independent 60s tick, independent of events.
-            _hbTimer = new System.Threading.Timer(_ => Heartbeat(), null,
+            _hbTimer = new Timer(_ => Heartbeat(), null,
                 TimeSpan.FromSeconds(HeartbeatSeconds), TimeSpan.FromSeconds(HeartbeatSeconds));
         }
         catch

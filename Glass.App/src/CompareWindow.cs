@@ -52,23 +52,23 @@ public sealed class CompareWindow : Window
         _owner = owner; _left = left; _right = right; _initialType = initialType;
         Width = 1420; Height = 860;
         Title = $"Compare — {left.AssemblyName}  vs  {right.AssemblyName}";
-        Background = owner.ThemeBrushFor("VsWindowBg");
+        Background = owner.ThemeBrush("VsWindowBg");
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         Icon = owner.Icon;
 
         // header: symbol-map loader + diff highlight toggle
         var loadMap = new Button { Content = "Load symbol map…", Padding = new(12, 6),
-            Foreground = owner.ThemeBrushFor("VsText"), Background = owner.ThemeBrushFor("VsToolBg") };
+            Foreground = owner.ThemeBrush("VsText"), Background = owner.ThemeBrush("VsToolBg") };
         loadMap.Click += async (_, _) => await LoadMap();
-        _mapStatus = new TextBlock { Text = "No symbol map", FontSize = 11.5, Foreground = owner.ThemeBrushFor("VsTextDim"), VerticalAlignment = VerticalAlignment.Center };
+        _mapStatus = new TextBlock { Text = "No symbol map", FontSize = 11.5, Foreground = owner.ThemeBrush("VsTextDim"), VerticalAlignment = VerticalAlignment.Center };
         _diffToggle = new CheckBox { Content = "Highlight differences", IsChecked = true,
-            Foreground = owner.ThemeBrushFor("VsText"), VerticalAlignment = VerticalAlignment.Center };
+            Foreground = owner.ThemeBrush("VsText"), VerticalAlignment = VerticalAlignment.Center };
         // Toggling re-renders the current selection in the other mode.
         _diffToggle.IsCheckedChanged += (_, _) => RenderSelected();
 
         var header = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 14, Margin = new(14, 12, 14, 8), VerticalAlignment = VerticalAlignment.Center };
         header.Children.Add(new TextBlock { Text = $"{left.AssemblyName}  vs  {right.AssemblyName}",
-            FontSize = 14, FontWeight = FontWeight.SemiBold, Foreground = owner.ThemeBrushFor("VsText"), VerticalAlignment = VerticalAlignment.Center });
+            FontSize = 14, FontWeight = FontWeight.SemiBold, Foreground = owner.ThemeBrush("VsText"), VerticalAlignment = VerticalAlignment.Center });
         header.Children.Add(_diffToggle);
         header.Children.Add(loadMap);
         header.Children.Add(_mapStatus);
@@ -76,8 +76,8 @@ public sealed class CompareWindow : Window
         _progress = new ProgressBar { Height = 3, IsIndeterminate = false, Minimum = 0, Maximum = 1, IsVisible = false };
 
         _summary = new TextBlock { Margin = new(16, 6, 16, 10), FontSize = 13, TextWrapping = TextWrapping.Wrap,
-            Foreground = owner.ThemeBrushFor("VsText"), Text = "Comparing…" };
-        var summaryBar = new Border { Background = owner.ThemeBrushFor("VsToolBg"), BorderBrush = owner.ThemeBrushFor("VsBorder"),
+            Foreground = owner.ThemeBrush("VsText"), Text = "Comparing…" };
+        var summaryBar = new Border { Background = owner.ThemeBrush("VsToolBg"), BorderBrush = owner.ThemeBrush("VsBorder"),
             BorderThickness = new(0, 1, 0, 1), Child = _summary };
 
         // diff panes
@@ -91,24 +91,24 @@ public sealed class CompareWindow : Window
 
         var panes = new Grid { ColumnDefinitions = new("*,4,*") };
         var leftPane = WrapPane($"{left.AssemblyName}  (original)", _leftEditor); Grid.SetColumn(leftPane, 0);
-        var split = new GridSplitter { Background = owner.ThemeBrushFor("VsBorder") }; Grid.SetColumn(split, 1);
+        var split = new GridSplitter { Background = owner.ThemeBrush("VsBorder") }; Grid.SetColumn(split, 1);
         var rightPane = WrapPane($"{right.AssemblyName}  (comparison)", _rightEditor); Grid.SetColumn(rightPane, 2);
         panes.Children.Add(leftPane); panes.Children.Add(split); panes.Children.Add(rightPane);
 
         _typeList.SelectionChanged += (_, _) => RenderSelected();
         var listPanel = new DockPanel();
-        var listHeader = new Border { Background = owner.ThemeBrushFor("VsToolBg"), Height = 30,
+        var listHeader = new Border { Background = owner.ThemeBrush("VsToolBg"), Height = 30,
             Child = new TextBlock { Text = "DIFFERENCES", Margin = new(12, 0), VerticalAlignment = VerticalAlignment.Center,
-                FontSize = 11, FontWeight = FontWeight.SemiBold, Foreground = owner.ThemeBrushFor("VsTextDim") } };
+                FontSize = 11, FontWeight = FontWeight.SemiBold, Foreground = owner.ThemeBrush("VsTextDim") } };
         DockPanel.SetDock(listHeader, Dock.Top);
         listPanel.Children.Add(listHeader);
         listPanel.Children.Add(new ScrollViewer { Content = _typeList });
 
         var main = new Grid { ColumnDefinitions = new("300,4,*") };
-        var listHost = new Border { BorderBrush = owner.ThemeBrushFor("VsBorder"), BorderThickness = new(0, 0, 0, 0), Child = listPanel,
-            Background = owner.ThemeBrushFor("VsWindowBg") };
+        var listHost = new Border { BorderBrush = owner.ThemeBrush("VsBorder"), BorderThickness = new(0, 0, 0, 0), Child = listPanel,
+            Background = owner.ThemeBrush("VsWindowBg") };
         Grid.SetColumn(listHost, 0);
-        var mainSplit = new GridSplitter { Background = owner.ThemeBrushFor("VsBorder") }; Grid.SetColumn(mainSplit, 1);
+        var mainSplit = new GridSplitter { Background = owner.ThemeBrush("VsBorder") }; Grid.SetColumn(mainSplit, 1);
         Grid.SetColumn(panes, 2);
         main.Children.Add(listHost); main.Children.Add(mainSplit); main.Children.Add(panes);
 
@@ -194,29 +194,29 @@ public sealed class CompareWindow : Window
         var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, VerticalAlignment = VerticalAlignment.Center, Height = 24 };
         row.Children.Add(new Border { Width = 8, Height = 8, CornerRadius = new(4), Background = dot, VerticalAlignment = VerticalAlignment.Center });
         var stack = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-        var name = new TextBlock { Text = e.Name, FontSize = 12.5 }; DynForeground(name, "VsText");
+        var name = new TextBlock { Text = e.Name, FontSize = 12.5 }; ThemeForeground(name, "VsText");
         stack.Children.Add(name);
-        stack.Children.Add(new TextBlock { Text = note, FontSize = 10, Foreground = _owner.ThemeBrushFor("VsTextDim") });
+        stack.Children.Add(new TextBlock { Text = note, FontSize = 10, Foreground = _owner.ThemeBrush("VsTextDim") });
         row.Children.Add(stack);
         return new ListBoxItem { Content = row, Tag = e, Padding = new(10, 2) };
     }
 
-    private void DynForeground(TextBlock tb, string key)
+    private void ThemeForeground(TextBlock tb, string key)
     {
-        tb.Foreground = _owner.ThemeBrushFor(key);
+        tb.Foreground = _owner.ThemeBrush(key);
     }
 
     private Border WrapPane(string header, Control body)
     {
         var panel = new DockPanel();
-        var hdr = new Border { Background = _owner.ThemeBrushFor("VsHeaderBg"), Padding = new(12, 5),
-            BorderBrush = _owner.ThemeBrushFor("VsBorder"), BorderThickness = new(0, 0, 0, 1),
+        var hdr = new Border { Background = _owner.ThemeBrush("VsHeaderBg"), Padding = new(12, 5),
+            BorderBrush = _owner.ThemeBrush("VsBorder"), BorderThickness = new(0, 0, 0, 1),
             Child = new TextBlock { Text = header, FontSize = 11.5, FontWeight = FontWeight.SemiBold,
-                Foreground = _owner.ThemeBrushFor("VsTextDim") } };
+                Foreground = _owner.ThemeBrush("VsTextDim") } };
         DockPanel.SetDock(hdr, Dock.Top);
         panel.Children.Add(hdr);
         panel.Children.Add(body);
-        return new Border { BorderBrush = _owner.ThemeBrushFor("VsBorder"), BorderThickness = new(1, 0, 0, 0), Child = panel };
+        return new Border { BorderBrush = _owner.ThemeBrush("VsBorder"), BorderThickness = new(1, 0, 0, 0), Child = panel };
     }
 
     private void RenderSelected()
@@ -245,26 +245,26 @@ public sealed class CompareWindow : Window
         // line count. Line i on the left faces line i on the right, which is what lets
         // offset-based scroll syncing keep them aligned.
         var rows = LineDiff.Compute(left, right);
-        var lt = new List<string>(rows.Count); var rt = new List<string>(rows.Count);
+        var leftLines = new List<string>(rows.Count); var rightLines = new List<string>(rows.Count);
         // The brush lists are indexed by line, so entry i colours line i of the matching editor. A
         // null entry leaves the line unhighlighted.
-        var lb = new List<IBrush?>(rows.Count); var rb = new List<IBrush?>(rows.Count);
+        var leftBrushes = new List<IBrush?>(rows.Count); var rightBrushes = new List<IBrush?>(rows.Count);
         foreach (var r in rows)
         {
             // A row missing on one side becomes an empty line there. This keeps alignment, and the
             // gap brush marks that line.
-            lt.Add(r.Left ?? ""); rt.Add(r.Right ?? "");
+            leftLines.Add(r.Left ?? ""); rightLines.Add(r.Right ?? "");
             switch (r.Kind)
             {
-                case DiffKind.Same:    lb.Add(null); rb.Add(null); break;
-                case DiffKind.Removed: lb.Add(RemovedBg); rb.Add(GapBg); break;
-                case DiffKind.Added:   lb.Add(GapBg); rb.Add(AddedBg); break;
-                case DiffKind.Changed: lb.Add(RemovedBg); rb.Add(AddedBg); break;
+                case DiffKind.Same:    leftBrushes.Add(null); rightBrushes.Add(null); break;
+                case DiffKind.Removed: leftBrushes.Add(RemovedBg); rightBrushes.Add(GapBg); break;
+                case DiffKind.Added:   leftBrushes.Add(GapBg); rightBrushes.Add(AddedBg); break;
+                case DiffKind.Changed: leftBrushes.Add(RemovedBg); rightBrushes.Add(AddedBg); break;
             }
         }
-        _leftEditor.Text = string.Join("\n", lt);
-        _rightEditor.Text = string.Join("\n", rt);
-        _leftDiff.Lines = lb; _rightDiff.Lines = rb;
+        _leftEditor.Text = string.Join("\n", leftLines);
+        _rightEditor.Text = string.Join("\n", rightLines);
+        _leftDiff.Lines = leftBrushes; _rightDiff.Lines = rightBrushes;
         Redraw();
     }
 
@@ -301,23 +301,23 @@ public sealed class CompareWindow : Window
 
     private async Task LoadMap()
     {
-        var f1 = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
+        var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
         {
             Title = "Load Nebula.NET symbol map (JSON)",
             AllowMultiple = false,
             FileTypeFilter = new[] { new FilePickerFileType("Symbol map (JSON)") { Patterns = new[] { "*.json", "*.map" } } },
         });
         // Nothing happens if the picker is cancelled or the file has no local path.
-        var f = f1.FirstOrDefault()?.TryGetLocalPath(); if (f == null) return;
+        var path = files.FirstOrDefault()?.TryGetLocalPath(); if (path == null) return;
         try
         {
             // A JSON null deserialises to null, so it is turned into an empty map instead.
-            _map = JsonSerializer.Deserialize<Dictionary<string, string>>(System.IO.File.ReadAllText(f)) ?? new();
+            _map = JsonSerializer.Deserialize<Dictionary<string, string>>(System.IO.File.ReadAllText(path)) ?? new();
             _reverse = new();
             // If several keys share a value, the last one read wins in the reverse lookup.
             foreach (var kv in _map) _reverse[kv.Value] = kv.Key;
             _mapStatus.Text = $"Symbol map: {_map.Count} entries — obfuscated side re-labelled";
-            _mapStatus.Foreground = _owner.ThemeBrushFor("VsText");
+            _mapStatus.Foreground = _owner.ThemeBrush("VsText");
             // The current selection is rendered again so the names it shows take on the new map at
             // once.
             RenderSelected();

@@ -10,11 +10,11 @@ internal static class ExplorerNodeExtensions
     public static string Title(this ExplorerNode n)
     {
         if (n.FullTitle.Length <= 0) return n.Name;
-        return LastSegment(n);
+        return ShortOrFullTitle(n);
     }
 
     // Members show their short name; types and containers show the full title.
-    private static string LastSegment(ExplorerNode n)
+    private static string ShortOrFullTitle(ExplorerNode n)
     {
         bool isMember = n.Kind is NodeKind.Method or NodeKind.Field or NodeKind.Property
                                  or NodeKind.Event or NodeKind.EnumMember;

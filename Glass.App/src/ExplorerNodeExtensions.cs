@@ -17,10 +17,10 @@ internal static class ExplorerNodeExtensions
             return n.Name;
         }
 
-        return LastSegment(n);
+        return ShortOrFullTitle(n);
     }
 
-    private static string LastSegment(ExplorerNode n)
+    private static string ShortOrFullTitle(ExplorerNode n)
     {
         // Members keep their short name even when a FullTitle is set.
         var isMember = n.Kind is NodeKind.Method or NodeKind.Field or NodeKind.Property

@@ -33,7 +33,7 @@ public sealed class HierarchyWindow : Window
         Width = 540;
         Height = 580;
         Title = (mode == Mode.Call ? "Call Hierarchy — " : "Type Hierarchy — ") + title;
-        Background = owner.ThemeBrushFor("VsWindowBg");
+        Background = owner.ThemeBrush("VsWindowBg");
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         Icon = owner.Icon;
 
@@ -42,7 +42,7 @@ public sealed class HierarchyWindow : Window
         header.Children.Add(new TextBlock
         {
             Text = (mode == Mode.Call ? "Calls to  " : "Hierarchy of  ") + title,
-            FontSize = 14, FontWeight = FontWeight.SemiBold, Foreground = owner.ThemeBrushFor("VsText"),
+            FontSize = 14, FontWeight = FontWeight.SemiBold, Foreground = owner.ThemeBrush("VsText"),
             VerticalAlignment = VerticalAlignment.Center,
         });
 
@@ -61,7 +61,7 @@ public sealed class HierarchyWindow : Window
         };
 
         _progress = new ProgressBar { Height = 3, IsIndeterminate = true, IsVisible = false, Margin = new Thickness(0) };
-        _status = new TextBlock { Margin = new Thickness(14, 6), FontSize = 11.5, Foreground = owner.ThemeBrushFor("VsTextDim") };
+        _status = new TextBlock { Margin = new Thickness(14, 6), FontSize = 11.5, Foreground = owner.ThemeBrush("VsTextDim") };
 
         var root = new DockPanel();
         DockPanel.SetDock(header, Dock.Top);
@@ -73,9 +73,9 @@ public sealed class HierarchyWindow : Window
         if (mode == Mode.Call)
         {
             var buttons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Margin = new Thickness(14, 0, 14, 8) };
-            var drill = new Button { Content = "Show callers of selection", Padding = new Thickness(12, 6), Foreground = owner.ThemeBrushFor("VsText"), Background = owner.ThemeBrushFor("VsToolBg") };
+            var drill = new Button { Content = "Show callers of selection", Padding = new Thickness(12, 6), Foreground = owner.ThemeBrush("VsText"), Background = owner.ThemeBrush("VsToolBg") };
             drill.Click += async (_, _) => await DrillIntoSelection();
-            var open = new Button { Content = "Open in editor", Padding = new Thickness(12, 6), Foreground = owner.ThemeBrushFor("VsText"), Background = owner.ThemeBrushFor("VsToolBg") };
+            var open = new Button { Content = "Open in editor", Padding = new Thickness(12, 6), Foreground = owner.ThemeBrush("VsText"), Background = owner.ThemeBrush("VsToolBg") };
             open.Click += (_, _) =>
             {
                 if (_tree.SelectedItem is HNode n && n.Navigable)
@@ -115,10 +115,10 @@ public sealed class HierarchyWindow : Window
         {
             Text = n.Header, FontSize = 12.5, VerticalAlignment = VerticalAlignment.Center,
             FontWeight = n.IsGroup ? FontWeight.SemiBold : FontWeight.Normal,
-            Foreground = _owner.ThemeBrushFor(n.IsGroup ? "VsTextDim" : n.Navigable ? "VsText" : "VsTextDim"),
+            Foreground = _owner.ThemeBrush(n.IsGroup ? "VsTextDim" : n.Navigable ? "VsText" : "VsTextDim"),
         });
         if (!string.IsNullOrEmpty(n.Detail))
-            row.Children.Add(new TextBlock { Text = n.Detail, FontSize = 11, VerticalAlignment = VerticalAlignment.Center, Foreground = _owner.ThemeBrushFor("VsTextDim") });
+            row.Children.Add(new TextBlock { Text = n.Detail, FontSize = 11, VerticalAlignment = VerticalAlignment.Center, Foreground = _owner.ThemeBrush("VsTextDim") });
         return row;
     }
 

@@ -41,12 +41,12 @@ public partial class MainWindow : Window
             // members.
             t ??= s.Types.Where(x => x.Kind == NodeKind.Class).OrderByDescending(x => s.GetMembers(x).Count).FirstOrDefault();
 
-            if (Tree.ItemsSource is IEnumerable<ExplorerNode> ns)
-                foreach (var n in ns) { n.IsExpanded = true;
+            if (Tree.ItemsSource is IEnumerable<ExplorerNode> roots)
+                foreach (var assemblyNode in roots) { assemblyNode.IsExpanded = true;
                     // The tree selection changes only when both the namespace node and the type
                     // node are found by title.
-                    if (t != null) { var ns2 = n.Children.FirstOrDefault(x => x.Title() == t.Namespace); if (ns2 != null) { ns2.IsExpanded = true; var tn = ns2.Children.FirstOrDefault(x => x.Title() == t.Name); if (tn != null) Tree.SelectedItem = tn; } }
-                    else { foreach (var cnode in n.Children.Take(3)) cnode.IsExpanded = true; }
+                    if (t != null) { var namespaceNode = assemblyNode.Children.FirstOrDefault(x => x.Title() == t.Namespace); if (namespaceNode != null) { namespaceNode.IsExpanded = true; var typeNode = namespaceNode.Children.FirstOrDefault(x => x.Title() == t.Name); if (typeNode != null) Tree.SelectedItem = typeNode; } }
+                    else { foreach (var child in assemblyNode.Children.Take(3)) child.IsExpanded = true; }
                 }
             // The findings mode returns before any entity is opened.
             if (argv.Contains("findings")) { RunFindings(); return; }
@@ -54,16 +54,16 @@ public partial class MainWindow : Window
             if (argv.Contains("member") && t != null) { var mem = s.GetMembers(t); var m = mem.FirstOrDefault(x => x.Kind == NodeKind.Method) ?? mem.FirstOrDefault(); if (m != null) OpenEntity(s, m.Handle, m.Display, m.Kind, false, true); }
             if (argv.Contains("search")) { ShowQuickOpen(); QuickOpenInput.Text = find; }
             // Topmost is cleared so the report window is not held beneath the main window.
-            if (argv.Contains("exposure")) { Topmost = false; var er = await Task.Run(() => ExposureReport.Analyze(s)); await ShowExposureReport(s, er); }
+            if (argv.Contains("exposure")) { Topmost = false; var report = await Task.Run(() => ExposureReport.Analyze(s)); await ShowExposureReport(s, report); }
             if (argv.Contains("light")) { await Task.Delay(700); SetTheme(ThemeVariant.Light, TextMateSharp.Grammars.ThemeName.LightPlus); }
             if (argv.Contains("il")) SetActiveLang(DocLang.IL);
             if (argv.Contains("outline")) OnToggleOutlineClick(null, new Avalonia.Interactivity.RoutedEventArgs());
             if (argv.Contains("compare") && t != null)
             {
-                var cmp = argv.FirstOrDefault(f => f.StartsWith("with:", StringComparison.Ordinal))?.Substring(5);
+                var withPath = argv.FirstOrDefault(f => f.StartsWith("with:", StringComparison.Ordinal))?.Substring(5);
                 // Without a with: path, the session is compared against itself.
-                var s2 = cmp != null ? AssemblySession.Load(cmp) : s;
-                new CompareWindow(this, s, s2, t.Name).Show(this);
+                var other = withPath != null ? AssemblySession.Load(withPath) : s;
+                new CompareWindow(this, s, other, t.Name).Show(this);
             }
             if (argv.Contains("typehierarchy") && t != null) OpenHierarchy(HierarchyWindow.Mode.Type, s, t.Handle, t.Name, t.Kind);
             if (argv.Contains("callhierarchy") && t != null)
@@ -73,18 +73,18 @@ public partial class MainWindow : Window
             }
             // Waits a fixed time before reading the active document's refs. If they are still
             // empty, no peek opens.
-            if (argv.Contains("peek")) { await Task.Delay(1800); var r0 = _active?.Refs.FirstOrDefault(); if (r0 is { Target: not null } rr0) ShowPeek(_active!.Session, rr0.Target.Handle, rr0.Target.Title, rr0.Target.Kind); }
+            if (argv.Contains("peek")) { await Task.Delay(1800); var firstRef = _active?.Refs.FirstOrDefault(); if (firstRef is { Target: not null } peekRef) ShowPeek(_active!.Session, peekRef.Target.Handle, peekRef.Target.Title, peekRef.Target.Kind); }
             if (argv.Contains("quickinfo"))
             {
                 await Task.Delay(1800);
-                var r1 = _active?.Refs.FirstOrDefault();
-                if (r1 is { Target: not null } rr1)
+                var firstRef = _active?.Refs.FirstOrDefault();
+                if (firstRef is { Target: not null } infoRef)
                 {
-                    var qi = _active!.Session.QuickInfo(rr1.Target.Handle);
+                    var quickInfo = _active!.Session.QuickInfo(infoRef.Target.Handle);
                     QuickInfoPopup.Placement = Avalonia.Controls.PlacementMode.Bottom;
                     QuickInfoPopup.PlacementTarget = _active.Editor;
                     // Falls back to the ref's title when quick info is empty or whitespace.
-                    QuickInfoPopup.Child = BuildQuickInfoCard(rr1.Target.Kind, string.IsNullOrWhiteSpace(qi) ? rr1.Target.Title : qi, null);
+                    QuickInfoPopup.Child = BuildQuickInfoCard(infoRef.Target.Kind, string.IsNullOrWhiteSpace(quickInfo) ? infoRef.Target.Title : quickInfo, null);
                     QuickInfoPopup.IsOpen = true;
                 }
             }
@@ -96,32 +96,32 @@ public partial class MainWindow : Window
     {
         var log = Path.Combine(AppContext.BaseDirectory, "glass-selftest.log");
         var sb = new System.Text.StringBuilder();
-        void L(string m) { sb.AppendLine(m); }
+        void Log(string m) { sb.AppendLine(m); }
         try
         {
-            L("selftest " + dll);
+            Log("selftest " + dll);
             var session = await Task.Run(() => AssemblySession.Load(dll));
             _sessions.Add(session);
             RebuildTree();
-            L($"types={session.Types.Count}");
+            Log($"types={session.Types.Count}");
 
             int popOk = 0, popErr = 0;
             foreach (var t in session.Types)
             {
                 // Children are cleared first so Populate rebuilds the node from empty.
                 try { var n = TypeNode(session, t); n.Children.Clear(); n.Populate?.Invoke(n); popOk++; }
-                catch (Exception ex) { popErr++; if (popErr <= 20) L($"POPULATE THREW {t.Namespace}.{t.Name}: {ex.GetType().Name}: {ex.Message}"); }
+                catch (Exception ex) { popErr++; if (popErr <= 20) Log($"POPULATE THREW {t.Namespace}.{t.Name}: {ex.GetType().Name}: {ex.Message}"); }
             }
-            L($"typePopulate ok={popOk} err={popErr}");
-            int ok = 0, open = 0;
+            Log($"typePopulate ok={popOk} err={popErr}");
+            int ok = 0, openErr = 0;
             // Samples every 12th type, capped at 90. For example, 1200 types open indexes 0, 12,
             // …, 1068.
             foreach (var t in session.Types.Where((_, i) => i % 12 == 0).Take(90).ToList())
             {
                 try { OpenEntity(session, t.Handle, t.Name, t.Kind, true, true); ok++; }
-                catch (Exception e) { open++; Program.TryLog($"OpenEntity {t.Name}", e); if (open <= 20) L($"OPEN THREW {t.Name}: {e.GetType().Name}: {e.Message}"); }
+                catch (Exception e) { openErr++; Program.TryLog($"OpenEntity {t.Name}", e); if (openErr <= 20) Log($"OPEN THREW {t.Name}: {e.GetType().Name}: {e.Message}"); }
             }
-            L($"openEntity ok={ok} err={open}");
+            Log($"openEntity ok={ok} err={openErr}");
             await Task.Delay(1500);
 
             // Find in Files (async): query a string, wait for results, log the result count.
@@ -129,9 +129,9 @@ public partial class MainWindow : Window
             {
                 await FindInFiles("ICacheEventsListener");
                 await Task.Delay(600);
-                L($"findInFiles 'ICacheEventsListener' results={ResultsList.Items.Count}");
+                Log($"findInFiles 'ICacheEventsListener' results={ResultsList.Items.Count}");
             }
-            catch (Exception ex) { L($"FIND THREW: {ex.Message}"); }
+            catch (Exception ex) { Log($"FIND THREW: {ex.Message}"); }
 
             // Ctrl+Click: hit-test a ref on an open type's editor and resolve it.
             try
@@ -140,7 +140,7 @@ public partial class MainWindow : Window
                 OpenEntity(session, t2.Handle, t2.Name, t2.Kind, false, true);
                 await Task.Delay(1400);
                 var d = _openDocs.LastOrDefault(x => x.Session == session);
-                if (d is null || d.Refs.Count == 0) L("ctrlClickHitTest: no refs");
+                if (d is null || d.Refs.Count == 0) Log("ctrlClickHitTest: no refs");
                 else
                 {
                     // Picks the earliest ref that ends inside the document text. First throws when
@@ -158,15 +158,15 @@ public partial class MainWindow : Window
                     var viewPt = new Avalonia.Point(vp.X - scroll.X, vp.Y - scroll.Y);
                     // If the translation returns null, the untranslated view point is used.
                     var pt = ed.TextArea.TextView.TranslatePoint(viewPt, ed) ?? viewPt;
-                    var res = RefAt(ed, pt);
-                    L($"ctrlClickHitTest ref='{ed.Document.GetText(r.Start, r.Length)}' resolved={res != null} -> {res?.Title}");
+                    var target = RefAt(ed, pt);
+                    Log($"ctrlClickHitTest ref='{ed.Document.GetText(r.Start, r.Length)}' resolved={target != null} -> {target?.Title}");
                 }
             }
-            catch (Exception ex) { L($"CTRLCLICK THREW: {ex.Message}"); }
+            catch (Exception ex) { Log($"CTRLCLICK THREW: {ex.Message}"); }
 
-            L("DONE");
+            Log("DONE");
         }
-        catch (Exception e) { L($"FATAL: {e}"); Program.TryLog("RunSelfTest", e); }
+        catch (Exception e) { Log($"FATAL: {e}"); Program.TryLog("RunSelfTest", e); }
         finally
         {
             try { File.WriteAllText(log, sb.ToString()); }

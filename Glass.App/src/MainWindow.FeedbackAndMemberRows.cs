@@ -65,7 +65,7 @@ public partial class MainWindow : Window
             {
                 // A timeout after 15 s also throws, and the catch below reports it.
                 using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
-                var res = await http.PostAsJsonAsync(FeedbackClient.FeedbackUrl, new
+                var response = await http.PostAsJsonAsync(FeedbackClient.FeedbackUrl, new
                 {
                     category = category.SelectedItem as string ?? "Feedback",
                     message = message.Text ?? "",
@@ -76,8 +76,8 @@ public partial class MainWindow : Window
                 });
                 // A non-success status is turned into an exception so it takes the same error path
                 // as network failures. For example, a 503 response shows "returned 503".
-                if (!res.IsSuccessStatusCode)
-                    throw new HttpRequestException($"The feedback server returned {(int)res.StatusCode}.");
+                if (!response.IsSuccessStatusCode)
+                    throw new HttpRequestException($"The feedback server returned {(int)response.StatusCode}.");
                 status.Foreground = ThemeBrush("VsGreenText");
                 status.Text = "Thanks — your feedback was sent.";
                 // Holding the dialog open for 1.2 s lets the success message be read before it

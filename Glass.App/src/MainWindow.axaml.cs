@@ -116,50 +116,48 @@ public partial class MainWindow : Window
     }
 
     // ---- named controls, looked up in the scope InitializeComponent fills ----
-    private T N<T>(string name) where T : class => NameScope.GetNameScope(this)!.Find<T>(name)!;
-    private MenuItem ExplorerMenuItem => N<MenuItem>(nameof(ExplorerMenuItem));
-    private MenuItem OutlineMenuItem => N<MenuItem>(nameof(OutlineMenuItem));
-    private TreeView Tree => N<TreeView>(nameof(Tree));
-    private TextBox Filter => N<TextBox>(nameof(Filter));
-    private Button ClearFilter => N<Button>(nameof(ClearFilter));
-    private Button BackBtn => N<Button>(nameof(BackBtn));
-    private Button FwdBtn => N<Button>(nameof(FwdBtn));
-    private Button CsBtn => N<Button>(nameof(CsBtn));
-    private Button IlBtn => N<Button>(nameof(IlBtn));
-    private Grid DocArea => N<Grid>(nameof(DocArea));
-    private StackPanel Tabs => N<StackPanel>(nameof(Tabs));
-    private Border BreadcrumbBar => N<Border>(nameof(BreadcrumbBar));
-    private StackPanel Breadcrumb => N<StackPanel>(nameof(Breadcrumb));
-    private ContentControl DocHost => N<ContentControl>(nameof(DocHost));
-    private StackPanel EmptyState => N<StackPanel>(nameof(EmptyState));
-    private Border PeekPanel => N<Border>(nameof(PeekPanel));
-    private Avalonia.Controls.Shapes.Path PeekIcon => N<Avalonia.Controls.Shapes.Path>(nameof(PeekIcon));
-    private TextBlock PeekHeader => N<TextBlock>(nameof(PeekHeader));
-    private ContentControl PeekHost => N<ContentControl>(nameof(PeekHost));
-    private GridSplitter ResultsSplitter => N<GridSplitter>(nameof(ResultsSplitter));
-    private Border ResultsPanel => N<Border>(nameof(ResultsPanel));
-    private TextBlock ResultsHeader => N<TextBlock>(nameof(ResultsHeader));
-    private ListBox ResultsList => N<ListBox>(nameof(ResultsList));
-    private ListBox OutlineList => N<ListBox>(nameof(OutlineList));
-    private Grid WorkspaceGrid => N<Grid>(nameof(WorkspaceGrid));
-    private GridSplitter OutlineSplitter => N<GridSplitter>(nameof(OutlineSplitter));
-    private Border OutlinePanel => N<Border>(nameof(OutlinePanel));
-    private TextBlock StatusCount => N<TextBlock>(nameof(StatusCount));
-    private ProgressBar StatusProgress => N<ProgressBar>(nameof(StatusProgress));
-    private TextBlock StatusLeft => N<TextBlock>(nameof(StatusLeft));
-    private TextBox FindInput => N<TextBox>(nameof(FindInput));
-    private Border FindBox => N<Border>(nameof(FindBox));
-    private TextBox QuickOpenInput => N<TextBox>(nameof(QuickOpenInput));
-    private ListBox QuickOpenList => N<ListBox>(nameof(QuickOpenList));
-    private Border QuickOpen => N<Border>(nameof(QuickOpen));
-    private Popup QuickInfoPopup => N<Popup>(nameof(QuickInfoPopup));
-    private Popup CrumbPopup => N<Popup>(nameof(CrumbPopup));
+    private T Named<T>(string name) where T : class => NameScope.GetNameScope(this)!.Find<T>(name)!;
+    private MenuItem ExplorerMenuItem => Named<MenuItem>(nameof(ExplorerMenuItem));
+    private MenuItem OutlineMenuItem => Named<MenuItem>(nameof(OutlineMenuItem));
+    private TreeView Tree => Named<TreeView>(nameof(Tree));
+    private TextBox Filter => Named<TextBox>(nameof(Filter));
+    private Button ClearFilter => Named<Button>(nameof(ClearFilter));
+    private Button BackBtn => Named<Button>(nameof(BackBtn));
+    private Button FwdBtn => Named<Button>(nameof(FwdBtn));
+    private Button CsBtn => Named<Button>(nameof(CsBtn));
+    private Button IlBtn => Named<Button>(nameof(IlBtn));
+    private Grid DocArea => Named<Grid>(nameof(DocArea));
+    private StackPanel Tabs => Named<StackPanel>(nameof(Tabs));
+    private Border BreadcrumbBar => Named<Border>(nameof(BreadcrumbBar));
+    private StackPanel Breadcrumb => Named<StackPanel>(nameof(Breadcrumb));
+    private ContentControl DocHost => Named<ContentControl>(nameof(DocHost));
+    private StackPanel EmptyState => Named<StackPanel>(nameof(EmptyState));
+    private Border PeekPanel => Named<Border>(nameof(PeekPanel));
+    private Avalonia.Controls.Shapes.Path PeekIcon => Named<Avalonia.Controls.Shapes.Path>(nameof(PeekIcon));
+    private TextBlock PeekHeader => Named<TextBlock>(nameof(PeekHeader));
+    private ContentControl PeekHost => Named<ContentControl>(nameof(PeekHost));
+    private GridSplitter ResultsSplitter => Named<GridSplitter>(nameof(ResultsSplitter));
+    private Border ResultsPanel => Named<Border>(nameof(ResultsPanel));
+    private TextBlock ResultsHeader => Named<TextBlock>(nameof(ResultsHeader));
+    private ListBox ResultsList => Named<ListBox>(nameof(ResultsList));
+    private ListBox OutlineList => Named<ListBox>(nameof(OutlineList));
+    private Grid WorkspaceGrid => Named<Grid>(nameof(WorkspaceGrid));
+    private GridSplitter OutlineSplitter => Named<GridSplitter>(nameof(OutlineSplitter));
+    private Border OutlinePanel => Named<Border>(nameof(OutlinePanel));
+    private TextBlock StatusCount => Named<TextBlock>(nameof(StatusCount));
+    private ProgressBar StatusProgress => Named<ProgressBar>(nameof(StatusProgress));
+    private TextBlock StatusLeft => Named<TextBlock>(nameof(StatusLeft));
+    private TextBox FindInput => Named<TextBox>(nameof(FindInput));
+    private Border FindBox => Named<Border>(nameof(FindBox));
+    private TextBox QuickOpenInput => Named<TextBox>(nameof(QuickOpenInput));
+    private ListBox QuickOpenList => Named<ListBox>(nameof(QuickOpenList));
+    private Border QuickOpen => Named<Border>(nameof(QuickOpen));
+    private Popup QuickInfoPopup => Named<Popup>(nameof(QuickInfoPopup));
+    private Popup CrumbPopup => Named<Popup>(nameof(CrumbPopup));
 
     // ---- theme ----
-    private IBrush ThemeBrush(string key) => (IBrush)this.FindResource(ActualThemeVariant, key)!;
-
-    /// <summary>The current theme's brush for a Vs* key, for the windows this one opens.</summary>
-    internal IBrush ThemeBrushFor(string key) => ThemeBrush(key);
+    /// <summary>The current theme's brush for a Vs* key, also for the windows this one opens.</summary>
+    internal IBrush ThemeBrush(string key) => (IBrush)this.FindResource(ActualThemeVariant, key)!;
 
     /// <summary>Binds a property to a Vs* key so it follows theme changes.</summary>
     private static void DynBrush(AvaloniaObject target, AvaloniaProperty property, string key) =>

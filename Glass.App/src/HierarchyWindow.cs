@@ -50,8 +50,7 @@ public sealed class HierarchyWindow : Window
         {
             ItemsSource = _roots,
             Background = Brushes.Transparent,
-            ItemTemplate = new Avalonia.Controls.Templates.FuncTreeDataTemplate<HNode>(
-                (HNode n, Avalonia.Controls.INameScope? _) => BuildRow(n), n => n.Children),
+            ItemTemplate = new Avalonia.Controls.Templates.FuncTreeDataTemplate<HNode>((n, _) => BuildRow(n), n => n.Children),
         };
         // Double-click and "Open in editor" share one rule: group and external rows do nothing.
         _tree.DoubleTapped += (_, _) =>

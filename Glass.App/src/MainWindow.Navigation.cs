@@ -8,7 +8,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using AvaloniaEdit;
 using Glass.Core;
-using Icons = Glass.App.VsIcons;
 
 namespace Glass.App;
 
@@ -131,8 +130,8 @@ public partial class MainWindow : Window
         SetEditorText(editor, text, true);
         _peek = new OpenDoc { Session = session, Editor = editor, Handle = handle, Title = title, Kind = kind, Refs = refs };
         PeekHeader.Text = title;
-        PeekIcon.Data = Icons.Glyph(kind);
-        PeekIcon.Fill = Icons.GlyphBrush(kind);
+        PeekIcon.Data = VsIcons.Glyph(kind);
+        PeekIcon.Fill = VsIcons.GlyphBrush(kind);
         PeekHost.Content = editor;
         PeekPanel.IsVisible = true;
         UsageTelemetry.Record("peek");

@@ -10,7 +10,6 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Glass.Core;
-using Icons = Glass.App.VsIcons;
 
 namespace Glass.App;
 
@@ -165,7 +164,7 @@ public partial class MainWindow : Window
         OutlineList.ItemsSource = type == null ? null : _active!.Session.GetMembers(type).Select(m => new OutlineEntry
         {
             Target = new Target(_active.Session, m.Handle, m.Display, m.Kind), Label = m.Display,
-            OverlayData = Icons.Overlay(m.Accessibility),
+            OverlayData = VsIcons.Overlay(m.Accessibility),
         }).ToList();
     }
 

@@ -24,7 +24,6 @@ using AvaloniaEdit.Highlighting;
 using AvaloniaEdit.Search;
 using AvaloniaEdit.TextMate;
 using Glass.Core;
-using Icons = Glass.App.VsIcons;
 using TextMateSharp.Grammars;
 
 namespace Glass.App;
@@ -79,7 +78,7 @@ public partial class MainWindow : Window
     /// <summary>A kind's glyph at a given size, as rows, tabs, cards and menus draw it.</summary>
     private static Avalonia.Controls.Shapes.Path Glyph(NodeKind kind, double size) => new()
     {
-        Data = Icons.Glyph(kind), Fill = Icons.GlyphBrush(kind), Width = size, Height = size,
+        Data = VsIcons.Glyph(kind), Fill = VsIcons.GlyphBrush(kind), Width = size, Height = size,
         Stretch = Stretch.Uniform, VerticalAlignment = VerticalAlignment.Center,
     };
 
@@ -97,10 +96,10 @@ public partial class MainWindow : Window
     {
         public required Target Target { get; init; }
         public required string Label { get; init; }
-        public Geometry? IconData => Icons.Glyph(Target.Kind);
-        public IBrush? IconFill => Icons.GlyphBrush(Target.Kind);
+        public Geometry? IconData => VsIcons.Glyph(Target.Kind);
+        public IBrush? IconFill => VsIcons.GlyphBrush(Target.Kind);
         public Geometry? OverlayData { get; init; }
-        public IBrush? OverlayFill => Icons.OverlayBrush;
+        public IBrush? OverlayFill => VsIcons.OverlayBrush;
     }
 
     public MainWindow()
@@ -408,7 +407,7 @@ public partial class MainWindow : Window
                 doc.IlEditor = null;
                 doc.TabText.Text = title;
                 if (((StackPanel)doc.Tab.Child!).Children[0] is Avalonia.Controls.Shapes.Path icon)
-                    (icon.Data, icon.Fill) = (Icons.Glyph(kind), Icons.GlyphBrush(kind));
+                    (icon.Data, icon.Fill) = (VsIcons.Glyph(kind), VsIcons.GlyphBrush(kind));
             }
             else doc = NewDoc(session, handle, title, kind, keep);
             LoadDocText(doc);

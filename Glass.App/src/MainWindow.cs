@@ -1,262 +1,730 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Threading.Tasks;
+using System.Buffers;
+using System.Collections.ObjectModel;
+using System.IO;
+using System.Reflection.Metadata;
+using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
-using Avalonia.Media;
+using Avalonia.Input.Platform;
+using Avalonia.Layout;
+using Avalonia.Interactivity;
+using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Platform.Storage;
+using Avalonia.Styling;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Avalonia.Media;
 using AvaloniaEdit;
-using AvaloniaEdit.Rendering;
+using AvaloniaEdit.Document;
+using AvaloniaEdit.Folding;
+using AvaloniaEdit.Highlighting;
+using AvaloniaEdit.Search;
+using AvaloniaEdit.TextMate;
 using Glass.Core;
+using TextMateSharp.Grammars;
 
 namespace Glass.App;
 
 public partial class MainWindow : Window
 {
-    private async void ShowDependencies()
+    /// <summary>
+    /// Private, so this language choice stays internal to the window.
+    /// </summary>
+    private enum DocLang { CSharp, IL }
+
+    private const string SponsorUrl = "https://vendor.example/sponsor";
+    private const string TelemetryLegalUrl = "https://vendor.example/glass/telemetry";
+    private static readonly Cursor HandCursor = new(StandardCursorType.Hand);
+    private static readonly Cursor BeamCursor = new(StandardCursorType.Ibeam);
+
+    private readonly List<AssemblySession> _sessions = new();
+    private readonly ObservableCollection<ExplorerNode> _roots = new();
+    private readonly List<OpenDoc> _openDocs = new();
+    private readonly Dictionary<TextEditor, LinkColorizer> _linkColorizers = new();
+    private readonly Dictionary<TextEditor, TextMate.Installation> _textMates = new();
+    private readonly List<TextEditor> _editors = new();
+    private readonly Stack<Target> _back = new(), _forward = new();
+    private RegistryOptions _registry = new(ThemeName.DarkPlus);
+    private ThemeName _themeName = ThemeName.DarkPlus;
+    private OpenDoc? _active;
+    private OpenDoc? _peek;
+    private DocLang _lang = DocLang.CSharp;
+    private bool _showLineNumbers = true, _outlineVisible, _explorerVisible = true;
+    private List<SearchEntry>? _searchIndex;
+
+    /// <summary>A type or member of a loaded session: what navigation, menus and rows act on.</summary>
+    private sealed record Target(AssemblySession Session, EntityHandle Handle, string Title, NodeKind Kind);
+
+    /// <summary>An open document: its tab, its C# editor (with links) and, once shown, its IL editor.</summary>
+    private sealed class OpenDoc
     {
-        UsageTelemetry.Record("dependencies");
+        public required AssemblySession Session { get; init; }
+        public required TextEditor Editor { get; init; }
+        public EntityHandle Handle { get; set; }
+        public string Title { get; set; } = "";
+        public NodeKind Kind { get; set; }
+        public TextEditor? IlEditor { get; set; }
+        public IReadOnlyList<RefSpan> Refs { get; set; } = Array.Empty<RefSpan>();
+        public bool Pinned { get; set; }
+        public Border Tab { get; set; } = null!;
+        public TextBlock TabText { get; set; } = null!;
+        public Button TabClose { get; set; } = null!;
+        public Target Location => new(Session, Handle, Title, Kind);
+    }
+
+    /// <summary>A kind's glyph at a given size, as rows, tabs, cards and menus draw it.</summary>
+    private static Avalonia.Controls.Shapes.Path Glyph(NodeKind kind, double size) => new()
+    {
+        Data = VsIcons.Glyph(kind), Fill = VsIcons.GlyphBrush(kind), Width = size, Height = size,
+        Stretch = Stretch.Uniform, VerticalAlignment = VerticalAlignment.Center,
+    };
+
+    /// <summary>One Go To All row: a type or member, with its lower-cased name and full name.</summary>
+    private sealed record SearchEntry(Target Target, string Location, string Lower);
+
+    /// <summary>One breadcrumb menu row.</summary>
+    private sealed record CrumbItem(string Text, NodeKind Kind, Action Open);
+
+    /// <summary>One Find Results row; Line is 1-based, 0 for none.</summary>
+    private sealed record ResultRow(Target Target, int Line);
+
+    /// <summary>One Document Outline row, under the names CreateMemberRowTemplate binds.</summary>
+    private sealed class OutlineEntry
+    {
+        public required Target Target { get; init; }
+        public required string Label { get; init; }
+        public Geometry? IconData => VsIcons.Glyph(Target.Kind);
+        public IBrush? IconFill => VsIcons.GlyphBrush(Target.Kind);
+        public Geometry? OverlayData { get; init; }
+        public IBrush? OverlayFill => VsIcons.OverlayBrush;
+    }
+
+    public MainWindow()
+    {
+        InitializeComponent();
+        if (Application.Current?.ActualThemeVariant == ThemeVariant.Light) _themeName = ThemeName.LightPlus;
+        Tree.ItemsSource = _roots;
+        OutlineList.ItemTemplate = CreateMemberRowTemplate();
+        Filter.TextChanged += (_, _) => RebuildTree();
+        AddHandler(KeyDownEvent, OnWindowKeyDown, RoutingStrategies.Tunnel);
+        SetActiveLang(DocLang.CSharp);
+        UpdateDocChrome();
+    }
+
+    // ---- named controls, looked up in the scope InitializeComponent fills ----
+    private T Named<T>(string name) where T : class => NameScope.GetNameScope(this)!.Find<T>(name)!;
+    private MenuItem ExplorerMenuItem => Named<MenuItem>(nameof(ExplorerMenuItem));
+    private MenuItem OutlineMenuItem => Named<MenuItem>(nameof(OutlineMenuItem));
+    private TreeView Tree => Named<TreeView>(nameof(Tree));
+    private TextBox Filter => Named<TextBox>(nameof(Filter));
+    private Button ClearFilter => Named<Button>(nameof(ClearFilter));
+    private Button BackBtn => Named<Button>(nameof(BackBtn));
+    private Button FwdBtn => Named<Button>(nameof(FwdBtn));
+    private Button CsBtn => Named<Button>(nameof(CsBtn));
+    private Button IlBtn => Named<Button>(nameof(IlBtn));
+    private Grid DocArea => Named<Grid>(nameof(DocArea));
+    private StackPanel Tabs => Named<StackPanel>(nameof(Tabs));
+    private Border BreadcrumbBar => Named<Border>(nameof(BreadcrumbBar));
+    private StackPanel Breadcrumb => Named<StackPanel>(nameof(Breadcrumb));
+    private ContentControl DocHost => Named<ContentControl>(nameof(DocHost));
+    private StackPanel EmptyState => Named<StackPanel>(nameof(EmptyState));
+    private Border PeekPanel => Named<Border>(nameof(PeekPanel));
+    private Avalonia.Controls.Shapes.Path PeekIcon => Named<Avalonia.Controls.Shapes.Path>(nameof(PeekIcon));
+    private TextBlock PeekHeader => Named<TextBlock>(nameof(PeekHeader));
+    private ContentControl PeekHost => Named<ContentControl>(nameof(PeekHost));
+    private GridSplitter ResultsSplitter => Named<GridSplitter>(nameof(ResultsSplitter));
+    private Border ResultsPanel => Named<Border>(nameof(ResultsPanel));
+    private TextBlock ResultsHeader => Named<TextBlock>(nameof(ResultsHeader));
+    private ListBox ResultsList => Named<ListBox>(nameof(ResultsList));
+    private ListBox OutlineList => Named<ListBox>(nameof(OutlineList));
+    private Grid WorkspaceGrid => Named<Grid>(nameof(WorkspaceGrid));
+    private GridSplitter OutlineSplitter => Named<GridSplitter>(nameof(OutlineSplitter));
+    private Border OutlinePanel => Named<Border>(nameof(OutlinePanel));
+    private TextBlock StatusCount => Named<TextBlock>(nameof(StatusCount));
+    private ProgressBar StatusProgress => Named<ProgressBar>(nameof(StatusProgress));
+    private TextBlock StatusLeft => Named<TextBlock>(nameof(StatusLeft));
+    private TextBox FindInput => Named<TextBox>(nameof(FindInput));
+    private Border FindBox => Named<Border>(nameof(FindBox));
+    private TextBox QuickOpenInput => Named<TextBox>(nameof(QuickOpenInput));
+    private ListBox QuickOpenList => Named<ListBox>(nameof(QuickOpenList));
+    private Border QuickOpen => Named<Border>(nameof(QuickOpen));
+    private Popup QuickInfoPopup => Named<Popup>(nameof(QuickInfoPopup));
+    private Popup CrumbPopup => Named<Popup>(nameof(CrumbPopup));
+
+    // ---- theme ----
+    /// <summary>The current theme's brush for a Vs* key, also for the windows this one opens.</summary>
+    internal IBrush ThemeBrush(string key) => (IBrush)this.FindResource(ActualThemeVariant, key)!;
+
+    /// <summary>Binds a property to a Vs* key so it follows theme changes.</summary>
+    private static void DynBrush(AvaloniaObject target, AvaloniaProperty property, string key) =>
+        target[!property] = new DynamicResourceExtension(key);
+
+    private void SetTheme(ThemeVariant variant, ThemeName textMateTheme)
+    {
+        if (Application.Current is { } app) app.RequestedThemeVariant = variant;
+        _themeName = textMateTheme;
+        var theme = _registry.LoadTheme(textMateTheme);
+        foreach (var tm in _textMates.Values) tm.SetTheme(theme);
+        foreach (var doc in _openDocs) StyleTab(doc);
+        SetActiveLang(_lang);
+        UsageTelemetry.Record("theme-" + (variant == ThemeVariant.Light ? "light" : "dark"));
+    }
+
+    private void OnDarkThemeClick(object? sender, RoutedEventArgs e) => SetTheme(ThemeVariant.Dark, ThemeName.DarkPlus);
+    private void OnLightThemeClick(object? sender, RoutedEventArgs e) => SetTheme(ThemeVariant.Light, ThemeName.LightPlus);
+
+    // ---- status bar ----
+    private void SetBusy(string text)
+    {
+        StatusLeft.Text = text;
+        StatusProgress.IsVisible = true;
+    }
+
+    private void SetIdle()
+    {
+        StatusProgress.IsVisible = false;
+        StatusLeft.Text = "Ready";
+    }
+
+    private void UpdateCounts() =>
+        StatusCount.Text = _sessions.Count == 0
+            ? "No assemblies"
+            : $"{_sessions.Count} assembl{(_sessions.Count == 1 ? "y" : "ies")} · {_sessions.Sum(s => s.Types.Count)} types";
+
+    // ---- opening assemblies ----
+    internal void OpenAssembly(string path) => _ = LoadAssemblyAsync(path);
+
+    internal async Task LoadAssemblyAsync(string path)
+    {
+        string file = Path.GetFileName(path);
+        SetBusy($"Loading {file}…");
+        AssemblySession session;
+        try
+        {
+            session = await Task.Run(() => AssemblySession.Load(Path.GetFullPath(path)));
+        }
+        catch (Exception ex)
+        {
+            SetIdle();
+            StatusLeft.Text = $"Could not open {file}: not a .NET assembly ({ex.Message})";
+            return;
+        }
+        _sessions.Add(session);
+        _searchIndex = null;
+        RebuildTree();
+        SetIdle();
+        UpdateCounts();
+        StatusLeft.Text = $"Loaded {session.AssemblyName} — {session.Types.Count} types";
+        UsageTelemetry.Record("open-assembly");
+    }
+
+    private async void OnOpenClick(object? sender, RoutedEventArgs e)
+    {
         var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
         {
-            Title = "Open a .csproj to browse its NuGet dependencies",
-            AllowMultiple = false,
-            FileTypeFilter = new[]
+            Title = "Open .NET assembly",
+            AllowMultiple = true,
+            FileTypeFilter = new[] { new FilePickerFileType("Assemblies") { Patterns = new[] { "*.dll", "*.exe" } }, FilePickerFileTypes.All },
+        });
+        foreach (var f in files)
+            if (f.TryGetLocalPath() is { } p) await LoadAssemblyAsync(p);
+    }
+
+    private async void OnOpenFolderClick(object? sender, RoutedEventArgs e)
+    {
+        var folders = await StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions { Title = "Open every .NET assembly in a folder" });
+        if (folders.FirstOrDefault()?.TryGetLocalPath() is { } dir) await OpenFolderAsync(dir);
+    }
+
+    internal async Task OpenFolderAsync(string dir)
+    {
+        var found = ProjectExporter.AssembliesIn(dir);
+        if (found.Count == 0)
+        {
+            StatusLeft.Text = "No .NET assemblies in " + dir;
+            return;
+        }
+        foreach (var f in found) await LoadAssemblyAsync(f);
+    }
+
+    private void OnCloseAssemblyClick(object? sender, RoutedEventArgs e)
+    {
+        foreach (var doc in _openDocs.ToList()) CloseDoc(doc);
+        foreach (var w in OwnedWindows.ToList()) w.Close();
+        ResultsList.Items.Clear();
+        ResultsHeader.Text = "Find Results";
+        ShowResultsPanel(false);
+        PeekPanel.IsVisible = false;
+        ForgetEditor(_peek?.Editor);
+        _peek = null;
+        _sessions.Clear();
+        _searchIndex = null;
+        _back.Clear();
+        _forward.Clear();
+        RebuildTree();
+        UpdateCounts();
+        UpdateNavButtons();
+        StatusLeft.Text = "All assemblies closed.";
+    }
+
+    private void OnExitClick(object? sender, RoutedEventArgs e) => Close();
+
+    private async void OpenDependency(NuGetResolver.Dependency dep)
+    {
+        if (dep.Assemblies.Count == 0)
+        {
+            StatusLeft.Text = $"{dep.Id} {dep.Version} has no assemblies in the packages folder.";
+            return;
+        }
+        foreach (var a in dep.Assemblies) await LoadAssemblyAsync(a);
+    }
+
+    // ---- explorer ----
+    /// <summary>Rebuilds the explorer from the loaded sessions, narrowed by the Filter box's text.</summary>
+    private void RebuildTree()
+    {
+        string q = (Filter.Text ?? "").Trim();
+        ClearFilter.IsVisible = q.Length > 0;
+        _roots.Clear();
+        foreach (var s in _sessions)
+        {
+            var root = AssemblyNode(s, q.Length > 0 ? q : null);
+            _roots.Add(root);
+            root.IsExpanded = true;
+        }
+    }
+
+    private ExplorerNode AssemblyNode(AssemblySession session, string? filter = null)
+    {
+        var node = new ExplorerNode
+        {
+            Name = session.AssemblyName, Kind = NodeKind.AssemblyRoot, Session = session, HasCode = true,
+            Populate = n =>
             {
-                new FilePickerFileType("Project / assets") { Patterns = new[] { "*.csproj", "project.assets.json" } },
-                FilePickerFileTypes.All,
+                foreach (var g in session.Types.GroupBy(t => t.Namespace))
+                {
+                    var types = g.Where(t => filter == null || Matches(session, t, filter)).ToList();
+                    if (types.Count == 0) continue;
+                    var ns = new ExplorerNode
+                    {
+                        Name = g.Key, Kind = NodeKind.Namespace, Session = session, Namespace = g.Key,
+                        Populate = nn => { foreach (var t in types) nn.Children.Add(TypeNode(session, t, filter)); },
+                    };
+                    ns.MarkExpandable();
+                    n.Children.Add(ns);
+                    if (filter != null) ns.IsExpanded = true;
+                }
             },
-        });
-        // Both a cancelled picker and a file with no local path give null here, and either ends
-        // the command.
-        var proj = files.FirstOrDefault()?.TryGetLocalPath();
-        if (proj == null) return;
-
-        SetBusy("Resolving dependencies…");
-        IReadOnlyList<NuGetResolver.Dependency> deps;
-        try
-        {
-            deps = await Task.Run(() => NuGetResolver.Resolve(proj));
-        }
-        catch (Exception ex)
-        {
-            // Busy state is cleared on both the failure path and the success path.
-            SetIdle();
-            StatusLeft.Text = ex.Message;
-            return;
-        }
-        SetIdle();
-        // An empty result is reported as needing a restore rather than opening an empty dialog.
-        if (deps.Count == 0)
-        {
-            StatusLeft.Text = "No resolved dependencies — run 'dotnet restore' first.";
-            return;
-        }
-
-        var list = new ListBox
-        {
-            Background = Brushes.Transparent, BorderThickness = new Thickness(0),
         };
-        foreach (var dep in deps)
+        node.MarkExpandable();
+        return node;
+    }
+
+    private ExplorerNode TypeNode(AssemblySession session, TypeItem type, string? filter = null)
+    {
+        bool typeMatches = filter == null || type.Name.Contains(filter, StringComparison.OrdinalIgnoreCase);
+        var node = new ExplorerNode
         {
-            var item = new ListBoxItem
+            Name = type.Name, Kind = type.Kind, Handle = type.Handle, Access = type.Accessibility, HasCode = true,
+            Session = session, Type = type, Namespace = type.Namespace,
+            Populate = n =>
             {
-                Content = dep.Id + "      " + dep.Version,
-                Tag = dep,
+                foreach (var m in session.GetMembers(type))
+                    if (typeMatches || m.Name.Contains(filter!, StringComparison.OrdinalIgnoreCase))
+                        n.Children.Add(new ExplorerNode
+                        {
+                            Name = m.Display, Kind = m.Kind, Handle = m.Handle, Access = m.Accessibility, HasCode = true,
+                            Session = session, Type = type, Namespace = type.Namespace,
+                        });
+            },
+        };
+        node.MarkExpandable();
+        if (!typeMatches) node.IsExpanded = true;
+        return node;
+    }
+
+    private static bool Matches(AssemblySession session, TypeItem type, string filter) =>
+        type.Name.Contains(filter, StringComparison.OrdinalIgnoreCase)
+        || session.GetMembers(type).Any(m => m.Name.Contains(filter, StringComparison.OrdinalIgnoreCase));
+
+    private void OnClearFilter(object? sender, RoutedEventArgs e) => Filter.Text = "";
+    private void OnFocusFilterClick(object? sender, RoutedEventArgs e) => Filter.Focus();
+
+    private void OnTreeSelectionChanged(object? sender, SelectionChangedEventArgs e)
+    {
+        if (Tree.SelectedItem is not ExplorerNode { Session: { } session } node) return;
+        if (node.Kind == NodeKind.AssemblyRoot) OpenReport(session);
+        else if (node.HasCode && !node.Handle.IsNil) OpenEntity(session, node.Handle, node.Title(), node.Kind, false, true);
+    }
+
+    private void OnToggleExplorerClick(object? sender, RoutedEventArgs e)
+    {
+        _explorerVisible = !_explorerVisible;
+        WorkspaceGrid.ColumnDefinitions[0].Width = new GridLength(_explorerVisible ? 300 : 0);
+        WorkspaceGrid.ColumnDefinitions[1].Width = new GridLength(_explorerVisible ? 1 : 0);
+        ExplorerMenuItem.IsChecked = _explorerVisible;
+    }
+
+    private void OnTitleBarDoubleTapped(object? sender, TappedEventArgs e)
+    {
+        if (e.Source is Visual v && (v.FindAncestorOfType<Button>(true) != null || v.FindAncestorOfType<MenuItem>(true) != null)) return;
+        WindowState = WindowState == WindowState.Maximized ? WindowState.Normal : WindowState.Maximized;
+    }
+
+    // ---- documents ----
+    private void OpenReport(AssemblySession session)
+    {
+        var doc = _openDocs.FirstOrDefault(d => d.Session == session && d.Kind == NodeKind.AssemblyRoot);
+        if (doc == null)
+        {
+            doc = NewDoc(session, default, session.AssemblyName, NodeKind.AssemblyRoot, keep: true);
+            SetEditorText(doc.Editor, session.GetAssemblyInfoReport(), false);
+        }
+        RecordLeaving(doc);
+        Activate(doc);
+    }
+
+    /// <summary>
+    /// Opens a type or member in a tab and makes it the active document at once; its C# arrives
+    /// off the UI thread. <paramref name="keep"/> opens a kept tab; otherwise the preview tab is reused.
+    /// </summary>
+    private void OpenEntity(AssemblySession session, EntityHandle handle, string title, NodeKind kind, bool keep, bool addHistory)
+    {
+        var doc = _openDocs.FirstOrDefault(d => d.Session == session && d.Handle.Equals(handle) && d.Kind != NodeKind.AssemblyRoot);
+        if (addHistory) RecordLeaving(doc);
+        if (doc == null)
+        {
+            var preview = keep ? null : _openDocs.FirstOrDefault(d => !d.Pinned && d.Kind != NodeKind.AssemblyRoot && d.Session == session);
+            if (preview != null)
+            {
+                doc = preview;
+                ForgetTreeSelection(doc);
+                doc.Handle = handle; doc.Title = title; doc.Kind = kind; doc.Refs = Array.Empty<RefSpan>();
+                ForgetEditor(doc.IlEditor);
+                doc.IlEditor = null;
+                doc.TabText.Text = title;
+                if (((StackPanel)doc.Tab.Child!).Children[0] is Avalonia.Controls.Shapes.Path icon)
+                    (icon.Data, icon.Fill) = (VsIcons.Glyph(kind), VsIcons.GlyphBrush(kind));
+            }
+            else doc = NewDoc(session, handle, title, kind, keep);
+            LoadDocText(doc);
+        }
+        else if (keep) PinDoc(doc);
+        Activate(doc);
+        UsageTelemetry.Record("open-entity");
+    }
+
+    /// <summary>Pushes the active document onto Back when <paramref name="next"/> replaces it.</summary>
+    private void RecordLeaving(OpenDoc? next)
+    {
+        if (_active is not { Kind: not NodeKind.AssemblyRoot } cur || cur == next) return;
+        _back.Push(cur.Location);
+        _forward.Clear();
+    }
+
+    private OpenDoc NewDoc(AssemblySession session, EntityHandle handle, string title, NodeKind kind, bool keep)
+    {
+        var editor = CreateLinkedEditor(csharp: kind != NodeKind.AssemblyRoot);
+        AttachQuickInfo(editor);
+        editor.ContextMenu = BuildEditorMenu();
+
+        var text = new TextBlock { Text = title, FontSize = 12, VerticalAlignment = VerticalAlignment.Center };
+        DynBrush(text, TextBlock.ForegroundProperty, "VsText");
+        var close = new Button
+        {
+            Content = "✕", FontSize = 10, Padding = new Thickness(4, 0), Background = Brushes.Transparent,
+            BorderThickness = new Thickness(0), IsVisible = false, VerticalAlignment = VerticalAlignment.Center,
+        };
+        DynBrush(close, TemplatedControl.ForegroundProperty, "VsTextDim");
+        var tab = new Border
+        {
+            Padding = new Thickness(10, 0, 4, 0), Height = 34, Cursor = HandCursor,
+            Child = new StackPanel
+            {
+                Orientation = Orientation.Horizontal, Spacing = 6,
+                Children =
+                {
+                    Glyph(kind, 13),
+                    text, close,
+                },
+            },
+        };
+        var doc = new OpenDoc { Session = session, Editor = editor, Handle = handle, Title = title, Kind = kind, Pinned = keep, Tab = tab, TabText = text, TabClose = close };
+        WireTab(doc, tab, close);
+        _openDocs.Add(doc);
+        Tabs.Children.Add(tab);
+        return doc;
+    }
+
+    private void LoadDocText(OpenDoc doc)
+    {
+        var handle = doc.Handle;
+        var session = doc.Session;
+        doc.Editor.Text = "// Decompiling…";
+        Task.Run(() => session.DecompileWithRefs(handle)).ContinueWith(t =>
+        {
+            // A preview tab may have moved on to another entity meanwhile.
+            if (!doc.Handle.Equals(handle) || t.IsFaulted) return;
+            doc.Refs = t.Result.Refs;
+            SetEditorText(doc.Editor, t.Result.Text, true);
+            if (_active == doc) RefreshOutline();
+        }, TaskScheduler.FromCurrentSynchronizationContext());
+    }
+
+    private void Activate(OpenDoc doc)
+    {
+        _active = doc;
+        QuickInfoPopup.IsOpen = false;
+        DocHost.Content = EditorFor(doc);
+        foreach (var d in _openDocs) StyleTab(d);
+        BuildBreadcrumb(doc);
+        RefreshOutline();
+        UpdateDocChrome();
+        UpdateNavButtons();
+    }
+
+    private TextEditor EditorFor(OpenDoc doc)
+    {
+        if (_lang == DocLang.CSharp || doc.Kind == NodeKind.AssemblyRoot) return doc.Editor;
+        if (doc.IlEditor == null)
+        {
+            doc.IlEditor = CreateSharedReadOnlyEditor("", csharp: false);
+            SetEditorText(doc.IlEditor, doc.Session.DecompileIL(doc.Handle), false);
+        }
+        return doc.IlEditor;
+    }
+
+    private void StyleTab(OpenDoc doc)
+    {
+        bool active = doc == _active;
+        doc.Tab.Background = ThemeBrush(active ? "VsTabActive" : "VsTabInactive");
+        doc.TabClose.IsVisible = active;
+        doc.TabText.FontStyle = doc.Pinned ? FontStyle.Normal : FontStyle.Italic;
+    }
+
+    private void PinDoc(OpenDoc doc)
+    {
+        doc.Pinned = true;
+        StyleTab(doc);
+    }
+
+    private void CloseDoc(OpenDoc doc)
+    {
+        int index = _openDocs.IndexOf(doc);
+        if (index < 0) return;
+        _openDocs.RemoveAt(index);
+        Tabs.Children.Remove(doc.Tab);
+        ForgetTreeSelection(doc);
+        ForgetEditor(doc.Editor);
+        ForgetEditor(doc.IlEditor);
+        if (_active != doc) return;
+        _active = null;
+        if (_openDocs.Count > 0) Activate(_openDocs[Math.Min(index, _openDocs.Count - 1)]);
+        else
+        {
+            DocHost.Content = null;
+            OutlineList.ItemsSource = null;
+            UpdateDocChrome();
+        }
+    }
+
+    /// <summary>Clears the tree selection that points at what <paramref name="doc"/> shows, so its row can open it again.</summary>
+    private void ForgetTreeSelection(OpenDoc doc)
+    {
+        if (Tree.SelectedItem is ExplorerNode n && n.Session == doc.Session && n.Handle.Equals(doc.Handle)
+            && (n.Kind == NodeKind.AssemblyRoot) == (doc.Kind == NodeKind.AssemblyRoot))
+            Tree.SelectedItem = null;
+    }
+
+    private void CloseOthers(OpenDoc doc)
+    {
+        foreach (var d in _openDocs.Where(d => d != doc).ToList()) CloseDoc(d);
+        Activate(doc);
+    }
+
+    /// <summary>The empty state shows while no document is open; the breadcrumb while one is.</summary>
+    private void UpdateDocChrome()
+    {
+        EmptyState.IsVisible = _openDocs.Count == 0;
+        BreadcrumbBar.IsVisible = _active != null;
+    }
+
+    private void BuildBreadcrumb(OpenDoc doc)
+    {
+        Breadcrumb.Children.Clear();
+        var session = doc.Session;
+        AddCrumb(Breadcrumb, session.AssemblyName, () => OpenReport(session),
+            () => _sessions.Select(s => new CrumbItem(s.AssemblyName, NodeKind.AssemblyRoot, () => OpenReport(s))).ToList());
+        if (session.Locate(doc.Handle) is not { } loc) return;
+        var nsTypes = session.Types.Where(t => t.Namespace == loc.Namespace).ToList();
+        AddCrumb(Breadcrumb, loc.Namespace, () => OpenFirstType(session, loc.Namespace),
+            () => session.Types.Select(t => t.Namespace).Distinct()
+                .Select(ns => new CrumbItem(ns, NodeKind.Namespace, () => OpenFirstType(session, ns))).ToList());
+        var type = nsTypes.FirstOrDefault(t => t.Name == loc.Type);
+        AddCrumb(Breadcrumb, loc.Type, () => { if (type != null) OpenEntity(session, type.Handle, type.Name, type.Kind, false, true); },
+            () => nsTypes.Select(t => new CrumbItem(t.Name, t.Kind, () => OpenEntity(session, t.Handle, t.Name, t.Kind, false, true))).ToList());
+        var here = doc.Location;
+        if (loc.Member is { } member && type != null)
+            AddCrumb(Breadcrumb, member, () => OpenEntity(session, here.Handle, here.Title, here.Kind, false, true),
+                () => session.GetMembers(type).Select(m => new CrumbItem(m.Display, m.Kind, () => OpenEntity(session, m.Handle, m.Display, m.Kind, false, true))).ToList());
+    }
+
+    private void OpenFirstType(AssemblySession session, string ns)
+    {
+        if (session.Types.FirstOrDefault(t => t.Namespace == ns) is { } t) OpenEntity(session, t.Handle, t.Name, t.Kind, false, true);
+    }
+
+    private void ShowCrumbMenu(Control anchor, List<CrumbItem> items)
+    {
+        var list = new StackPanel { Margin = new Thickness(4) };
+        foreach (var it in items)
+        {
+            var b = new Button
+            {
+                Background = Brushes.Transparent, BorderThickness = new Thickness(0), HorizontalAlignment = HorizontalAlignment.Stretch,
+                Content = new StackPanel
+                {
+                    Orientation = Orientation.Horizontal, Spacing = 6,
+                    Children =
+                    {
+                        Glyph(it.Kind, 12),
+                        new TextBlock { Text = it.Text, Foreground = ThemeBrush("VsText") },
+                    },
+                },
             };
-            DynBrush(item, TemplatedControl.ForegroundProperty, "VsText");
-            list.Items.Add(item);
+            b.Click += (_, _) => { CrumbPopup.IsOpen = false; it.Open(); };
+            list.Children.Add(b);
         }
-
-        var hint = new TextBlock
+        CrumbPopup.PlacementTarget = anchor;
+        CrumbPopup.Child = new Border
         {
-            Text = "Double-click a dependency to decompile it",
-            Margin = new Thickness(12, 10), FontSize = 12,
+            Background = ThemeBrush("VsHeaderBg"), BorderBrush = ThemeBrush("VsBorder"), BorderThickness = new Thickness(1),
+            Child = new ScrollViewer { MaxHeight = 400, Content = list },
         };
-        DynBrush(hint, TextBlock.ForegroundProperty, "VsTextDim");
-        var layout = new DockPanel();
-        DockPanel.SetDock(hint, Dock.Top);
-        layout.Children.Add(hint);
-        layout.Children.Add(list);
-
-        var dlg = new Window
-        {
-            Title = $"Project Dependencies — {deps.Count}", Width = 580, Height = 520,
-            Background = ThemeBrush("VsWindowBg"),
-            WindowStartupLocation = WindowStartupLocation.CenterOwner,
-            Content = layout,
-        };
-        list.DoubleTapped += (_, _) =>
-        {
-            // A double-tap can land with nothing selected, so act only when the selected item
-            // carries a Dependency in its Tag.
-            if (list.SelectedItem is not ListBoxItem { Tag: NuGetResolver.Dependency dep }) return;
-            // Close the modal dialog before opening, so the dependency loads after control returns
-            // to the main window.
-            dlg.Close();
-            OpenDependency(dep);
-        };
-        await dlg.ShowDialog(this);
+        CrumbPopup.IsOpen = true;
     }
 
-    private async void ShowPreferences()
+    // ---- editors ----
+    /// <summary>A read-only code editor with TextMate highlighting, folding and the line-number setting.</summary>
+    internal TextEditor CreateSharedReadOnlyEditor(string text, bool csharp = true)
     {
-        var panel = new StackPanel { Margin = new Thickness(24), Spacing = 10, Width = 500 };
-        panel.Children.Add(new TextBlock { Text = "Preferences", FontSize = 18, FontWeight = FontWeight.Bold, Foreground = ThemeBrush("VsText") });
-        panel.Children.Add(new TextBlock
+        var editor = new TextEditor
         {
-            Text = "Privacy", FontSize = 13, FontWeight = FontWeight.SemiBold, Foreground = ThemeBrush("VsTextDim"),
-            Margin = new Thickness(0, 8, 0, 0),
-        });
-
-        var share = new CheckBox
-        {
-            Content = "Share anonymous usage data to help improve Glass.NET",
-            IsChecked = UsageTelemetry.ShareUsageData,
-            Foreground = ThemeBrush("VsText"),
-            IsEnabled = !UsageTelemetry.IsEnvForcedOff(),
+            IsReadOnly = true,
+            ShowLineNumbers = _showLineNumbers,
+            FontFamily = new FontFamily("Cascadia Mono, Consolas, DejaVu Sans Mono, monospace"),
+            FontSize = 13,
+            HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto,
+            VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto,
         };
-        // Each toggle is stored immediately, and the dialog has no separate save step.
-        share.IsCheckedChanged += (_, _) => UsageTelemetry.SetShareUsageData(share.IsChecked == true);
-        panel.Children.Add(share);
-        panel.Children.Add(new TextBlock
+        DynBrush(editor, TemplatedControl.BackgroundProperty, "VsEditorBg");
+        DynBrush(editor, TemplatedControl.ForegroundProperty, "VsText");
+        DynBrush(editor, TextEditor.LineNumbersForegroundProperty, "LineNumberForegroundBrush");
+        if (csharp)
         {
-            Text = "Anonymous, aggregate usage only — never anything about the assemblies you inspect, and never your machine or account identity.",
-            Foreground = ThemeBrush("VsTextDim"), FontSize = 12, TextWrapping = TextWrapping.Wrap,
-        });
-        if (UsageTelemetry.IsEnvForcedOff())
-        {
-            panel.Children.Add(new TextBlock
-            {
-                Text = "Turned off by the GLASS_NO_TELEMETRY environment variable on this machine.",
-                Foreground = ThemeBrush("VsTextDim"), FontSize = 11, FontStyle = FontStyle.Italic, TextWrapping = TextWrapping.Wrap,
-            });
+            var tm = editor.InstallTextMate(_registry);
+            tm.SetGrammar(_registry.GetScopeByLanguageId("csharp"));
+            tm.SetTheme(_registry.LoadTheme(_themeName));
+            _textMates[editor] = tm;
         }
-
-        var legalBtn = new Button
-        {
-            Content = "What we collect  ↗", Padding = new Thickness(0),
-            Margin = new Thickness(0, 2, 0, 0), Background = Brushes.Transparent,
-            BorderThickness = new Thickness(0), Foreground = ThemeBrush("VsLink"),
-            Cursor = new Cursor(StandardCursorType.Hand),
-            HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left,
-        };
-        legalBtn.Click += (_, _) => OpenUrl(TelemetryLegalUrl);
-        panel.Children.Add(legalBtn);
-
-        var closeBtn = new Button
-        {
-            Content = "Close", Padding = new Thickness(14, 7),
-            Margin = new Thickness(0, 14, 0, 0), Foreground = ThemeBrush("VsText"),
-            Background = ThemeBrush("VsToolBg"), Cursor = new Cursor(StandardCursorType.Hand),
-            HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right,
-        };
-        panel.Children.Add(closeBtn);
-
-        var dlg = new Window
-        {
-            Title = "Preferences", Width = 548, SizeToContent = SizeToContent.Height,
-            Background = ThemeBrush("VsWindowBg"),
-            WindowStartupLocation = WindowStartupLocation.CenterOwner,
-            CanResize = false,
-            Content = new ScrollViewer { Content = panel },
-        };
-        closeBtn.Click += (_, _) => dlg.Close();
-        await dlg.ShowDialog(this);
+        _editors.Add(editor);
+        SetEditorText(editor, text, csharp);
+        return editor;
     }
 
-    internal async void RunClickTest(string dll)
+    /// <summary>A read-only editor whose references render as links and navigate on Ctrl+click.</summary>
+    private TextEditor CreateLinkedEditor(bool csharp = true)
     {
-        try
+        var editor = CreateSharedReadOnlyEditor("", csharp);
+        var link = new LinkColorizer(ThemeBrush("VsLink"));
+        editor.TextArea.TextView.LineTransformers.Add(link);
+        _linkColorizers[editor] = link;
+        AttachEditorNavigation(editor, link);
+        return editor;
+    }
+
+    /// <summary>Drops a closed editor from the theme, line-number and link bookkeeping.</summary>
+    private void ForgetEditor(TextEditor? editor)
+    {
+        if (editor == null) return;
+        _editors.Remove(editor);
+        _linkColorizers.Remove(editor);
+        if (_textMates.Remove(editor, out var tm)) tm.Dispose();
+    }
+
+    /// <summary>Replaces an editor's text and its folds; a new folding manager lets the using fold start closed.</summary>
+    private static void SetEditorText(TextEditor editor, string text, bool csharp)
+    {
+        editor.Text = text;
+        if (editor.Tag is FoldingManager old) FoldingManager.Uninstall(old);
+        var folds = FoldingManager.Install(editor.TextArea);
+        editor.Tag = folds;
+        folds.UpdateFoldings(CsFolding.Compute(text, csharp)
+                .Select(r => new NewFolding(r.Start, r.End) { Name = r.Name, DefaultClosed = r.Closed }), -1);
+    }
+
+    private void OnToggleLineNumbers(object? sender, RoutedEventArgs e)
+    {
+        _showLineNumbers = !_showLineNumbers;
+        if (sender is MenuItem mi) mi.IsChecked = _showLineNumbers;
+        foreach (var ed in _editors) ed.ShowLineNumbers = _showLineNumbers;
+    }
+
+    private void SetActiveLang(DocLang lang)
+    {
+        _lang = lang;
+        CsBtn.Foreground = ThemeBrush(lang == DocLang.CSharp ? "VsText" : "VsTextDim");
+        IlBtn.Foreground = ThemeBrush(lang == DocLang.IL ? "VsText" : "VsTextDim");
+        CsBtn.Background = lang == DocLang.CSharp ? ThemeBrush("VsHover") : Brushes.Transparent;
+        IlBtn.Background = lang == DocLang.IL ? ThemeBrush("VsHover") : Brushes.Transparent;
+        if (_active != null) DocHost.Content = EditorFor(_active);
+    }
+
+    private void OnLangCs(object? sender, RoutedEventArgs e) => SetActiveLang(DocLang.CSharp);
+    private void OnLangIl(object? sender, RoutedEventArgs e) => SetActiveLang(DocLang.IL);
+
+    private void CopyName(Target t)
+    {
+        Clipboard?.SetTextAsync(t.Title);
+        StatusLeft.Text = "Copied " + t.Title;
+    }
+
+    private ContextMenu BuildEditorMenu()
+    {
+        MenuItem item(string header, Action<Target> act, string? gesture = null)
         {
-            // A fixed, topmost, normal-state window keeps the computed screen coordinates
-            // predictable and the target unobscured.
-            Topmost = true;
-            WindowState = WindowState.Normal;
-            Position = new PixelPoint(40, 30);
-            Width = 1500;
-            Height = 950;
-            Activate();
-            await LoadAssemblyAsync(dll);
-
-            var session = _sessions.First();
-            var type = session.Types.FirstOrDefault(x => x.Name == "Cache" && x.Kind == NodeKind.Class)
-                       ?? session.Types.First(x => x.Kind == NodeKind.Class && x.Name != "<Module>");
-            OpenEntity(session, type.Handle, type.Name, type.Kind, false, true);
-            // Poll up to 40 times at 200 ms each, about 8 seconds, and stop as soon as any
-            // reference exists.
-            for (int i = 0; i < 40 && (_active?.Refs.Count ?? 0) == 0; i++)
-                await Task.Delay(200);
-
-            var ed = _active.Editor;
-            ClickLog($"refsReady count={_active.Refs.Count}");
-            foreach (var margin in ed.TextArea.LeftMargins)
-                ClickLog($"MARGIN {margin.GetType().Name} bounds={margin.Bounds} margin={margin.Margin}");
-            if (_active.Refs.Count == 0)
-            {
-                ClickLog("NO REFS");
-                return;
-            }
-
-            int methodRefs = _active.Refs.Count(r => r.Target.Kind == NodeKind.Method);
-            ClickLog($"methodRefs={methodRefs} typeRefs={_active.Refs.Count(r => r.Target.Kind is NodeKind.Class or NodeKind.Struct)}");
-            var span = _active.Refs.FirstOrDefault(r => r.Target.Kind == NodeKind.Method && r.Length > 0);
-            // When nothing matches, FirstOrDefault yields the default value, whose Length is 0, so
-            // a zero length means no match. The fallback takes the earliest non-empty reference.
-            if (span.Length == 0)
-                span = _active.Refs.OrderBy(r => r.Start).FirstOrDefault(r => r.Length > 0);
-            if (span.Length == 0)
-            {
-                ClickLog("NO USABLE SPAN");
-                return;
-            }
-
-            // Aim one character inside the reference rather than at its first offset, so the hit
-            // test lands inside the span and not on its boundary.
-            var loc = ed.Document.GetLocation(span.Start + 1);
-            var visual = ed.TextArea.TextView.GetVisualPosition(new TextViewPosition(loc), VisualYPosition.TextMiddle);
-            var offset = ed.TextArea.TextView.ScrollOffset;
-            // GetVisualPosition returns document coordinates, so subtract the scroll offset to get
-            // coordinates within the visible text view.
-            var viewPt = new Point(visual.X - offset.X, visual.Y - offset.Y);
-            var editorPt = ed.TextArea.TextView.TranslatePoint(viewPt, ed) ?? viewPt;
-            var windowPt = ed.TranslatePoint(editorPt, this) ?? editorPt;
-            // windowPt is in device-independent units while Position is in screen pixels, so scale
-            // before adding. For example, X 100 at scaling 1.5 with Position.X 40 gives screen X
-            // 190.
-            int screenX = Position.X + (int)(windowPt.X * RenderScaling);
-            int screenY = Position.Y + (int)(windowPt.Y * RenderScaling);
-            ClickLog($"TARGET {screenX},{screenY} ref='{ed.Document.GetText(span.Start, span.Length)}' editorPt={editorPt} scale={RenderScaling}");
-
-            if (_linkColorizers.TryGetValue(ed, out var colorizer))
-            {
-                colorizer.Start = span.Start;
-                colorizer.Length = span.Length;
-                ed.ScrollTo(Math.Max(1, loc.Line - 3), 1);
-                ed.TextArea.TextView.Redraw();
-            }
-            ClickLog($"UNDERLINE line={loc.Line} text='{ed.Document.GetText(span.Start, span.Length)}'");
-            await Task.Delay(400);
-
-            // ScrollTo may have moved the view, so the offset is read again. The visual position
-            // stays valid because the document location has not changed.
-            offset = ed.TextArea.TextView.ScrollOffset;
-            var afterPt = new Point(visual.X - offset.X, visual.Y - offset.Y);
-            var navPt = ed.TextArea.TextView.TranslatePoint(afterPt, ed) ?? afterPt;
-            var target = RefAt(ed, navPt);
-            ClickLog($"NAVTEST point={navPt} refAt={target?.Title ?? "<null>"}");
-            // Comparing document counts before and after shows whether navigation opened a new
-            // document.
-            int docsBefore = _openDocs.Count;
-            bool nav = NavigateFromPoint(ed, navPt);
-            await Task.Delay(400);
-            ClickLog($"NAVTEST kind={span.Target.Kind} nav={nav} docsBefore={docsBefore} docsAfter={_openDocs.Count} active='{_active?.Title}' target='{span.Target.Title}'");
+            var mi = new MenuItem { Header = header };
+            if (gesture != null) mi.InputGesture = KeyGesture.Parse(gesture);
+            mi.Click += (_, _) => { if (CaretTarget() is { } t) act(t); else StatusLeft.Text = "No reference at the caret."; };
+            return mi;
         }
-        catch (Exception ex)
+        var copy = new MenuItem { Header = "Copy", InputGesture = KeyGesture.Parse("Ctrl+C") };
+        copy.Click += (_, _) => CopyActiveSelection();
+        return new ContextMenu
         {
-            ClickLog($"CLICKTEST THREW {ex}");
-        }
+            Items =
+            {
+                item("Go to Definition", GoToDefinition, "F12"),
+                item("Peek Definition", PeekDefinition, "Alt+F12"),
+                item("Find All References", t => _ = FindReferences(t), "Shift+F12"),
+                item("Find Implementations", FindImplementations),
+                new Separator(),
+                item("View Call Hierarchy", t => OpenHierarchy(HierarchyWindow.Mode.Call, t.Session, t.Handle, t.Title, t.Kind)),
+                item("View Type Hierarchy", TypeHierarchy),
+                new Separator(),
+                copy,
+                item("Copy Name", CopyName),
+            },
+        };
+    }
+
+    // ---- self-test and click-test logs ----
+    private static void ClickLog(string line)
+    {
+        try { File.AppendAllText(Path.Combine(AppContext.BaseDirectory, "glass-clicktest.log"), line + Environment.NewLine); }
+        catch { }
     }
 }

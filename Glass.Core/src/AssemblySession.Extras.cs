@@ -220,8 +220,8 @@ public sealed partial class AssemblySession
             var md = pe.GetMetadataReader();
             var ad = md.GetAssemblyDefinition();
             var module = md.GetModuleDefinition();
-            var pH = pe.PEHeaders;
-            var cor = pH.CorHeader;
+            var headers = pe.PEHeaders;
+            var cor = headers.CorHeader;
 
             // ---- Identity ----
             Section("Identity");
@@ -261,7 +261,7 @@ public sealed partial class AssemblySession
             Field("Framework name", frameworkDisplay);
             Field("Architecture", DescribeArch(pe));
             // A missing PE header is reported as PE32.
-            Field("PE format", pH.PEHeader is { Magic: PEMagic.PE32Plus } ? "PE32+ (64-bit)" : "PE32 (32-bit)");
+            Field("PE format", headers.PEHeader is { Magic: PEMagic.PE32Plus } ? "PE32+ (64-bit)" : "PE32 (32-bit)");
             if (cor != null)
             {
                 Field("CLR header version", cor.MajorRuntimeVersion + "." + cor.MinorRuntimeVersion);
@@ -288,7 +288,7 @@ public sealed partial class AssemblySession
             if (metadataPairs.Count > 0)
             {
                 Section($"Assembly metadata ({metadataPairs.Count})");
-                foreach (var (k, vv) in metadataPairs) Field(k, vv);
+                foreach (var (name, value) in metadataPairs) Field(name, value);
             }
 
             // ---- InternalsVisibleTo ----
@@ -353,10 +353,10 @@ public sealed partial class AssemblySession
         }
         void Field(string key, object? value)
         {
-            string? vv = value?.ToString();
+            string? text = value?.ToString();
             // Null or empty values are dropped, so absent attributes add no line.
-            if (string.IsNullOrEmpty(vv)) return;
-            sb.Append("  ").Append(key.PadRight(24)).AppendLine(vv);
+            if (string.IsNullOrEmpty(text)) return;
+            sb.Append("  ").Append(key.PadRight(24)).AppendLine(text);
         }
     }
 

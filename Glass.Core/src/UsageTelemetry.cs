@@ -51,7 +51,7 @@ public static class UsageTelemetry
     private static Guid _sessionId;
     private static DateTime _startedUtc;
     private static Timer? _timer;
-    private static Timer? _hbTimer;
+    private static Timer? _heartbeatTimer;
     private static bool _isCi;
 
     /// <summary>True unless usage data is turned off by GLASS_NO_TELEMETRY or the no-telemetry marker.</summary>
@@ -98,7 +98,7 @@ public static class UsageTelemetry
             _timer = new Timer(_ => FlushAndRoll(), null,
                 TimeSpan.FromMinutes(FlushMinutes), TimeSpan.FromMinutes(FlushMinutes));
             // Live-user signal: independent 60s tick, independent of events.
-            _hbTimer = new Timer(_ => Heartbeat(), null,
+            _heartbeatTimer = new Timer(_ => Heartbeat(), null,
                 TimeSpan.FromSeconds(HeartbeatSeconds), TimeSpan.FromSeconds(HeartbeatSeconds));
         }
         catch
@@ -143,7 +143,7 @@ public static class UsageTelemetry
 
         try
         {
-            _hbTimer?.Dispose();
+            _heartbeatTimer?.Dispose();
         }
         catch
         {
